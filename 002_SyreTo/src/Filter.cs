@@ -1,0 +1,480 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using Microsoft.Office.Interop.Outlook;
+using Redemption;
+using Outlook = Microsoft.Office.Interop.Outlook;
+
+namespace SyreTo
+{
+    /// <summary>
+    /// Holds one user rule set for mails and attachments. Every text filter is matched without
+    /// regard to case, and an empty filter always passes.
+    /// </summary>
+    public class Filter
+    {
+        public enum ComparisonOperators
+        {
+            Contains,
+            DoesNotContain
+        }
+        /// <summary>
+        /// When true, the whole filter is trimmed once and each term keeps its spaces, so " x "
+        /// only matches a value with those spaces around x. When false, each term is trimmed on its
+        /// own.
+        /// </summary>
+        public bool EvaluateLeadingAndTrailingSpaces { get; set; }
+
+        // Methods always case-insensitive
+
+        // using Outlook API
+        public bool IsValidMail(MailItem mail)
+        {
+            var result = false;
+            try
+            {
+                // Evaluate Sender
+                var senderFilterIsEmpty = string.IsNullOrEmpty(Sender);
+                var addressFilterIsEmpty = string.IsNullOrEmpty(Address);
+                var senderFilterDNCIsEmpty = string.IsNullOrEmpty(SenderNameDNC);
+                var addressDNCFilterIsEmpty = string.IsNullOrEmpty(SenderAddressDNC);
+                if (!senderFilterIsEmpty || !addressFilterIsEmpty || !senderFilterDNCIsEmpty || !addressDNCFilterIsEmpty)
+                {
+                    // The sender address is only resolved when at least one sender filter is set.
+                    var senderEmailAddress = MailWrapper.GetSenderSMTPAddress(mail);
+
+                    // IsValidProperty returns true for an empty filter, so the flags of unset
+                    // filters stay true after they are recomputed here.
+                    senderFilterIsEmpty = IsValidProperty(Sender, mail.SenderName);
+                    addressFilterIsEmpty = IsValidProperty(Address, senderEmailAddress);
+                    senderFilterDNCIsEmpty = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
+                    addressDNCFilterIsEmpty = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
+                }
+
+                // Evaluate Recipient
+                bool? recipientFilterIsEmpty = string.IsNullOrEmpty(RecipientName);
+                bool? recipientAddressFilterIsEmpty = string.IsNullOrEmpty(RecipientAddress);
+                bool? recipientNameFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientNameDNC);
+                bool? recipientAddressFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientAddressDNC);
+
+                // Each flag starts false when its filter is set and turns true if any single
+                // recipient passes. A "does not contain" rule passes as long as one recipient
+                // lacks the text. A mail with no recipients, or a null collection, keeps the flags
+                // false and is rejected.
+                if (recipientFilterIsEmpty == false || recipientAddressFilterIsEmpty == false || recipientNameFilterDNCIsEmpty == false || recipientAddressFilterDNCIsEmpty == false)
+                {
+                    var recipients = mail.Recipients;
+
+                    if (recipients != null)
+                    {
+                        // Outlook collections are 1-based, so the index runs from 1 to Count
+                        // inclusive.
+                        for (var i = 1; i <= recipients.Count; i++)
+                        {
+                            var mailRecipient = recipients[i];
+                            if (mailRecipient == null)
+                                continue;
+                            var recipientEmailAddress = MailWrapper.GetRecipientSMTPAddress(mailRecipient);
+
+                            recipientFilterIsEmpty |= IsValidProperty(RecipientName, mailRecipient.Name);
+                            recipientAddressFilterIsEmpty |= IsValidProperty(RecipientAddress, recipientEmailAddress);
+                            recipientNameFilterDNCIsEmpty |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
+                            recipientAddressFilterDNCIsEmpty |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
+                        }
+                    }
+                }
+
+                // Evaluate Subject
+                var subjectFilterIsEmpty = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
+                var subjectFilterDNCIsEmpty = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
+
+                // Evaluate MessageHeader
+                var messageHeaderFilterIsEmpty = string.IsNullOrEmpty(MessageHeader);
+                var messageHeaderFilterDNCIsEmpty = string.IsNullOrEmpty(MessageHeaderDNC);
+                if (!messageHeaderFilterIsEmpty || !messageHeaderFilterDNCIsEmpty)
+                {
+                    var header = MailWrapper.GetOutlookMailHeader(mail);
+                    messageHeaderFilterIsEmpty = IsValidProperty(MessageHeader, header);
+                    messageHeaderFilterDNCIsEmpty = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
+                }
+
+                // Evaluate Body
+                var bodyFilterIsEmpty = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
+                var bodyFilterDNCIsEmpty = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
+
+                // Every flag must be true. The nullable recipient flags are compared with true so
+                // that a null value counts as failing.
+                result = senderFilterIsEmpty && senderFilterDNCIsEmpty && addressFilterIsEmpty && addressDNCFilterIsEmpty
+                             && recipientFilterIsEmpty == true &&
+                             recipientNameFilterDNCIsEmpty == true &&
+                             recipientAddressFilterIsEmpty == true &&
+                             recipientAddressFilterDNCIsEmpty == true &&
+                             subjectFilterIsEmpty && subjectFilterDNCIsEmpty && messageHeaderFilterIsEmpty && messageHeaderFilterDNCIsEmpty
+                             && bodyFilterIsEmpty && bodyFilterDNCIsEmpty;
+
+            }
+            catch (System.Exception ex)
+            {
+                // Any exception rejects the mail, because result is still false here.
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+            }
+            return result;
+        }
+
+        // using RDO
+        public bool IsValidMail(RDOMail mail)
+        {
+            var result = false;
+            try
+            {
+                // Evaluate Sender
+                var senderFilterIsEmpty = string.IsNullOrEmpty(Sender);
+                var addressFilterIsEmpty = string.IsNullOrEmpty(Address);
+                var senderFilterDNCIsEmpty = string.IsNullOrEmpty(SenderNameDNC);
+                var addressDNCFilterIsEmpty = string.IsNullOrEmpty(SenderAddressDNC);
+                if (!senderFilterIsEmpty || !addressFilterIsEmpty || !senderFilterDNCIsEmpty || !addressDNCFilterIsEmpty)
+                {
+                    var senderEmailAddress = MailWrapper.GetSenderSMTPAddress(mail);
+
+                    senderFilterIsEmpty = IsValidProperty(Sender, mail.SenderName);
+                    addressFilterIsEmpty = IsValidProperty(Address, senderEmailAddress);
+                    senderFilterDNCIsEmpty = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
+                    addressDNCFilterIsEmpty = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
+                }
+
+                // Evaluate Recipient
+                bool? recipientFilterIsEmpty = string.IsNullOrEmpty(RecipientName);
+                bool? recipientAddressFilterIsEmpty = string.IsNullOrEmpty(RecipientAddress);
+                bool? recipientNameFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientNameDNC);
+                bool? recipientAddressFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientAddressDNC);
+
+                if (recipientFilterIsEmpty == false || recipientAddressFilterIsEmpty == false || recipientNameFilterDNCIsEmpty == false || recipientAddressFilterDNCIsEmpty == false)
+                {
+                    var recipients = mail.Recipients;
+
+                    if (recipients != null)
+                    {
+                        for (var i = 1; i <= recipients.Count; i++)
+                        {
+                            var mailRecipient = recipients[i];
+                            if (mailRecipient == null)
+                                continue;
+                            var recipientEmailAddress = MailWrapper.GetRecipientSMTPAddress(mailRecipient);
+
+                            recipientFilterIsEmpty |= IsValidProperty(RecipientName, mailRecipient.Name);
+                            recipientAddressFilterIsEmpty |= IsValidProperty(RecipientAddress, recipientEmailAddress);
+                            recipientNameFilterDNCIsEmpty |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
+                            recipientAddressFilterDNCIsEmpty |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
+                        }
+                    }
+                }
+
+                // Evaluate Subject
+                var subjectFilterIsEmpty = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
+                var subjectFilterDNCIsEmpty = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
+
+                // Evaluate MessageHeader
+                var messageHeaderFilterIsEmpty = string.IsNullOrEmpty(MessageHeader);
+                var messageHeaderFilterDNCIsEmpty = string.IsNullOrEmpty(MessageHeaderDNC);
+                if (!messageHeaderFilterIsEmpty || !messageHeaderFilterDNCIsEmpty)
+                {
+                    var header = MailWrapper.GetRDOMailHeader(mail);
+                    messageHeaderFilterIsEmpty = IsValidProperty(MessageHeader, header);
+                    messageHeaderFilterDNCIsEmpty = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
+                }
+
+                // Evaluate Body
+                var bodyFilterIsEmpty = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
+                var bodyFilterDNCIsEmpty = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
+
+                result = senderFilterIsEmpty && senderFilterDNCIsEmpty && addressFilterIsEmpty && addressDNCFilterIsEmpty
+                             && recipientFilterIsEmpty == true &&
+                             recipientNameFilterDNCIsEmpty == true &&
+                             recipientAddressFilterIsEmpty == true &&
+                             recipientAddressFilterDNCIsEmpty == true &&
+                             subjectFilterIsEmpty && subjectFilterDNCIsEmpty && messageHeaderFilterIsEmpty && messageHeaderFilterDNCIsEmpty
+                             && bodyFilterIsEmpty && bodyFilterDNCIsEmpty;
+
+            }
+            catch (System.Exception ex)
+            {
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+            }
+            return result;
+        }
+        private bool IsValidProperty(string filterText, string propertyValue, ComparisonOperators comparisonOperator = ComparisonOperators.Contains)
+        {
+            return IsValidProperty(filterText, propertyValue, comparisonOperator, EvaluateLeadingAndTrailingSpaces);
+        }
+
+        /// <summary>
+        /// Runs one text filter against one value. "&lt;AND&gt;" binds looser than "&lt;OR&gt;", so
+        /// "a&lt;OR&gt;b&lt;AND&gt;c" means (a or b) and c. The German aliases "&lt;UND&gt;" and
+        /// "&lt;ODER&gt;" are mapped first, and the alias match is case-sensitive. Empty pieces
+        /// between separators are dropped, so a filter made only of "&lt;AND&gt;" separators passes
+        /// every value.
+        /// </summary>
+        public static bool IsValidProperty(string filterText, string propertyValue, ComparisonOperators comparisonOperator, bool evaluateLeadingAndTrailingSpaces)
+        {
+            if (evaluateLeadingAndTrailingSpaces)
+                filterText = filterText.Trim();
+            if (filterText == "")
+                return true;
+            // A null value fails both Contains and DoesNotContain, so a "does not contain" rule
+            // rejects a mail whose subject or body is null.
+            if (propertyValue == null)
+                return false;
+
+            var result = true;
+            filterText = filterText.Replace("<UND>", "<AND>");
+            filterText = filterText.Replace("<ODER>", "<OR>");
+
+            var andParams = filterText.Split(new[] { "<AND>" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (!evaluateLeadingAndTrailingSpaces)
+                andParams = andParams.Select(p => p.Trim()).ToList();
+
+            foreach (var andParam in andParams)
+            {
+                if (!IsValidOrProperty(andParam, propertyValue, comparisonOperator, evaluateLeadingAndTrailingSpaces))
+                {
+                    result = false;
+                    break;
+                }
+            }
+            return result;
+        }
+        /// <summary>
+        /// Contains passes when any term is found. DoesNotContain passes only when no term is
+        /// found. Since every AND group must pass, a DoesNotContain filter demands that none of its
+        /// terms occur, whether they are joined by "&lt;AND&gt;" or "&lt;OR&gt;". If every piece is
+        /// dropped as empty, Contains fails and DoesNotContain passes.
+        /// </summary>
+        private static bool IsValidOrProperty(string filterText, string propertyValue, ComparisonOperators comparisonOperator, bool evaluateLeadingAndTrailingSpaces)
+        {
+            bool result;
+            var orParams = filterText.Split(new[] { "<OR>" }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            if (!evaluateLeadingAndTrailingSpaces)
+                orParams = orParams.Select(p => p.Trim()).ToList();
+            // apply OR filter:
+            if (comparisonOperator == ComparisonOperators.Contains)
+            {
+                result = false;
+                foreach (var orParam in orParams)
+                {
+                    // An empty term is found at index 0 in any value. A term trimmed down to
+                    // nothing therefore counts as found.
+                    if (propertyValue.IndexOf(orParam, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                    {
+                        result = true;
+                        break;
+                    }
+                }
+
+            }
+            else
+            {
+                result = true;
+                foreach (var orParam in orParams)
+                {
+                    if (propertyValue.IndexOf(orParam, StringComparison.CurrentCultureIgnoreCase) >= 0)
+                    {
+                        result = false;
+                        break;
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// An attachment counts as visible only if it is stored by value and is larger than 0
+        /// bytes, and its content id is blank or does not appear as "cid:&lt;id&gt;" in the HTML
+        /// body. The "cid:" check is case-sensitive.
+        /// </summary>
+        public static bool IsVisibleAttachment(MailItem mail, Attachment attachment)
+        {
+            var result = false;
+            if (attachment != null && attachment.Size > 0 && attachment.Type == OlAttachmentType.olByValue)
+            {
+                dynamic contentIdValue = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
+                // When this method is called from IsValidAttachment, an exception here is caught
+                // there and the attachment is rejected.
+                if (!string.IsNullOrWhiteSpace(contentIdValue.ToString()) && mail.HTMLBody.Contains("cid:" + contentIdValue))
+                {
+                    result = false;
+                }
+                else
+                {
+                    result = true;
+                }
+            }
+
+            return result;
+        }
+        public bool IsValidAttachment(MailItem mail, Attachment attachment, bool allowNull = false)
+        {
+            // A null attachment passes only when allowNull is set. An exception while checking a
+            // non-null attachment leaves the result false.
+            var result = attachment == null && allowNull;
+            try
+            {
+                if (attachment != null)
+                {
+                    var isHidden = IsVisibleAttachment(mail, attachment);
+                    // Passes only when IsVisibleAttachment returned true, the size rule holds, and
+                    // both file-name filters pass.
+                    result = isHidden
+                             && IsValidAttachmentSize(attachment, null)
+                             && IsValidProperty(Filename, attachment.FileName)
+                             && IsValidProperty(FilenameDNC, attachment.FileName, ComparisonOperators.DoesNotContain);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+            }
+            return result;
+        }
+        public bool IsValidAttachment(RDOAttachment attachment, bool allowNull = false)
+        {
+            var result = attachment == null && allowNull;
+            try
+            {
+                if (attachment != null)
+                {
+                    // Redemption exposes the hidden flag directly, so the cid check used for
+                    // MailItem is not needed here.
+                    result = !attachment.Hidden
+                             && IsValidAttachmentSize(null, attachment)
+                             && IsValidProperty(Filename, attachment.FileName)
+                             && IsValidProperty(FilenameDNC, attachment.FileName, ComparisonOperators.DoesNotContain);
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+            }
+            return result;
+        }
+
+        public string Sender { get; set; } = "";
+        public string Address { get; set; } = "";
+        public string Subject { get; set; } = "";
+        public string Filename { get; set; } = "";
+        public string SenderName { get; set; } = "";
+        public string SenderAddress { get; set; } = "";
+        public string RecipientName { get; set; } = "";
+        public string RecipientAddress { get; set; } = "";
+        public FileSizeFilter FileSize { get; set; } = new FileSizeFilter();
+        public string MessageHeader { get; set; } = "";
+        public string Body { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string SenderNameDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string SenderAddressDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string SubjectDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string FilenameDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string RecipientNameDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string RecipientAddressDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string MessageHeaderDNC { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string BodyDNC { get; set; } = "";
+
+        /// <summary>
+        /// Exactly one of the two attachments is expected to be non-null. The Outlook one is
+        /// checked first.
+        /// </summary>
+        private bool IsValidAttachmentSize(Attachment attachmentO, RDOAttachment attachmentRDO)
+        {
+            bool IsValidSize(int sizeInBytes)
+            {
+                switch (FileSize.Operator)
+                {
+                    case FileSizeFilter.ComparisonOperators.None:
+                        return true;
+                    case FileSizeFilter.ComparisonOperators.LowerThan:
+                        return sizeInBytes < FileSize.Value1.GetFileSizeInBytes();
+                    case FileSizeFilter.ComparisonOperators.GreaterThan:
+                        return sizeInBytes > FileSize.Value1.GetFileSizeInBytes();
+                    case FileSizeFilter.ComparisonOperators.Between:
+                        // Both bounds are exclusive. With Value1 at 1000 bytes and Value2 at 2000
+                        // bytes, sizes 1000 and 2000 fail and 1001 passes.
+                        return sizeInBytes > FileSize.Value1.GetFileSizeInBytes() && sizeInBytes < FileSize.Value2.GetFileSizeInBytes();
+                    default:
+                        return true;
+                }
+            }
+            // With no size rule set, the check returns before the global option is read and cannot
+            // fail.
+            if (FileSize.Operator == FileSizeFilter.ComparisonOperators.None)
+                return true;
+            try
+            {
+                #region Attachment 'size' property is always in bytes          
+                // The size type comes from the global options, not from this filter, so it is the
+                // same for every filter.
+                if (Options.Instance.Filter.SizeType == OptionsFilter.SizeTypes.Displayed)
+                {
+                    int size = attachmentO != null ? attachmentO.Size : attachmentRDO.Size;
+                    return IsValidSize(size);
+                }
+                #endregion
+                else // SizeTypes.Computed
+                {
+                    #region Attachment data length is used as computed size
+                    if (attachmentO != null)
+                    {
+                        int computedSize = attachmentO.Size;
+                        try
+                        {
+                            // The byte length of this binary property replaces Size. If reading it
+                            // fails, or it returns null, the reported Size is used instead.
+                            dynamic contentIdValue = attachmentO.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37010102");
+                            if (contentIdValue != null)
+                            {
+                                computedSize = contentIdValue.Length;
+                            }
+                        }
+                        catch (System.Exception ex)
+                        {
+                            ErrorLog.Instance.Add(new ErrorLogItem(ex));
+                        }
+
+                        return IsValidSize(computedSize);
+                    }
+                    // For Redemption attachments the computed size is taken from FileSize.
+                    return IsValidSize(attachmentRDO.FileSize);
+                    #endregion
+                }
+            }
+            catch (System.Exception ex)
+            {
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+            }
+            // Reached only after an exception, which rejects the attachment.
+            return false;
+        }
+
+    }
+}

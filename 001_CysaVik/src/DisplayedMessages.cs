@@ -1,4 +1,3 @@
-using CysaVik.Resources;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using System;

@@ -399,7 +399,7 @@ namespace CysaVik
                             {
                                 if (taskObjects.ZipEntry.UsesEncryption)
                                 {
-                                    taskObjects.ZipEntry.ExtractWithPassword(memoryStream, EncryptionHelper.Decrypt(taskObjects.Profile.TaskSaveAttachments.ZipManager.Password, "<zip-password-key>"));
+                                    taskObjects.ZipEntry.ExtractWithPassword(memoryStream, AESEncryption.Decrypt(taskObjects.Profile.TaskSaveAttachments.ZipManager.Password, "<zip-password-key>"));
                                 }
                                 else
                                 {

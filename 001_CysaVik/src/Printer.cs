@@ -245,7 +245,7 @@ namespace CysaVik
                         // If the entry is encrypted, we have to tell DotNetZip to use the correct password
                         if (taskObjects.ZipEntry.UsesEncryption)
                         {
-                            taskObjects.ZipEntry.ExtractWithPassword(stream, EncryptionHelper.Decrypt(taskObjects.Profile.TaskPrint.ZipManager.Password, "<zip-password-salt>"));
+                            taskObjects.ZipEntry.ExtractWithPassword(stream, AESEncryption.Decrypt(taskObjects.Profile.TaskPrint.ZipManager.Password, "<zip-password-salt>"));
                         }
                         else
                         {
@@ -719,7 +719,7 @@ namespace CysaVik
                 }
             }
 
-            if (taskData.PrintSettings.PageRange.Range != PagePrintSettings.PageRange.PageRanges.All)
+            if (taskData.PrintSettings.PageRange.Range != PageRange.Ranges.AllPages)
             {
                 int pageFrom;
                 int pageTo;

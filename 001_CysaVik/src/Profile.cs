@@ -89,12 +89,12 @@ namespace CysaVik
 
       StopProcessingAfterApplying = presets.StopProcessingAfterApplying;
 
-      TaskPrint.MessagePrintSettings.AutoRotateOption = presets.AutoRotatePagesMessage ? PagePrintSettings.AutoRotateOptions.Rotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
+      TaskPrint.MessagePrintSettings.AutoRotateOption = presets.AutoRotatePagesMessage ? PagePrintSettings.AutoRotateOptions.DoAutoRotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
       TaskPrint.MessagePrintSettings.AutoCenterContent = presets.AutoCenterContentMessage;
       TaskPrint.MessagePrintSettings.PrintSizeModeOption = presets.PrintSizeModeMessage;
       TaskPrint.MessagePrintSettings.ScalingInPercent = presets.ScalingInPercentMessage;
 
-      TaskPrint.AttachmentPrintSettings.AutoRotateOption = presets.AutoRotatePagesAttachments ? PagePrintSettings.AutoRotateOptions.Rotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
+      TaskPrint.AttachmentPrintSettings.AutoRotateOption = presets.AutoRotatePagesAttachments ? PagePrintSettings.AutoRotateOptions.DoAutoRotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
       TaskPrint.AttachmentPrintSettings.AutoCenterContent = presets.AutoCenterContentAttachments;
       TaskPrint.AttachmentPrintSettings.PrintSizeModeOption = presets.PrintSizeModeAttachments;
       TaskPrint.AttachmentPrintSettings.ScalingInPercent = presets.ScalingInPercentAttachments;

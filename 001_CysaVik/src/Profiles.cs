@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Newtonsoft.Json;
 using Decryption;
+using Version3 = Decryption.Version3;
 
 
 namespace CysaVik
@@ -326,12 +327,12 @@ namespace CysaVik
           // preset changes no longer affect loaded profiles.
           if (profile.TaskPrint.MessagePrintSettings.AutoRotateOption == PagePrintSettings.AutoRotateOptions.UseDefault)
           {
-            profile.TaskPrint.MessagePrintSettings.AutoRotateOption = Options.Instance.Presets.AutoRotatePagesMessage ? PagePrintSettings.AutoRotateOptions.Rotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
+            profile.TaskPrint.MessagePrintSettings.AutoRotateOption = Options.Instance.Presets.AutoRotatePagesMessage ? PagePrintSettings.AutoRotateOptions.DoAutoRotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
           }
 
           if (profile.TaskPrint.AttachmentPrintSettings.AutoRotateOption == PagePrintSettings.AutoRotateOptions.UseDefault)
           {
-            profile.TaskPrint.AttachmentPrintSettings.AutoRotateOption = Options.Instance.Presets.AutoRotatePagesAttachments ? PagePrintSettings.AutoRotateOptions.Rotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
+            profile.TaskPrint.AttachmentPrintSettings.AutoRotateOption = Options.Instance.Presets.AutoRotatePagesAttachments ? PagePrintSettings.AutoRotateOptions.DoAutoRotate : PagePrintSettings.AutoRotateOptions.DoNotRotate;
           }
 
         }

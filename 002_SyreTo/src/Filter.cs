@@ -5,7 +5,7 @@ using Microsoft.Office.Interop.Outlook;
 using Redemption;
 using Outlook = Microsoft.Office.Interop.Outlook;
 
-namespace SyreTo
+namespace CysaVik
 {
     /// <summary>
     /// Holds one user rule set for mails and attachments. Every text filter is matched without

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 
-namespace SyreTo
+namespace CysaVik
 {
     public class PDFOptions
     {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace SyreTo
+namespace CysaVik
 {
     public class PageRange
     {

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 using Microsoft.Office.Interop.Outlook;
 using Redemption;
 
-namespace SyreTo
+namespace CysaVik
 {
     /// <summary>
     /// manages folder navigation and returns the list of folder paths

@@ -1,7 +1,7 @@
 using System.Linq;
 
 
-namespace SyreTo
+namespace CysaVik
 {
     public interface IGetTaskDataStatus
     {

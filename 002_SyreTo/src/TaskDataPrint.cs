@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 
-namespace SyreTo
+namespace CysaVik
 {
     /// <summary>
     /// Print result; only the type, printer and attachment name are stored in JSON.

@@ -1,4 +1,4 @@
-namespace SyreTo
+namespace CysaVik
 {
     /// <summary>
     /// Result of saving one attachment; the original name is kept next to the final FullPath.

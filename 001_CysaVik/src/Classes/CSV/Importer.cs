@@ -740,7 +740,7 @@ namespace CysaVik.Classes.CSV
                         // wins. The plain text from this column is encrypted before it is stored.
                         case ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPPassword:
                             profile.TaskSaveAttachments.ZipManager.Password =
-                            EncryptionHelper.Encrypt (text, "ZIP_PASSWORD_KEY_PLACEHOLDER");
+                            AESEncryption.Encrypt (text, "ZIP_PASSWORD_KEY_PLACEHOLDER");
                             break;
 
                         // This value is taken as already encrypted and stored exactly as it
@@ -1409,7 +1409,7 @@ namespace CysaVik.Classes.CSV
                             // encrypted here, the encrypted column is stored verbatim, and the
                             // later of the two columns wins.
                             profile.TaskPrint.ZipManager.Password =
-                            EncryptionHelper.Encrypt (text, "ZIP_PASSWORD_KEY_PLACEHOLDER");
+                            AESEncryption.Encrypt (text, "ZIP_PASSWORD_KEY_PLACEHOLDER");
                             break;
 
                         // Stored verbatim and treated as already encrypted. It overwrites any

@@ -746,7 +746,7 @@ namespace CysaVik
                                                         {
                                                             var uniqueEmailName = GetUniqueName(GetEmailFileName(taskObjects.EMailRDO.Subject));
                                                             var filePathName = Path.Combine(TempSubDir, uniqueEmailName);
-                                                            if (!(taskObjects.OriginalEMailRDO is RDOEncryptedMessage) || options.EmailEncryption == PDFOptions.Encryptions.WithEncryption)
+                                                            if (!(taskObjects.OriginalEMailRDO is RDOEncryptedMessage) || options.EmailEncryption == PDFOptions.Encryptions.RetainEncryption)
                                                             {
                                                                 taskObjects.OriginalEMailRDO.SaveAs(filePathName);
                                                             }

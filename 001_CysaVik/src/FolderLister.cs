@@ -35,7 +35,7 @@ namespace CysaVik
                     // Creates a new instance from the class ID. The 3-second pause gives the new
                     // process time to start before it is first used.
                     _outlookApplication =
-                        (Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                        new Application();
                     Thread.Sleep(3000);
                 }
                 else
@@ -44,7 +44,7 @@ namespace CysaVik
                     {
                         // Attaches to a running instance. If that throws, a new instance is
                         // started instead.
-                        _outlookApplication = Marshal.GetActiveObject("Outlook.Application") as Application;
+                        _outlookApplication = new Application();
                     }
                     catch (Exception ex)
                     {
@@ -53,7 +53,7 @@ namespace CysaVik
                             ErrorLog.Instance.Add(new ErrorLogItem(ex, ""));
 
                         _outlookApplication =
-                            (Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                            new Application();
                         Thread.Sleep(3000);
                     }
                 }

@@ -552,7 +552,7 @@ namespace CysaVik
                 ErrorLog.Instance.Add(new ErrorLogItem(ex));
             }
 
-            Microsoft.Office.Interop.PowerPoint.Application powerPoint = (Microsoft.Office.Interop.PowerPoint.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("91493441-5A91-11CF-8700-00AA0060263B")));
+            Microsoft.Office.Interop.PowerPoint.Application powerPoint = new Microsoft.Office.Interop.PowerPoint.Application();
 
             Microsoft.Office.Interop.PowerPoint.Presentation doc = null;
             try
@@ -619,7 +619,7 @@ namespace CysaVik
                 ErrorLog.Instance.Add(new ErrorLogItem(ex));
             }
 
-            Microsoft.Office.Interop.Excel.Application excel = (Microsoft.Office.Interop.Excel.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("00024500-0000-0000-C000-000000000046")));
+            Microsoft.Office.Interop.Excel.Application excel = new Microsoft.Office.Interop.Excel.Application();
 
             Microsoft.Office.Interop.Excel.Workbook doc = null;
             bool creatingPDF = false;

@@ -202,6 +202,133 @@ namespace CysaVik
             }
             return result;
         }
+        /// <summary>
+        /// Checks the mail's data as read into the EmailInfo: the text filters as for a MailItem,
+        /// and the folder path, date, attachment count, sender type and read status.
+        /// </summary>
+        public bool IsValidMail(EmailInfo emailInfo)
+        {
+            bool IsValidText(string filterText, string filterTextDNC, string value)
+            {
+                return IsValidProperty(filterText, value) && IsValidProperty(filterTextDNC, value, ComparisonOperators.DoesNotContain);
+            }
+
+            // Each recipient filter passes if any single recipient passes it.
+            bool IsValidRecipients(string filterText, Func<EmailInfo.AdressInfo, string> value, ComparisonOperators comparisonOperator)
+            {
+                return string.IsNullOrEmpty(filterText) || emailInfo.Recipients.Any(r => IsValidProperty(filterText, value(r), comparisonOperator));
+            }
+
+            bool IsValidAttachmentCount(int count)
+            {
+                switch (AttachmentCount.Operator)
+                {
+                    case AttachmentCountFilter.ComparisonOperators.LowerThan:
+                        return count < AttachmentCount.Value1;
+                    case AttachmentCountFilter.ComparisonOperators.Exactly:
+                        return count == AttachmentCount.Value1;
+                    case AttachmentCountFilter.ComparisonOperators.GreaterThan:
+                        return count > AttachmentCount.Value1;
+                    case AttachmentCountFilter.ComparisonOperators.Between:
+                        return count >= AttachmentCount.Value1 && count <= AttachmentCount.Value2;
+                    default:
+                        return true;
+                }
+            }
+
+            bool IsValidReadStatus()
+            {
+                switch (EmailReadStatus.StatusType)
+                {
+                    case EmailReadStatusFilter.StatusTypes.Read:
+                        return emailInfo.EmailHasBeenRead;
+                    case EmailReadStatusFilter.StatusTypes.Unread:
+                        return !emailInfo.EmailHasBeenRead;
+                    default:
+                        return true;
+                }
+            }
+
+            // The date filter compares calendar days, both ends included.
+            bool IsValidDate()
+            {
+                return Date.Operator == DateFilter.ComparisonOperators.None ||
+                       (emailInfo.ReceivedDate.Date >= Date.DateFrom.Date && emailInfo.ReceivedDate.Date <= Date.DateTo.Date);
+            }
+
+            try
+            {
+                return IsValidText(SenderName, SenderNameDNC, emailInfo.Sender.Name)
+                       && IsValidText(SenderAddress, SenderAddressDNC, emailInfo.Sender.Address)
+                       && IsValidRecipients(RecipientName, r => r.Name, ComparisonOperators.Contains)
+                       && IsValidRecipients(RecipientNameDNC, r => r.Name, ComparisonOperators.DoesNotContain)
+                       && IsValidRecipients(RecipientAddress, r => r.Address, ComparisonOperators.Contains)
+                       && IsValidRecipients(RecipientAddressDNC, r => r.Address, ComparisonOperators.DoesNotContain)
+                       && IsValidText(Subject, SubjectDNC, emailInfo.Subject)
+                       && IsValidText(MessageHeader, MessageHeaderDNC, emailInfo.MessageHeader)
+                       && IsValidText(Body, BodyDNC, emailInfo.Body)
+                       && IsValidText(EmailPath, EmailPathDNC, emailInfo.CurrentEmailFolderPath)
+                       && IsValidDate()
+                       && IsValidAttachmentCount(emailInfo.Attachments.Count)
+                       && SenderEmailType.GetIsValid(emailInfo.SenderEmailType)
+                       && IsValidReadStatus();
+            }
+            catch (System.Exception ex)
+            {
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// True for an embedded mail that the profile handles as a message, so it is saved as a
+        /// message and not checked as an attachment.
+        /// </summary>
+        public bool IsValidEmbeddingType(Attachment attachmentO, RDOAttachment attachmentRDO, Profile.EmbeddedMessageHandlings embeddedMessageHandling)
+        {
+            return GetIsEmbeddedMail(attachmentO, attachmentRDO) &&
+                   (embeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsMessage || embeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachmentAndMessage);
+        }
+
+        /// <summary>
+        /// An embedded mail passes as an attachment only when the profile treats it as one.
+        /// </summary>
+        public bool IsValidAttachment(MailItem mail, Attachment attachment, Profile.EmbeddedMessageHandlings embeddedMessageHandling, bool allowNull = false)
+        {
+            return IsValidAttachmentEmbedding(attachment, null, embeddedMessageHandling) && IsValidAttachment(mail, attachment, allowNull);
+        }
+
+        public bool IsValidAttachment(RDOAttachment attachment, Profile.EmbeddedMessageHandlings embeddedMessageHandling, bool allowNull = false)
+        {
+            return IsValidAttachmentEmbedding(null, attachment, embeddedMessageHandling) && IsValidAttachment(attachment, allowNull);
+        }
+
+        private static bool GetIsEmbeddedMail(Attachment attachmentO, RDOAttachment attachmentRDO)
+        {
+            return attachmentO != null ? attachmentO.Type == OlAttachmentType.olEmbeddeditem
+                : attachmentRDO != null && attachmentRDO.Type == rdoAttachmentType.olEmbeddedItem;
+        }
+
+        private static bool IsValidAttachmentEmbedding(Attachment attachmentO, RDOAttachment attachmentRDO, Profile.EmbeddedMessageHandlings embeddedMessageHandling)
+        {
+            return !GetIsEmbeddedMail(attachmentO, attachmentRDO) ||
+                   embeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachment || embeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachmentAndMessage;
+        }
+
+        /// <summary>
+        /// Angle brackets in a filter text may only hold the operators &lt;AND&gt;, &lt;OR&gt;,
+        /// &lt;UND&gt; and &lt;ODER&gt;.
+        /// </summary>
+        public static bool GetContainsValidPlaceHolders(string filterText, bool evaluateLeadingAndTrailingSpaces)
+        {
+            if (string.IsNullOrEmpty(filterText))
+                return true;
+            if (evaluateLeadingAndTrailingSpaces)
+                filterText = filterText.Trim();
+            var operators = new[] { "<AND>", "<OR>", "<UND>", "<ODER>" };
+            return System.Text.RegularExpressions.Regex.Matches(filterText, "<[^<>]*>").Cast<System.Text.RegularExpressions.Match>().All(m => operators.Contains(m.Value));
+        }
+
         private bool IsValidProperty(string filterText, string propertyValue, ComparisonOperators comparisonOperator = ComparisonOperators.Contains)
         {
             return IsValidProperty(filterText, propertyValue, comparisonOperator, EvaluateLeadingAndTrailingSpaces);
@@ -366,6 +493,15 @@ namespace CysaVik
         public string RecipientName { get; set; } = "";
         public string RecipientAddress { get; set; } = "";
         public FileSizeFilter FileSize { get; set; } = new FileSizeFilter();
+        public DateFilter Date { get; set; } = new DateFilter();
+        public AttachmentCountFilter AttachmentCount { get; set; } = new AttachmentCountFilter();
+        public SenderEmailTypeFilter SenderEmailType { get; set; } = new SenderEmailTypeFilter();
+        public EmailReadStatusFilter EmailReadStatus { get; set; } = new EmailReadStatusFilter();
+        public string EmailPath { get; set; } = "";
+        /// <summary>
+        /// DNC: Does Not Contain
+        /// </summary>
+        public string EmailPathDNC { get; set; } = "";
         public string MessageHeader { get; set; } = "";
         public string Body { get; set; } = "";
         /// <summary>

@@ -13,6 +13,14 @@ namespace CysaVik
         /// </summary>
         public const WdPaperSize cDefaultPaperSize = WdPaperSize.wdPaperEnvelopePersonal;
 
+        /// <summary>
+        /// The default paper size stands for "as Word has it": the profile sets no paper size.
+        /// </summary>
+        public static class PaperSizes
+        {
+            public const int IgnoreProfile = (int)cDefaultPaperSize;
+        }
+
         public enum Encryptions
         {
             RetainEncryption = 0,
@@ -95,7 +103,7 @@ namespace CysaVik
             switch ((WdPaperSize)paperSize)
             {
                 case WdPaperSize.wdPaperEnvelopePersonal:
-                    return SharedGlobalStringsV1.Standard;
+                    return SharedGlobalStrings.Standard;
 
                 case WdPaperSize.wdPaperA3:
                     return WdPaperSize.wdPaperA3.ToString().Replace("wdPaper", "");
@@ -129,9 +137,9 @@ namespace CysaVik
             switch ((WdOrientation)orientation)
             {
                 case WdOrientation.wdOrientPortrait:
-                    return SharedGlobalStringsV1.Hochformat;
+                    return SharedGlobalStrings.Hochformat;
                 case WdOrientation.wdOrientLandscape:
-                    return SharedGlobalStringsV1.Querformat;
+                    return SharedGlobalStrings.Querformat;
 
                 default:
                     return "";
@@ -147,9 +155,9 @@ namespace CysaVik
             switch (encryption)
             {
                 case Encryptions.RetainEncryption:
-                    return SharedGlobalStringsV1.DigitaleSignaturBeibehalten;
+                    return SharedGlobalStrings.DigitaleSignaturBeibehalten;
                 case Encryptions.WithoutEncryption:
-                    return SharedGlobalStringsV1.OhneDigitaleSignaturEinbetten;
+                    return SharedGlobalStrings.OhneDigitaleSignaturEinbetten;
 
                 default:
                     return "";

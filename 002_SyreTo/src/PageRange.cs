@@ -24,6 +24,7 @@ namespace CysaVik
         public int ToPage { get; set; } = 1;
         public string PagesRelativeToTheBegin { get; set; } = "";
         public string PagesRelativeToTheEnd { get; set; } = "";
+        public int MinNumberOfPages { get; set; }
 
         /// <summary>
         /// Carries the older text lists into FromPage/ToPage and their relations, then clears both

@@ -119,13 +119,18 @@ namespace CysaVik
             }
         }
 
-        private static string ReplaceSlashesWithEntities(string s)
+        public static string ReplaceSlashesWithEntities(string s)
         {
             // Folder names may contain path separators; encoding them keeps each name a single
             // path segment.
             s = s.Replace("/", "%2F"); // keep slashes inside folder names
             s = s.Replace("\\", "%5C"); // keep backslashes inside folder names
             return s;
+        }
+
+        public static string ReplaceEntitiesWithSlashes(string s)
+        {
+            return s.Replace("%2F", "/").Replace("%5C", "\\");
         }
 
         /// <summary>

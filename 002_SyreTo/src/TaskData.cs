@@ -12,6 +12,8 @@ namespace CysaVik
     public interface IGetTaskDataFullname
     {
         string FullPath { get; set; }
+        TaskData.TaskProcessStatus ProcessStatus { get; set; }
+        string ErrorMessage { get; set; }
     }
 
     // basic class to hold process status object
@@ -93,15 +95,15 @@ namespace CysaVik
             switch (processStatus)
             {
                 case TaskProcessStatus.None:
-                    return SharedGlobalStringsV1.Unbearbeitet;
+                    return SharedGlobalStrings.Unbearbeitet;
                 case TaskProcessStatus.Success:
-                    return SharedGlobalStringsV1.Erfolg;
+                    return SharedGlobalStrings.Erfolg;
                 case TaskProcessStatus.Error:
-                    return SharedGlobalStringsV1.Fehler;
+                    return SharedGlobalStrings.Fehler;
                 case TaskProcessStatus.NoMatch:
-                    return SharedGlobalStringsV1.KeinTreffer;
+                    return SharedGlobalStrings.KeinTreffer;
                 case TaskProcessStatus.NotOverwritten:
-                    return SharedGlobalStringsV1.NichtÜberschrieben;
+                    return SharedGlobalStrings.NichtÜberschrieben;
                 default:
                     return "";
             }

@@ -27,6 +27,12 @@ namespace CysaVik
         [JsonIgnore]
         public BasicFontSettings PlainTextFontSettings { get; set; }
 
+        // do not store this information as JSON; set every time the preview is shown or the task is executed new
+        [JsonIgnore]
+        public BasicFontSettings MessageFontSettings { get; set; }
+        [JsonIgnore]
+        public bool UseCustomMessageFontSettings { get; set; }
+
         public TaskDataPrint()
         {
             this.Type = Types.None;
@@ -34,6 +40,7 @@ namespace CysaVik
             this.AttachmentFileName = "";
             this.PrintSettings = new PagePrintSettings();
             this.PlainTextFontSettings = new BasicFontSettings();
+            this.MessageFontSettings = new BasicFontSettings();
         }
 
         public override Task.Types GetTaskType()

@@ -7,6 +7,7 @@ namespace CysaVik
     {
         public string OriginalAttachmentName { get; set; }
         public string FullPath { get; set; }
+        public bool EmailIsEmbedded { get; set; }
         public override Task.Types GetTaskType()
         {
             return Task.Types.SaveAttachment;

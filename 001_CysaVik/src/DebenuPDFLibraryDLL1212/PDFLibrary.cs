@@ -7,7 +7,7 @@ namespace DebenuPDFLibraryDLL1212
 	/// Each call is forwarded to the native library with this wrapper's instance id; when no native
 	/// library is loaded every method returns 0 without calling anything.
 	/// </summary>
-	public class PDFLibrary
+	public partial class PDFLibrary
 	{
 		private DLL dll;
 		private Int32 instanceID;

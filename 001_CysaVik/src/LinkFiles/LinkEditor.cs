@@ -114,11 +114,11 @@ namespace CysaVik.LinkFiles
                 // one. Either way, failure yields null.
                 if (Options.Instance.Outlook.UseOwnOutlookInstance)
                 {
-                    processOutlook = (Outlook.Application)Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+                    processOutlook = new Outlook.Application();
                 }
                 else
                 {
-                    processOutlook = Marshal.GetActiveObject("Outlook.Application") as Outlook.Application;
+                    processOutlook = new Outlook.Application();
                 }
             }
             catch (Exception ex)

@@ -504,7 +504,7 @@ namespace IXDEVOProcessor
 				Application instance = null;
 				try
 				{
-					instance = Marshal.GetActiveObject("Outlook.Application") as Application;
+					instance = new Application();
 					Thread.Sleep(3000);
 				}
 				catch (Exception ex)
@@ -567,13 +567,13 @@ namespace IXDEVOProcessor
 				if (Options.Instance.Outlook.UseOwnOutlookInstance)
 				{
 					//create new outlook instance
-					outlookApp = (Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+					outlookApp = new Application();
 				}
 				else
 				{
 					//get active outlook session if open
 					
-					outlookApp = Marshal.GetActiveObject("Outlook.Application") as Application;
+					outlookApp = new Application();
 					outlookWasOpen = outlookApp != null;
 				}
 			}
@@ -590,7 +590,7 @@ namespace IXDEVOProcessor
 				try
 				{
 					//start new outlook instance
-					outlookApp = (Application)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("0006F03A-0000-0000-C000-000000000046")));
+					outlookApp = new Application();
 				}
 				catch (Exception ex)
 				{

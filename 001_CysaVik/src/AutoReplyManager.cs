@@ -7,7 +7,7 @@ using System.Net.Mail;
 using System.Text;
 using CysaVik.Classes;
 using CysaVik.Classes.CSV;
-using CysaVik.Classes.CSV.ColumnInfo;
+using static CysaVik.Classes.CSV.ColumnInfo;
 using Microsoft.Office.Interop.Outlook;
 using Redemption;
 
@@ -29,9 +29,9 @@ namespace CysaVik
 
         public void AddValuesForCSVExport(Dictionary<ProfileProperties, string> dictValues)
         {
-            ReplyIfAttachmentIsMissing.AddValuesForCSVExport(dictValues, TaskDataNotify.NotificationTypes.Success);
+            ReplyIfAttachmentIsMissing.AddValuesForCSVExport(dictValues, TaskDataNotify.NotificationTypes.AttachmentIsMissing);
             ReplyIfAttachmentCountDoesNotMatch.AddValuesForCSVExport(dictValues);
-            ReplyIfProcessingWasSuccessful.AddValuesForCSVExport(dictValues, TaskDataNotify.NotificationTypes.AttachmentIsMissing);
+            ReplyIfProcessingWasSuccessful.AddValuesForCSVExport(dictValues, TaskDataNotify.NotificationTypes.Success);
         }
 
         #endregion
@@ -138,7 +138,7 @@ namespace CysaVik
                 // SMTP is used only when both the reply item and the global notification options
                 // choose a custom account. Otherwise the Redemption option decides between RDO and
                 // Outlook.
-                if (autoReplyItem.Account == AutoReplyItem.Accounts.Custom && Options.Instance.Notifications.AccountType == Options.OptionsNotifications.AccountTypes.Custom)
+                if (autoReplyItem.Account == AutoReplyItem.Accounts.IXDEVODefaultAccount && Options.Instance.Notifications.AccountType == Classes.Options.OptionsNotifications.AccountTypes.Custom)
                 {
                     SendReplyWithSMTP(emailId, autoReplyItem, taskObjects);
                 }
@@ -216,12 +216,12 @@ namespace CysaVik
         /// </summary>
         private static string GetMessageText(AutoReplyItem autoReplyItem, TaskObjects taskObjects)
         {
-            var isWithinBusinessHours = autoReplyItem.BusinessDaySource == AutoReplyItem.BusinessDaySources.ProfileBusinessDays
+            var isWithinBusinessHours = autoReplyItem.BusinessDaySource == AutoReplyItem.BusinessDaySources.Custom
                 ? autoReplyItem.BusinessDays.GetIsValidProcessingTime() && !Options.Instance.BusinessHours.GetTodayIsHoliday()
                 : Options.Instance.BusinessHours.GetIsWithinBusinessHours();
 
             //text
-            var text = PlaceholderReplacer.GetEmailPropertiesReplaced(isWithinBusinessHours ? autoReplyItem.Text : autoReplyItem.TextOutsideBH, taskObjects.EmailInfo.GetMailWrapper());
+            var text = PlaceholderReplacer.GetEmailPropertiesReplaced(isWithinBusinessHours ? autoReplyItem.Text : autoReplyItem.TextOutsideBH, taskObjects.EmailInfo.GetMailWrapper(), false, true);
             return text;
         }
         private static void SendReplyWithRDO(string emailId, AutoReplyItem autoReplyItem, TaskObjects taskObjects)

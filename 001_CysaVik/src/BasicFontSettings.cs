@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using CysaVik.Classes.CSV;
-using CysaVik.Classes.CSV.ColumnInfo;
+using static CysaVik.Classes.CSV.ColumnInfo;
 
 namespace CysaVik
 {

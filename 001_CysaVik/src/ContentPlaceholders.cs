@@ -1,4 +1,3 @@
-using CysaVik.Resources;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,14 +49,14 @@ namespace CysaVik
 
             if (!string.IsNullOrWhiteSpace(errorMessage))
             {
-                errorMessage = $"{CysaVik.Resources.SharedGlobalStrings.Dateiinhaltsplatzhalter}: {errorMessage}";
+                errorMessage = $"{SharedGlobalStrings.Dateiinhaltsplatzhalter}: {errorMessage}";
             }
 
             // A single rule with an empty example text replaces any extraction message with the
             // "no example text yet" hint, while the result stays unchanged.
             if (rules.Items.Count == 1 && string.IsNullOrEmpty(rules.Items.First().ExampleText))
             {
-                errorMessage = $"{CysaVik.Resources.SharedGlobalStrings.Dateiinhaltsplatzhalter}: {CysaVik.Resources.SharedGlobalStrings.EsWurdeNochKeinBeispieltextEingetragen}";
+                errorMessage = $"{SharedGlobalStrings.Dateiinhaltsplatzhalter}: {SharedGlobalStrings.EsWurdeNochKeinBeispieltextEingetragen}";
             }
 
             return res;
@@ -97,7 +96,7 @@ namespace CysaVik
 
             if (!string.IsNullOrWhiteSpace(errorMessage))
             {
-                errorMessage = $"{CysaVik.Resources.SharedGlobalStrings.Dateiinhaltsplatzhalter}: {errorMessage}";
+                errorMessage = $"{SharedGlobalStrings.Dateiinhaltsplatzhalter}: {errorMessage}";
             }
 
             return res;
@@ -157,7 +156,7 @@ namespace CysaVik
             {
                 if (!extractedValue.Contains(rule.TextFrom))
                 {
-                    throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.TextVonNichtEnthalten}");
+                    throw new Exception($"({rule.Name}) {SharedGlobalStrings.TextVonNichtEnthalten}");
                 }
                 else
                 {
@@ -171,7 +170,7 @@ namespace CysaVik
             {
                 if (!extractedValue.Contains(rule.TextTo))
                 {
-                    throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.TextBisNichtEnthalten}");
+                    throw new Exception($"({rule.Name}) {SharedGlobalStrings.TextBisNichtEnthalten}");
                 }
                 else
                 {
@@ -187,7 +186,7 @@ namespace CysaVik
                     // instead of being truncated.
                     if (extractedValue.Length < rule.FirstXCharacters)
                     {
-                        throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.AnzahlDerExtrahiertenZeichenNichtAusreichend}");
+                        throw new Exception($"({rule.Name}) {SharedGlobalStrings.AnzahlDerExtrahiertenZeichenNichtAusreichend}");
                     }
                     else
                     {
@@ -199,7 +198,7 @@ namespace CysaVik
 
                     if (extractedValue.Length < rule.LastXCharacters)
                     {
-                        throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.AnzahlDerExtrahiertenZeichenNichtAusreichend}");
+                        throw new Exception($"({rule.Name}) {SharedGlobalStrings.AnzahlDerExtrahiertenZeichenNichtAusreichend}");
                     }
                     else
                     {
@@ -215,7 +214,7 @@ namespace CysaVik
 
                     if (!m.Success)
                     {
-                        throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.RegexNichtErfüllt}");
+                        throw new Exception($"({rule.Name}) {SharedGlobalStrings.RegexNichtErfüllt}");
                     }
                     else
                     {
@@ -238,7 +237,7 @@ namespace CysaVik
                         // the match itself succeeded.
                         if (!isValid)
                         {
-                            throw new Exception($"({rule.Name}) {CysaVik.Resources.SharedGlobalStrings.RegexGruppeNichtVerfügbar}");
+                            throw new Exception($"({rule.Name}) {SharedGlobalStrings.RegexGruppeNichtVerfügbar}");
                         }
                     }
                     break;

@@ -17,10 +17,10 @@ namespace CysaVik
             switch (compOperator)
             {
                 case ComparisonOperators.None:
-                    return CysaVik.Resources.SharedGlobalStrings.NichtAusgewertet;
+                    return SharedGlobalStrings.NichtAusgewertet;
 
                 case ComparisonOperators.Between:
-                    return CysaVik.Resources.SharedGlobalStrings.LiegtZwischen;
+                    return SharedGlobalStrings.LiegtZwischen;
             }
 
             // Fallback for enum values that have no display name.

@@ -1,6 +1,4 @@
 using CysaVik.Classes;
-using CysaVik.Extensions;
-using CysaVik.Logging;
 using DebenuPDFLibraryDLL1212;
 using Decryption;
 using Microsoft.Office.Interop.Outlook;

@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.Drawing.Printing;
+using CysaVik.Classes.CSV;
 
 namespace CysaVik
 {
@@ -92,6 +95,77 @@ namespace CysaVik
                 pageSettings.PaperSource = PaperSource;
             if (PrinterResolution != null)
                 pageSettings.PrinterResolution = PrinterResolution;
+        }
+
+        /// <summary>
+        /// Adds the settings that differ from a fresh instance under the target's columns
+        /// ("TaskPrintMessageSettings..." or "TaskPrintAttachmentSettings..."); paper size, source
+        /// and resolution are exported whenever they are set. Enums are written as numbers.
+        /// </summary>
+        public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues, TaskPrint.Targets target)
+        {
+            var d = new PagePrintSettings();
+            var prefix = target == TaskPrint.Targets.Message ? "TaskPrintMessageSettings" : "TaskPrintAttachmentSettings";
+
+            void Add(bool differs, string name, object value)
+            {
+                if (differs)
+                    dictValues.Add((ColumnInfo.ProfileProperties)Enum.Parse(typeof(ColumnInfo.ProfileProperties), prefix + name),
+                        value is bool b ? Importer.GetBoolAsString(b) : value is Enum ? Convert.ToInt32(value).ToString() : value?.ToString() ?? "");
+            }
+
+            Add(AutoRotateOption != d.AutoRotateOption, "AutoRotate", AutoRotateOption);
+            Add(AutoCenterContent != d.AutoCenterContent, "AutoCenterContent", AutoCenterContent);
+            Add(PrintSizeModeOption != d.PrintSizeModeOption, "PrintSizeModeOption", PrintSizeModeOption);
+            Add(ScalingInPercent != d.ScalingInPercent, "ScalingInPercent", ScalingInPercent);
+            if (target == TaskPrint.Targets.Attachment)
+            {
+                Add(PrintOnlyOneAttachmentPerName != d.PrintOnlyOneAttachmentPerName, "PrintOnlyOneAttachmentPerName", PrintOnlyOneAttachmentPerName);
+                Add(ShrinkOversizedImages != d.ShrinkOversizedImages, "ShrinkOversizedImages", ShrinkOversizedImages);
+                Add(PrintImagesInActualSize != d.PrintImagesInActualSize, "PrintImagesInActualSize", PrintImagesInActualSize);
+            }
+            Add(Copies != d.Copies, "Copies", Copies);
+            Add(Collate != d.Collate, "Collate", Collate);
+            Add(Duplex != d.Duplex, "Duplex", Duplex);
+            Add(PrintRange != d.PrintRange, "PrintRange", PrintRange);
+            Add(PrintToFile != d.PrintToFile, "PrintToFile", PrintToFile);
+            Add(!string.Equals(PrinterName, d.PrinterName), "PrinterName", PrinterName);
+            Add(Color != d.Color, "Color", Color);
+            Add(Landscape != d.Landscape, "Landscape", Landscape);
+            if (Margins != null)
+            {
+                Add(Margins.Left != d.Margins.Left, "MarginsLeft", Margins.Left);
+                Add(Margins.Right != d.Margins.Right, "MarginsRight", Margins.Right);
+                Add(Margins.Top != d.Margins.Top, "MarginsTop", Margins.Top);
+                Add(Margins.Bottom != d.Margins.Bottom, "MarginsBottom", Margins.Bottom);
+            }
+            if (PaperSize != null)
+            {
+                Add(true, "PaperSizeHeight", PaperSize.Height);
+                Add(true, "PaperSizePaperName", PaperSize.PaperName);
+                Add(true, "PaperSizeRawKind", PaperSize.RawKind);
+                Add(true, "PaperSizeWidth", PaperSize.Width);
+            }
+            if (PaperSource != null)
+            {
+                Add(true, "PaperSourceRawKind", PaperSource.RawKind);
+                Add(true, "PaperSourceSourceName", PaperSource.SourceName);
+            }
+            if (PrinterResolution != null)
+            {
+                Add(true, "PrinterResolutionKind", PrinterResolution.Kind);
+                Add(true, "PrinterResolutionX", PrinterResolution.X);
+                Add(true, "PrinterResolutionY", PrinterResolution.Y);
+            }
+            if (PageRange != null)
+            {
+                Add(PageRange.Range != d.PageRange.Range, "PageRangeRange", PageRange.Range);
+                Add(PageRange.FromPageRelation != d.PageRange.FromPageRelation, "PageRangeFromPageRelation", PageRange.FromPageRelation);
+                Add(PageRange.FromPage != d.PageRange.FromPage, "PageRangeFromPage", PageRange.FromPage);
+                Add(PageRange.ToPageRelation != d.PageRange.ToPageRelation, "PageRangeToPageRelation", PageRange.ToPageRelation);
+                Add(PageRange.ToPage != d.PageRange.ToPage, "PageRangeToPage", PageRange.ToPage);
+                Add(PageRange.MinNumberOfPages != d.PageRange.MinNumberOfPages, "PageRangeMinNumberOfPages", PageRange.MinNumberOfPages);
+            }
         }
     }
 }

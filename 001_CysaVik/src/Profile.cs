@@ -85,7 +85,7 @@ namespace CysaVik
     /// </summary>
     public void AssignPresets()
     {
-      Options.OptionsPresets presets = Options.Instance.Presets;
+      Classes.Options.OptionsPresets presets = Options.Instance.Presets;
 
       StopProcessingAfterApplying = presets.StopProcessingAfterApplying;
 

@@ -572,7 +572,7 @@ namespace CysaVik
         /// </summary>
         public bool GetHasActiveExtractionRules()
         {
-            string contentPlaceholderPrefix = TextExtractionRule.GetPlaceholderPrefix(ObjectType == StorageObjectType.Attachment ? TextExtractionRule.ContentTypes.File : TextExtractionRule.ContentTypes.Email);
+            string contentPlaceholderPrefix = TextExtractionRule.GetPlaceholderPrefix(ObjectType == StorageObjectType.Attachment ? TextExtractionRule.ContentTypes.FileContent : TextExtractionRule.ContentTypes.MessageText);
 
             return FileContentExtractionRules.Active && FileContentExtractionRules.Items.Any() && (Subfolders.Contains(contentPlaceholderPrefix) || Filename.Contains(contentPlaceholderPrefix));
         }

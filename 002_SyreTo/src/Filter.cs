@@ -11,7 +11,7 @@ namespace CysaVik
     /// Holds one user rule set for mails and attachments. Every text filter is matched without
     /// regard to case, and an empty filter always passes.
     /// </summary>
-    public class Filter
+    public class Filter : Classes.CSV.IAddValuesForCSVExport
     {
         public enum ComparisonOperators
         {
@@ -24,6 +24,43 @@ namespace CysaVik
         /// own.
         /// </summary>
         public bool EvaluateLeadingAndTrailingSpaces { get; set; }
+
+        public void AddValuesForCSVExport(System.Collections.Generic.Dictionary<Classes.CSV.ColumnInfo.ProfileProperties, string> dictValues)
+        {
+            // Only the texts that are set are exported; the parts add what differs from their
+            // defaults.
+            void AddText(Classes.CSV.ColumnInfo.ProfileProperties property, string value)
+            {
+                if (!string.IsNullOrEmpty(value))
+                    dictValues.Add(property, value);
+            }
+
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSenderName, SenderName);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSenderAddress, SenderAddress);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSubject, Subject);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterFilename, Filename);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterRecipientName, RecipientName);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterRecipientAddress, RecipientAddress);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterMessageHeader, MessageHeader);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterBody, Body);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterEmailPath, EmailPath);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSenderNameDNC, SenderNameDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSenderAddressDNC, SenderAddressDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterSubjectDNC, SubjectDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterFilenameDNC, FilenameDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterRecipientNameDNC, RecipientNameDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterRecipientAddressDNC, RecipientAddressDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterMessageHeaderDNC, MessageHeaderDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterBodyDNC, BodyDNC);
+            AddText(Classes.CSV.ColumnInfo.ProfileProperties.FilterEmailPathDNC, EmailPathDNC);
+            if (EvaluateLeadingAndTrailingSpaces)
+                dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.FilterEvaluateLeadingAndTrailingSpaces, "1");
+            FileSize.AddValuesForCSVExport(dictValues);
+            AttachmentCount.AddValuesForCSVExport(dictValues);
+            Date.AddValuesForCSVExport(dictValues);
+            SenderEmailType.AddValuesForCSVExport(dictValues);
+            EmailReadStatus.AddValuesForCSVExport(dictValues);
+        }
 
         // Methods always case-insensitive
 
@@ -570,7 +607,7 @@ namespace CysaVik
                 #region Attachment 'size' property is always in bytes          
                 // The size type comes from the global options, not from this filter, so it is the
                 // same for every filter.
-                if (Options.Instance.Filter.SizeType == OptionsFilter.SizeTypes.Displayed)
+                if (Options.Instance.Filter.SizeType == Classes.Options.OptionsFilter.SizeTypes.Displayed)
                 {
                     int size = attachmentO != null ? attachmentO.Size : attachmentRDO.Size;
                     return IsValidSize(size);

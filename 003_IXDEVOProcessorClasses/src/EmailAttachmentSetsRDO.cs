@@ -172,7 +172,7 @@ namespace IXDEVOProcessor.Classes
                                 Profile = profile, EMailRDO = emailAttachmentSetRDO.Email, AttachmentRDO = rdoAttachment, EmailInfo = emailInfo,
                                 ProcessedDate = _processedDate, AttachmentContentByName = attachmentContentByName
                             };
-                            string storagePath = storageManager.GetStoragePathCombinedRDO(taskObjects, ref errorMessage);
+                            string storagePath = storageManager.GetStoragePathCombinedRDO(taskObjects, out errorMessage);
                             if (!String.IsNullOrEmpty(storagePath) && String.IsNullOrEmpty(errorMessage))
                             {
                                 // Returns the parent of the storage path, e.g. C:\Store\Mail\a.pdf

@@ -14,7 +14,7 @@ namespace IXDEVOProcessor.Classes
             RDOSession sessionForThread, IPCData ipcData, bool testMode)
         {
             // The trailing null and PostProcess type mark this data as a post-processing run.
-            _processData = new ProcessData(outlookApplication, session, sessionForThread, ipcData, null, testMode, ProcessedItem.ItemProcessType.PostProcess);
+            _processData = new ProcessData(outlookApplication, session, sessionForThread, ipcData, null, testMode, ProcessedItem.ItemProcessType.Subsequent);
         }
 
         public void ProcessItems()

@@ -18,6 +18,7 @@ namespace IXDEVOProcessor.Classes
         private TaskPrint _taskPrint;
         private TaskConfirm _taskConfirm;
         private TaskPseudoProcessing _taskPseudoProcessing;
+        private TaskObjects _taskObjects;
 
         private ProcessData _processData;
 
@@ -220,7 +221,7 @@ namespace IXDEVOProcessor.Classes
 
                     // The existing record is reused when one is found, so processing the same
                     // message again adds to its history instead of duplicating it.
-                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, folderPath: folderPath));
+                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, null, folderPath, -1));
 
                     OutlookHelper.Collect();
 
@@ -268,7 +269,7 @@ namespace IXDEVOProcessor.Classes
                 }
                 else
                 {
-                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, folderPath: folderPath));
+                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, null, folderPath, -1));
 
                     OutlookHelper.Collect();
 
@@ -339,14 +340,14 @@ namespace IXDEVOProcessor.Classes
 
                             if (emailRDO is not null)
                             {
-                                EmailManager.ProcessAfterSuccess(emailRDO, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, ref emailInfos);
+                                EmailManager.ProcessAfterSuccess(emailRDO, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, out emailInfos);
                             }
                             else
                             {
-                                EmailManager.ProcessAfterSuccess(email, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, ref emailInfos);
+                                EmailManager.ProcessAfterSuccess(email, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, out emailInfos);
                             }
 
-                            // ProcessAfterSuccess is expected to assign emailInfos through the ref
+                            // ProcessAfterSuccess is expected to assign emailInfos through the out
                             // argument; if it leaves it null, this line throws and the outer catch
                             // skips the rest of the bookkeeping for this message.
                             emailInfos.ForEach(e => EmailInfos.Instance.AddOrUpdate(e));

@@ -18,6 +18,7 @@ namespace IXDEVOProcessor.Classes
         private TaskPrint _taskPrint;
         private TaskConfirm _taskConfirm;
         private TaskPseudoProcessing _taskPseudoProcessing;
+        private TaskObjects _taskObjects;
         private ProcessData _processData;
 
         public PostProcessorRDO(ProcessData processData)
@@ -166,7 +167,7 @@ namespace IXDEVOProcessor.Classes
                     // This stays DateTime.MinValue and is passed unchanged to every task.
                     var receivedTime = DateTime.MinValue;
 
-                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, null, folderPath));
+                    _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, null, folderPath, -1));
                     OutlookHelper.Collect();
 
                     // Emails that failed decryption get a single ProcessedItem flagged
@@ -195,7 +196,7 @@ namespace IXDEVOProcessor.Classes
 
                         if (_processData.CatchUpInfo.SendAutoReplies)
                         {
-                            _processData.AddTaskDataIfAttachmentIsMissing(_taskObjects, (EmailAttachmentSets)null, allAttachmentSets);
+                            _processData.AddTaskDataIfAttachmentIsMissing(_taskObjects, (EmailAttachmentSetsO)null, allAttachmentSets);
                         }
 
                         if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))
@@ -250,7 +251,7 @@ namespace IXDEVOProcessor.Classes
                                 var oldEmailInfo = _processData.EmailInfo.GetLegacyCopy();
 
                                 var emailInfos = new List<EmailInfo>();
-                                CysaVik.Classes.EmailManager.ProcessAfterSuccess(email, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, ref emailInfos);
+                                CysaVik.Classes.EmailManager.ProcessAfterSuccess(email, _processData.OutlookApplication, _processData.Session, _processData.EmailManagers, _processData.EmailInfo, _processData.ProcessedDate, out emailInfos);
                                 emailInfos.ForEach(e => EmailInfos.Instance.AddOrUpdate(e));
 
                                 // If the managers gave the email a new EmailId and the old entry

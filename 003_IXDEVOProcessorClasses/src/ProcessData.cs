@@ -54,6 +54,52 @@ namespace IXDEVOProcessor.Classes
 		public System.Collections.Generic.HashSet<System.Int32> LockedProfileIds { get; set; }
 
 		/// <summary>
+		/// The record of the mail being processed; each processor sets it per mail.
+		/// </summary>
+		public CysaVik.EmailInfo EmailInfo { get; set; }
+
+		/// <summary>
+		/// Email managers of the profiles that processed the current mail; run after success and
+		/// cleared per mail.
+		/// </summary>
+		public System.Collections.Generic.List<CysaVik.Classes.EmailManager> EmailManagers { get; set; } = new List<EmailManager>();
+
+		/// <summary>
+		/// Regular runs use the active profiles and the new items the watcher found. Post processing
+		/// (newItems null) uses the profiles of the saved catch-up info.
+		/// </summary>
+		public ProcessData(Microsoft.Office.Interop.Outlook.Application outlookApplication, Redemption.RDOSession session, Redemption.RDOSession sessionForThread,
+			CysaVik.IPCData ipcData, System.Collections.Generic.List<CysaVik.ReceivedItem> newItems, bool testMode, CysaVik.ProcessedItem.ItemProcessType processType)
+		{
+			OutlookApplication = outlookApplication;
+			Session = session;
+			SessionForThread = sessionForThread;
+			IPCData = ipcData;
+			TestMode = testMode;
+			ProcessType = processType;
+			ItemsToProcess = newItems ?? new List<ReceivedItem>();
+			_outlookNameSpace = outlookApplication.GetNamespace("MAPI");
+
+			CatchUpInfo = processType == CysaVik.ProcessedItem.ItemProcessType.Subsequent ? CysaVik.CatchUpInfo.Load() : new CysaVik.CatchUpInfo();
+			var profiles = CysaVik.Profiles.Load().List;
+			Profiles = processType == CysaVik.ProcessedItem.ItemProcessType.Subsequent && CatchUpInfo.ProfileIDs != null
+				? profiles.Where(p => CatchUpInfo.ProfileIDs.Contains(p.Id)).ToList()
+				: profiles.Where(p => p.Active).ToList();
+
+			ExpandProfilePaths();
+			ProfilePaths = new Dictionary<int, List<string>>();
+			ReadProfilePaths();
+
+			LockedProfileIds = new HashSet<int>();
+			ExecutionManagerByProfileName = new Dictionary<string, ExecutionManager>();
+			ProfileStatusses = CysaVik.ProfileStatusses.Load();
+
+			var aeplManager = new Decryption.AEPLManager();
+			aeplManager.ParseFileContent(CysaVik.AppData.GetAppDataDirectory());
+			Edition = aeplManager.Edition;
+		}
+
+		/// <summary>
 		/// Reads Session up to 10 times to detect a broken COM connection. Only the final failure
 		/// is logged. Only errors whose message contains the fragment "0x800706B" cause a
 		/// one-second pause before the next try. The cached namespace is returned either way.
@@ -100,8 +146,8 @@ namespace IXDEVOProcessor.Classes
 
 							profile.FolderManager.CheckedFoldersList[i].
 								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.DefaultEmailAddress), CysaVik.UserInfo.Instance.DefaultEmailAddress).
-								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.SecondariesEmailAddress), CysaVik.UserInfo.Instance.UserName).
-								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.Name), CysaVik.UserInfo.Instance.CurrentName).
+								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.UserName), CysaVik.UserInfo.Instance.UserName).
+								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.CurrentName), CysaVik.UserInfo.Instance.CurrentName).
 								Replace(string.Format("<{0}>", CysaVik.UserInfo.Placeholders.CurrentEmailAddress), CysaVik.UserInfo.Instance.CurrentEmailAddress);
 					}
 				}
@@ -130,7 +176,7 @@ namespace IXDEVOProcessor.Classes
 
 		public void AddOrUpdateProfilesProcessedDate(Int32 profileId)
 		{
-			if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.OnlyNewEmails)
+			if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.Regular)
 			{
 				ProfileStatusses.AddOrUpdateProfilesRegularlyProcessedDate(profileId);
 			}
@@ -213,8 +259,8 @@ namespace IXDEVOProcessor.Classes
 				{
 					var notify = new CysaVik.TaskDataNotify
 					{
-						Type = TaskDataNotify.Types.AutoReply,
-						NotificationType = TaskDataNotify.NotificationTypes.AutoReplyOnAttachmentCountDoesNotMatch
+						Type = TaskDataNotify.Types.Reply,
+						NotificationType = TaskDataNotify.NotificationTypes.AttachmentCountIsIncorrect
 					};
 
 					processedItem.AddTaskData(notify);
@@ -225,13 +271,13 @@ namespace IXDEVOProcessor.Classes
 				// cannot trigger further notifications.
 				if (attachmentCount == 0 &&
 				    profile.Notification.NotifyOnMissingAttachments &&
-				    !EmailInfo.Subject.StartsWith(ProcessorGlobalStrings.IXDEVOStatus + ": ") &&
-				    !EmailInfo.Subject.StartsWith("IXDEVO " + ProcessorGlobalStrings.Bericht))
+				    !EmailInfo.Subject.StartsWith(SharedGlobalStrings.IXDEVOStatus + ": ") &&
+				    !EmailInfo.Subject.StartsWith("IXDEVO " + SharedGlobalStrings.Bericht))
 				{
 					var notify = new CysaVik.TaskDataNotify
 					{
-						Type = TaskDataNotify.Types.Notification,
-						NotificationType = TaskDataNotify.NotificationTypes.MissingAttachments
+						Type = TaskDataNotify.Types.Notify,
+						NotificationType = TaskDataNotify.NotificationTypes.AttachmentIsMissing
 					};
 
 					processedItem.AddTaskData(notify);
@@ -248,7 +294,7 @@ namespace IXDEVOProcessor.Classes
 			// status the task ended with.
 			LockedProfileIds.Remove(profile.Id);
 
-			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Done)
+			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Success)
 			{
 				var taskDataSaveAttachments = taskData as CysaVik.TaskDataSaveAttachments;
 				if (taskDataSaveAttachments != null && taskObjects.Profile.TaskSaveAttachments.ExecutionManager.RunProgram)
@@ -308,7 +354,7 @@ namespace IXDEVOProcessor.Classes
 				}
 			}
 
-			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Done ||
+			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Success ||
 				taskData.ProcessStatus == TaskData.TaskProcessStatus.NotOverwritten)
 			{
 				profile.EmailManager.ProfileId = profile.Id;
@@ -320,7 +366,7 @@ namespace IXDEVOProcessor.Classes
 				// processed item for the current run yet. The check must stay before the
 				// GetExistingOrNewProcessedItem call further down, because that call creates the
 				// item and would suppress the sound.
-				if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.OnlyNewEmails &&
+				if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.Regular &&
 				    !EmailInfo.ProcessedItems.Any(p => p.ProfileId == profile.Id && p.ProcessedDate == ProcessedDate))
 				{
 					profile.Notification.ExecutePlaySound();
@@ -347,8 +393,8 @@ namespace IXDEVOProcessor.Classes
 
 			// A processed item is created here even for Failed tasks, so errors show up in
 			// GetEmailProcessingHasErrors and in the error notifications.
-			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Done ||
-			    taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Failed ||
+			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Success ||
+			    taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Error ||
 			    taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.NotOverwritten)
 			{
 				// Tries is counted only for Done, Failed and NotOverwritten. NoMatch leaves it
@@ -367,14 +413,14 @@ namespace IXDEVOProcessor.Classes
 			// They use the same subject exclusions as above to avoid reacting to the program's own
 			// mails.
 			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.NoMatch &&
-			    ProcessType == CysaVik.ProcessedItem.ItemProcessType.OnlyNewEmails &&
+			    ProcessType == CysaVik.ProcessedItem.ItemProcessType.Regular &&
 			    profile.Notification.NotifyOnNoMatch &&
-			    !EmailInfo.Subject.StartsWith(ProcessorGlobalStrings.IXDEVOStatus + ": ") &&
-			    !EmailInfo.Subject.StartsWith("IXDEVO " + ProcessorGlobalStrings.Bericht))
+			    !EmailInfo.Subject.StartsWith(SharedGlobalStrings.IXDEVOStatus + ": ") &&
+			    !EmailInfo.Subject.StartsWith("IXDEVO " + SharedGlobalStrings.Bericht))
 			{
 				var taskDataNotify = new CysaVik.TaskDataNotify
 				{
-					Type = TaskDataNotify.Types.Notification,
+					Type = TaskDataNotify.Types.Notify,
 					NotificationType = TaskDataNotify.NotificationTypes.NoMatch
 				};
 
@@ -428,10 +474,10 @@ namespace IXDEVOProcessor.Classes
 
 				if (profile != null)
 				{
-					var isSuccessful = processedItem.GetProcessStatus() == CysaVik.TaskData.TaskProcessStatus.Done;
-					var hasErrors = processedItem.GetProcessStatus() == CysaVik.TaskData.TaskProcessStatus.Failed;
-					var isNoMatchNotification = processedItem.DataListNotify.Any(t => t.Type == TaskDataNotify.Types.Notification && t.NotificationType == TaskDataNotify.NotificationTypes.NoMatch);
-					var isMissingAttachmentsNotification = processedItem.DataListNotify.Any(t => t.Type == TaskDataNotify.Types.Notification && t.NotificationType == TaskDataNotify.NotificationTypes.MissingAttachments);
+					var isSuccessful = processedItem.GetProcessStatus() == CysaVik.TaskData.TaskProcessStatus.Success;
+					var hasErrors = processedItem.GetProcessStatus() == CysaVik.TaskData.TaskProcessStatus.Error;
+					var isNoMatchNotification = processedItem.DataListNotify.Any(t => t.Type == TaskDataNotify.Types.Notify && t.NotificationType == TaskDataNotify.NotificationTypes.NoMatch);
+					var isMissingAttachmentsNotification = processedItem.DataListNotify.Any(t => t.Type == TaskDataNotify.Types.Notify && t.NotificationType == TaskDataNotify.NotificationTypes.AttachmentIsMissing);
 
 					var shouldSendSuccessful = profile.Notification.NotifyOnSuccess && isSuccessful;
 					var shouldSendError = profile.Notification.NotifyOnError && hasErrors;
@@ -440,7 +486,7 @@ namespace IXDEVOProcessor.Classes
 
 					if (shouldSendSuccessful)
 					{
-						profile.Notification.SendMail(processedItem, processData.OutlookApplication, CysaVik.TaskDataNotify.NotificationTypes.Successful);
+						profile.Notification.SendMail(processedItem, processData.OutlookApplication, CysaVik.TaskDataNotify.NotificationTypes.Success);
 					}
 
 					if (shouldSendError)
@@ -455,7 +501,7 @@ namespace IXDEVOProcessor.Classes
 
 					if (shouldSendMissingAttachments)
 					{
-						profile.Notification.SendMail(processedItem, processData.OutlookApplication, CysaVik.TaskDataNotify.NotificationTypes.MissingAttachments);
+						profile.Notification.SendMail(processedItem, processData.OutlookApplication, CysaVik.TaskDataNotify.NotificationTypes.AttachmentIsMissing);
 					}
 				}
 			}
@@ -484,7 +530,7 @@ namespace IXDEVOProcessor.Classes
 
 		public System.Boolean GetEmailProcessingHasErrors()
 		{
-			return GetCurrentProcessedItemsAsList().Any(p => p.GetTaskDataListJoined().Any(t => t.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Failed));
+			return GetCurrentProcessedItemsAsList().Any(p => p.GetTaskDataListJoined().Any(t => t.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Error));
 		}
 
 		public System.Boolean GetEmailHasBeenProcessedByAnyProfile()
@@ -508,7 +554,7 @@ namespace IXDEVOProcessor.Classes
 				taskDataList.AddRange(p.DataListPseudoProcessing);
 			});
 
-			return taskDataList.Count(t => t.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Done);
+			return taskDataList.Count(t => t.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Success);
 		}
 
 		public System.Int32 GetNotOverwrittenCount()

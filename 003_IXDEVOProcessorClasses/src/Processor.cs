@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CysaVik.Classes;
 using Decryption.Version3;
-using IXDEVOProcessor.Properties;
 
 namespace IXDEVOProcessor.Classes
 {

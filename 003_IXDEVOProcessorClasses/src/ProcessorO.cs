@@ -13,6 +13,7 @@ namespace IXDEVOProcessor.Classes
         private TaskPrint _taskPrint;
         private TaskConfirm _taskConfirm;
         private TaskPseudoProcessing _taskPseudoProcessing;
+        private TaskObjects _taskObjects;
         private ProcessData _processData;
 
         public ProcessorO(ProcessData processData)
@@ -102,7 +103,7 @@ namespace IXDEVOProcessor.Classes
 
                     if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))
                     {
-                        _taskSaveAttachments.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets);
+                        _taskSaveAttachments.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets, null);
                     }
 
                     // The Basic edition only supports saving attachments; saving content, printing
@@ -111,7 +112,7 @@ namespace IXDEVOProcessor.Classes
                     {
                         if (_processData.Profiles.Any(p => p.TaskSaveEmails.Active))
                         {
-                            _taskSaveEmailContent.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets);
+                            _taskSaveEmailContent.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets, null);
                         }
                     }
 
@@ -119,7 +120,7 @@ namespace IXDEVOProcessor.Classes
                     {
                         if (_processData.Profiles.Any(p => p.TaskPrint.Active))
                         {
-                            _taskPrint.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets);
+                            _taskPrint.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets, null);
                         }
                     }
 
@@ -127,13 +128,13 @@ namespace IXDEVOProcessor.Classes
                     {
                         if (_processData.Profiles.Any(p => p.TaskConfirm.Active))
                         {
-                            _taskConfirm.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets);
+                            _taskConfirm.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets, null);
                         }
                     }
 
                     // Pseudo processing always runs after the real tasks, whatever the edition or
                     // profile settings.
-                    _taskPseudoProcessing?.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets);
+                    _taskPseudoProcessing?.ProcessItem(_taskObjects, receivedItem.DetectedDate, emailAttachmentSets, null);
 
                     // Attachment sets are cleared before collecting so their COM references can be
                     // freed.

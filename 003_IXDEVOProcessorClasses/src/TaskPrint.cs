@@ -1,6 +1,5 @@
 using CysaVik;
 using CysaVik.Classes;
-using CysaVik.UI;
 using Ionic.Zip;
 using Microsoft.Office.Interop.Outlook;
 using Redemption;
@@ -39,7 +38,7 @@ namespace IXDEVOProcessor.Classes
         /// </summary>
         public void ProcessItem(TaskObjects taskObjects, DateTime detectedDate, EmailAttachmentSetsO emailAttachmentSetsO, EmailAttachmentSetsRDO emailAttachmentSetsRDO)
         {
-            taskObjects.TaskType = Task.Types.Print;
+            taskObjects.TaskType = CysaVik.Task.Types.Print;
             // This set is shared by all profiles and all attachment sets for this call, so
             // PrintOnlyOneAttachmentPerName also suppresses a name that another profile already
             // printed. The name match is case-sensitive.
@@ -51,7 +50,7 @@ namespace IXDEVOProcessor.Classes
                 // Check file name
                 // Discard filter check if ProcessType is SpecificDate or SpecificDateRange
                 // Check profile folders
-                if ((this._processData.ProcessType != ProcessedItem.ItemProcessType.OutlookItem
+                if ((this._processData.ProcessType != ProcessedItem.ItemProcessType.Regular
                      || profile.CreationTime <= detectedDate) &&
                     this._processData.ProfilePaths[profile.Id].Any(f => f.Equals(taskObjects.EmailFolderPath, StringComparison.CurrentCultureIgnoreCase)))
                 {
@@ -59,7 +58,7 @@ namespace IXDEVOProcessor.Classes
                     // Check if email has already been processed
                     // Discard check if ProcessType is SpecificDate or SpecificDateRange
                     // Check item process status
-                    if (this._processData.ProcessType == ProcessedItem.ItemProcessType.Folder)
+                    if (this._processData.ProcessType == ProcessedItem.ItemProcessType.Subsequent)
                     {
                         // Only the last recorded entry for this profile counts. An earlier success
                         // followed by an error is therefore treated as an error.
@@ -70,7 +69,7 @@ namespace IXDEVOProcessor.Classes
                             if (taskDataPrint != null)
                             {
                                 if ((this._processData.CatchUpInfo.IgnorePreviouslySuccessfullyProcessedItems
-                                      && taskDataPrint.ProcessStatus == TaskData.TaskProcessStatus.Successful)
+                                      && taskDataPrint.ProcessStatus == TaskData.TaskProcessStatus.Success)
                                     || (this._processData.CatchUpInfo.IgnoreItemsWithPreviousErrors
                                          && taskDataPrint.ProcessStatus == TaskData.TaskProcessStatus.Error))
                                 {
@@ -84,8 +83,8 @@ namespace IXDEVOProcessor.Classes
                         }
                     }
 
-                    bool messageEmbeddedHandlingAtLeastEmail = profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.Email ||
-                                                               profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.EmailAndAttachment;
+                    bool messageEmbeddedHandlingAtLeastEmail = profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsMessage ||
+                                                               profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachmentAndMessage;
                     // Unlike the pseudo-processing task, this ignores the file size filter. A
                     // profile with only a size filter still counts here as having all filters
                     // empty.
@@ -104,7 +103,7 @@ namespace IXDEVOProcessor.Classes
                         {
                             Type = profile.TaskPrint.PrintMessage ? TaskDataPrint.Types.Message : TaskDataPrint.Types.Attachment,
                             PrinterName = profile.TaskPrint.PrintMessage ? profile.TaskPrint.MessagePrintSettings.PrinterName : profile.TaskPrint.AttachmentPrintSettings.PrinterName,
-                            ProcessStatus = TaskData.TaskProcessStatus.Skipped
+                            ProcessStatus = TaskData.TaskProcessStatus.NoMatch
                         };
                         this._processData.AfterTaskFinished(taskObjects, taskData);
                         continue;

@@ -33,7 +33,7 @@ namespace IXDEVOProcessor.Classes
         /// </summary>
         public void ProcessItem(TaskObjects taskObjects, DateTime detectedDate, EmailAttachmentSetsO emailAttachmentSetsO, EmailAttachmentSetsRDO emailAttachmentSetsRDO)
         {
-            taskObjects.TaskType = Task.Types.PseudoProcessing;
+            taskObjects.TaskType = CysaVik.Task.Types.PseudoProcessing;
 
             // Loop through profiles with no tasks active
             foreach (Profile profile in this._processData.Profiles.Where(p => !p.TaskSaveAttachments.Active
@@ -43,7 +43,7 @@ namespace IXDEVOProcessor.Classes
                 // Check file name
                 // Discard filter check if ProcessType is SpecificDate or SpecificDateRange
                 // Check profile folders
-                if ((this._processData.ProcessType != ProcessedItem.ItemProcessType.OutlookItem
+                if ((this._processData.ProcessType != ProcessedItem.ItemProcessType.Regular
                      || profile.CreationTime <= detectedDate) &&
                     this._processData.ProfilePaths[profile.Id].Any(f => f.Equals(taskObjects.EmailFolderPath, StringComparison.CurrentCultureIgnoreCase)))
                 {
@@ -51,7 +51,7 @@ namespace IXDEVOProcessor.Classes
                     // Check if email has already been processed
                     // Discard check if ProcessType is SpecificDate or SpecificDateRange
                     // Check item process status
-                    if (this._processData.ProcessType == ProcessedItem.ItemProcessType.Folder)
+                    if (this._processData.ProcessType == ProcessedItem.ItemProcessType.Subsequent)
                     {
                         ProcessedItem processedItem = this._processData.EmailInfo.ProcessedItems.Where(p => p.ProfileId == profile.Id).LastOrDefault();
                         if (processedItem != null)
@@ -60,7 +60,7 @@ namespace IXDEVOProcessor.Classes
                             if (taskDataPseudoProcessing != null)
                             {
                                 if ((this._processData.CatchUpInfo.IgnorePreviouslySuccessfullyProcessedItems
-                                      && taskDataPseudoProcessing.ProcessStatus == TaskData.TaskProcessStatus.Successful)
+                                      && taskDataPseudoProcessing.ProcessStatus == TaskData.TaskProcessStatus.Success)
                                     || (this._processData.CatchUpInfo.IgnoreItemsWithPreviousErrors
                                          && taskDataPseudoProcessing.ProcessStatus == TaskData.TaskProcessStatus.Error))
                                 {
@@ -71,8 +71,8 @@ namespace IXDEVOProcessor.Classes
                         }
                     }
 
-                    bool messageEmbeddedHandlingAtLeastEmail = profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.Email ||
-                                                               profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.EmailAndAttachment;
+                    bool messageEmbeddedHandlingAtLeastEmail = profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsMessage ||
+                                                               profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachmentAndMessage;
                     // The file size filter is counted here, so a profile with only a size filter
                     // does not take the no-attachment path. Example: Filename empty, size operator
                     // GreaterThan gives both flags false.
@@ -238,8 +238,8 @@ namespace IXDEVOProcessor.Classes
 
                 filterCheckResult = filterCheckResultMail && filterCheckResultFilename;
 
-                taskData.ProcessStatus = filterCheckResult ? TaskData.TaskProcessStatus.Successful : TaskData.TaskProcessStatus.Skipped;
-                filterCheckResult = taskData.ProcessStatus == TaskData.TaskProcessStatus.Successful;
+                taskData.ProcessStatus = filterCheckResult ? TaskData.TaskProcessStatus.Success : TaskData.TaskProcessStatus.NoMatch;
+                filterCheckResult = taskData.ProcessStatus == TaskData.TaskProcessStatus.Success;
 
                 this._processData.AfterTaskFinished(taskObjects, taskData);
             }

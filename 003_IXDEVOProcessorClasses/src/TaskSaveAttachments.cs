@@ -9,14 +9,10 @@ using System.Security.Cryptography;
 using System.Security.Policy;
 using System.Windows.Forms;
 using static CysaVik.Profile;
-using CysaVik.AppFramework;
 using CysaVik.Classes;
 using System.Drawing;
 using System.Threading;
-using Tracer = CysaVik.Tracer;
 using System.IO;
-using CysaVik.Extensions;
-using CysaVik.Interfaces;
 using IXDEVOProcessor.Interfaces;
 
 
@@ -64,7 +60,7 @@ namespace IXDEVOProcessor.Classes
 
                         // Reuses an existing EmailInfo for the same mail, so results from several
                         // sets or passes add up on one record.
-                        taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(set.Email, set.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                        taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(set.Email, set.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
 
                         foreach (Microsoft.Office.Interop.Outlook.Attachment attachment in set.Attachments)
                         {
@@ -88,7 +84,7 @@ namespace IXDEVOProcessor.Classes
                             OutlookHelper.Collect();
 
 
-                        taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(set.Email, set.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                        taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(set.Email, set.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
 
                         foreach (Redemption.RDOAttachment attachment in set.Attachments)
                         {
@@ -123,7 +119,7 @@ namespace IXDEVOProcessor.Classes
 
                         // In automatic mode, a profile created after the mail was detected does
                         // not apply to that mail.
-                        if (_processData.ProcessType == ProcessedItem.ItemProcessType.Automatic && profile.CreationTime > detectedDate)
+                        if (_processData.ProcessType == ProcessedItem.ItemProcessType.Regular && profile.CreationTime > detectedDate)
                             continue;
 
 
@@ -133,9 +129,9 @@ namespace IXDEVOProcessor.Classes
                         {
                             // Embedded mails are skipped here when the profile ignores them or
                             // saves them as attachments of the parent mail.
-                            if (!((profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.IgnoreEmbeddedEmails || profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.SaveEmbeddedEmailsAsAttachmentsOfParentEmails) && emailIsEmbedded))
+                            if (!((profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.Ignore || profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachment) && emailIsEmbedded))
                             {
-                                if (_processData.ProcessType == ProcessedItem.ItemProcessType.CatchUp)
+                                if (_processData.ProcessType == ProcessedItem.ItemProcessType.Subsequent)
                                 {
                                     // Only the latest processed entry for this profile and its
                                     // latest task data decide whether catch-up skips the item.
@@ -145,7 +141,7 @@ namespace IXDEVOProcessor.Classes
                                         TaskDataSaveAttachments taskDataSaveAttachments = processedItem.DataListSaveAttachments.LastOrDefault();
                                         if (taskDataSaveAttachments != null)//es gibt vorhandende Task Daten
                                         {
-                                            if ((_processData.CatchUpInfo.IgnorePreviouslySuccessfullyProcessedItems && taskDataSaveAttachments.ProcessStatus == TaskData.TaskProcessStatus.Processed) ||
+                                            if ((_processData.CatchUpInfo.IgnorePreviouslySuccessfullyProcessedItems && taskDataSaveAttachments.ProcessStatus == TaskData.TaskProcessStatus.Success) ||
                                                 (_processData.CatchUpInfo.IgnoreItemsWithPreviousErrors && taskDataSaveAttachments.ProcessStatus == TaskData.TaskProcessStatus.Error))
                                             {
                                                 _processData.EmailWasIgnored = true;
@@ -168,7 +164,7 @@ namespace IXDEVOProcessor.Classes
                                     {
                                         OriginalAttachmentName = attachmentFileName,
                                         EmailIsEmbedded = emailIsEmbedded,
-                                        ProcessStatus = TaskData.TaskProcessStatus.NotRequired
+                                        ProcessStatus = TaskData.TaskProcessStatus.NoMatch
                                     };
                                     _processData.AfterTaskFinished(taskObjects, taskDataIgnored);
                                     continue;
@@ -256,8 +252,8 @@ namespace IXDEVOProcessor.Classes
 
                                             ProcessAttachment(taskObjects, taskDataSaveZipAttachment);
 
-                                            if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Processed ||
-                                                taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Skipped)
+                                            if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Success ||
+                                                taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.NotOverwritten)
                                                 zIPArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
                                         }
                                         else if (profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject)
@@ -275,8 +271,8 @@ namespace IXDEVOProcessor.Classes
                                             ProcessAttachment(taskObjects, taskDataSaveZipAttachment);
                                             taskObjects.PseudoSaveZipArchive = false;
 
-                                            if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Processed ||
-                                                taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Skipped)
+                                            if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Success ||
+                                                taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.NotOverwritten)
                                                 zIPArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
 
 
@@ -298,7 +294,7 @@ namespace IXDEVOProcessor.Classes
                                                     // Resolves the archive path without saving, for the
                                                     // MailSubject case where no earlier save supplied a
                                                     // name.
-                                                    string fullPath = FileWriter.GetZIPFilePath(taskObjects, new TaskDataSaveAttachments() { OriginalAttachmentName = attachmentFileName, EmailIsEmbedded = emailIsEmbedded }, ref storingFailureReason);
+                                                    string fullPath = FileWriter.GetZIPFilePath(taskObjects, new TaskDataSaveAttachments() { OriginalAttachmentName = attachmentFileName, EmailIsEmbedded = emailIsEmbedded }, out storingFailureReason);
 
                                                     if (String.IsNullOrEmpty(fullPath))
                                                     {
@@ -366,7 +362,7 @@ namespace IXDEVOProcessor.Classes
                                         OriginalAttachmentName = attachmentFileName,
                                         EmailIsEmbedded = emailIsEmbedded,
                                         ProcessStatus = TaskData.TaskProcessStatus.Error,
-                                        ErrorMessage = !string.IsNullOrEmpty(storingFailureReason) ? storingFailureReason : ProcessorGlobalStrings.DateiinhaltsplatzhalterKonnteNichtAngewendetWerden
+                                        ErrorMessage = !string.IsNullOrEmpty(storingFailureReason) ? storingFailureReason : SharedGlobalStrings.DateiinhaltsplatzhalterKonnteNichtAngewendetWerden
                                     };
                                     _processData.AfterTaskFinished(taskObjects, taskData);
                                 }

@@ -24,11 +24,11 @@ namespace IXDEVOProcessor.Classes
         ) {
             // taskObjects is shared across every message and profile, so its fields are set again
             // each time and cleared at the end.
-            taskObjects.TaskType = Task.Types.SaveEmailContent;
+            taskObjects.TaskType = CysaVik.Task.Types.SaveEmail;
 
             if (emailAttachmentSetsO != null) {
                 foreach (var item in emailAttachmentSetsO.Items) {
-                    taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                    taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
                     taskObjects.EMail = item.Email;
                     // EmailIsEmbedded decides which profiles may act on this message.
                     RunSaveEmailsTask(item.Attachments, null, item.EmailIsEmbedded);
@@ -36,7 +36,7 @@ namespace IXDEVOProcessor.Classes
             }
             if (emailAttachmentSetsRDO != null) {
                 foreach (var item in emailAttachmentSetsRDO.Items) {
-                    taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                    taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
                     taskObjects.OriginalEMailRDO = item.OriginalEmail;
                     taskObjects.EMailRDO = item.Email;
                     RunSaveEmailsTask(null, item.Attachments, item.EmailIsEmbedded);
@@ -63,7 +63,7 @@ namespace IXDEVOProcessor.Classes
                 foreach (var profile in _processData.Profiles.Where(p => p.TaskSaveEmails.Active)) {
 
                     // Ignore a profile if it was created after run processes started (typically due to a tool running due to a prior item).
-                    if (_processData.ProcessType == ProcessedItem.ItemProcessType.Standard && profile.CreationTime > detectedDate) {
+                    if (_processData.ProcessType == ProcessedItem.ItemProcessType.Regular && profile.CreationTime > detectedDate) {
                         continue;
                     }
 
@@ -72,11 +72,11 @@ namespace IXDEVOProcessor.Classes
 
                         // Ignore embedded items if required.
                         if (!emailIsEmbedded ||
-                            profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.ApplySelectedProfilesAndDoNotSaveEmbeddedEmails || 
-                            profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.ApplyProfilesInParentFolder) {
+                            profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsMessage || 
+                            profile.EmbeddedMessageHandling == Profile.EmbeddedMessageHandlings.TreatAsAttachmentAndMessage) {
 
                             // If dealing with a processed email, make sure it hasn't been processd by the current profile.
-                            if (_processData.ProcessType == ProcessedItem.ItemProcessType.ProcessedItem) {
+                            if (_processData.ProcessType == ProcessedItem.ItemProcessType.Subsequent) {
                                 // Only the latest record for this profile counts when deciding
                                 // whether to skip.
                                 ProcessedItem processedItem = (_processData.EmailInfo.ProcessedItems.Where(p => p.ProfileId == profile.Id)).LastOrDefault();
@@ -96,9 +96,9 @@ namespace IXDEVOProcessor.Classes
                             }
 
                             bool allowNullAttachmentByFaf = (!profile.TaskSaveEmails.StorageManager.GetUsesFileNameProperties()) && String.IsNullOrEmpty(profile.Filter.Filename) &&
-                                String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore);
+                                String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None);
                             bool allowNullAttachmentWat = (!profile.TaskSaveEmails.StorageManager.GetUsesFileNameProperties()) && String.IsNullOrEmpty(profile.Filter.Filename) &&
-                                (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore);
+                                (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None);
                             // Example: 3 attachments with no file name or size filter and no file
                             // name properties gives ByFaf, so the message is saved once instead of
                             // once per attachment.

@@ -27,13 +27,13 @@ namespace IXDEVOProcessor.Classes
 
             // Set once up front because the same taskObjects instance is reused for every profile
             // and message below.
-            taskObjects.TaskType = Task.Types.SaveEmailContent;
+            taskObjects.TaskType = CysaVik.Task.Types.SaveEmail;
 
             // Run each active Save Emails profile.
             foreach (var profile in _processData.Profiles.Where(p => p.TaskSaveEmails.Active)) {
 
                 // Ignore a profile if it was created after run processes started (typically due to a tool running due to a prior item).
-                if (_processData.ProcessType == ProcessedItem.ItemProcessType.Standard && profile.CreationTime > detectedDate) {
+                if (_processData.ProcessType == ProcessedItem.ItemProcessType.Regular && profile.CreationTime > detectedDate) {
                     continue;
                 }
 
@@ -41,7 +41,7 @@ namespace IXDEVOProcessor.Classes
                 if (_processData.ProfilePaths[profile.Id].Any(f => f.Equals(taskObjects.EmailFolderPath, StringComparison.CurrentCultureIgnoreCase))) {
 
                     // If dealing with a processed email, make sure it hasn't been processd by the current profile.
-                    if (_processData.ProcessType == ProcessedItem.ItemProcessType.ProcessedItem) {
+                    if (_processData.ProcessType == ProcessedItem.ItemProcessType.Subsequent) {
                         // The last record for this profile is the one that decides it, so earlier
                         // attempts by the same profile have no effect on skipping.
                         ProcessedItem processedItem = (_processData.EmailInfo.ProcessedItems.Where(p => p.ProfileId == profile.Id)).LastOrDefault();
@@ -65,19 +65,19 @@ namespace IXDEVOProcessor.Classes
                     // attachment. This variant also needs FilenameDNC to be empty, and it applies
                     // when the message has attachments.
                     bool allowNullAttachmentByFaf = (!profile.TaskSaveEmails.StorageManager.GetUsesFileNameProperties()) && String.IsNullOrEmpty(profile.Filter.Filename) &&
-                        String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore);
+                        String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None);
                     // This variant ignores FilenameDNC and applies only to messages with no
                     // attachments. For example, FilenameDNC set with zero attachments still allows
                     // the message to be saved once.
                     bool allowNullAttachmentWat = (!profile.TaskSaveEmails.StorageManager.GetUsesFileNameProperties()) && String.IsNullOrEmpty(profile.Filter.Filename) &&
-                        (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore);
+                        (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None);
 
                     // Save email contents
                     taskObjects.Profile = profile;
 
                     if (emailAttachmentSetsO != null) {
                         foreach (var item in emailAttachmentSetsO.Items) {
-                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
                             taskObjects.EMail = item.Email;
                             // The && operators bind tighter than ||, so this reads as (count > 0
                             // and ByFaf) or (count == 0 and Wat).
@@ -89,7 +89,7 @@ namespace IXDEVOProcessor.Classes
                     // emailAttachmentSetsRDO should be null when emailAttachmentSetsO is not null.
                     if (emailAttachmentSetsRDO != null) {
                         foreach (var item in emailAttachmentSetsRDO.Items) {
-                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath));
+                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, _processData.EmailInfo.OriginalEmailFolderPath, -1));
                             taskObjects.OriginalEMailRDO = item.OriginalEmail;
                             taskObjects.EMailRDO = item.Email;
                             var allowNullAttachment = item.Attachments.Count > 0 && allowNullAttachmentByFaf || item.Attachments.Count == 0 && allowNullAttachmentWat;

@@ -129,7 +129,7 @@ namespace IXDEVOProcessor.Classes
             // Run each profile and look for Match value of true. Isn't perfect, but covers most cases.
             foreach (Profile profile in processData.Profiles) {
                 // Ignore a profile if it was created after run processes started (typically due to a tool running due to a prior item).
-                if (processData.ProcessType == ProcessedItem.ItemProcessType.Standard && profile.CreationTime > detectedDate) {
+                if (processData.ProcessType == ProcessedItem.ItemProcessType.Regular && profile.CreationTime > detectedDate) {
                     continue;
                 }
                 
@@ -139,16 +139,16 @@ namespace IXDEVOProcessor.Classes
                     // Unlike the save tasks, this check doesn't look at file name properties in
                     // storage paths, so it can allow the no-attachment check more often.
                     bool allowNullAttachmentByFaf = (String.IsNullOrEmpty(profile.Filter.Filename) &&
-                        String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore));
+                        String.IsNullOrEmpty(profile.Filter.FilenameDNC) && (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None));
                     bool allowNullAttachmentWat = (String.IsNullOrEmpty(profile.Filter.Filename) &&
-                        (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.Ignore));
+                        (profile.Filter.FileSize.Operator == FileSizeFilter.ComparisonOperators.None));
 
                     // Save email contents
                     taskObjects.Profile = profile;
 
                     if (emailAttachmentSetsO != null) {
                         foreach (var item in emailAttachmentSetsO.Items) {
-                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, processData.EmailInfo.OriginalEmailFolderPath));
+                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, processData.EmailInfo.OriginalEmailFolderPath, -1));
                             taskObjects.EMail = item.Email;
                             var allowNullAttachment = item.Attachments.Count > 0 && allowNullAttachmentByFaf || item.Attachments.Count == 0 && allowNullAttachmentWat;
                             if (GetResultOfIterateAttachments(item.Attachments, null, allowNullAttachment)) {
@@ -160,7 +160,7 @@ namespace IXDEVOProcessor.Classes
                     // emailAttachmentSetsRDO should be null when emailAttachmentSetsO is not null.
                     if (emailAttachmentSetsRDO != null) {
                         foreach (var item in emailAttachmentSetsRDO.Items) {
-                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, processData.EmailInfo.OriginalEmailFolderPath));
+                            taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(item.Email, item.Attachments, processData.EmailInfo.OriginalEmailFolderPath, -1));
                             taskObjects.OriginalEMailRDO = item.OriginalEmail;
                             taskObjects.EMailRDO = item.Email;
                             var allowNullAttachment = item.Attachments.Count > 0 && allowNullAttachmentByFaf || item.Attachments.Count == 0 && allowNullAttachmentWat;

@@ -110,10 +110,10 @@ namespace IXDEVOProcessor.Classes {
 							// continues with the paths as they are.
 							profile.FolderManager.CheckedFoldersList[i] =
 								profile.FolderManager.CheckedFoldersList[i]
-								.Replace(string.Format("<{0}>", UserInfo.Placeholders.AccountEmail), UserInfo.Instance.DefaultEmailAddress)
-								.Replace(string.Format("<{0}>", UserInfo.Placeholders.UserLoginName), UserInfo.Instance.UserName)
-								.Replace(string.Format("<{0}>", UserInfo.Placeholders.UserDisplayName), UserInfo.Instance.CurrentName)
-								.Replace(string.Format("<{0}>", UserInfo.Placeholders.CurrentProfile), UserInfo.Instance.CurrentEmailAddress);
+								.Replace(string.Format("<{0}>", UserInfo.Placeholders.DefaultEmailAddress), UserInfo.Instance.DefaultEmailAddress)
+								.Replace(string.Format("<{0}>", UserInfo.Placeholders.UserName), UserInfo.Instance.UserName)
+								.Replace(string.Format("<{0}>", UserInfo.Placeholders.CurrentName), UserInfo.Instance.CurrentName)
+								.Replace(string.Format("<{0}>", UserInfo.Placeholders.CurrentEmailAddress), UserInfo.Instance.CurrentEmailAddress);
 						}
 					}
 				} catch (Exception ex) {

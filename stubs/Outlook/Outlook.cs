@@ -329,6 +329,8 @@ namespace Microsoft.Office.Interop.Outlook
         public string Name => string.IsNullOrEmpty(_m.Name) ? _m.Address : _m.Name;
         public string Address => _m.Address;
         public string Type => "SMTP";
+        /// <summary>Answers PR_SMTP_ADDRESS (0x39FE).</summary>
+        public PropertyAccessor PropertyAccessor => new PropertyAccessor(n => MailData.Tag(n).StartsWith("0x39fe001") ? (object)_m.Address : throw new COMException("The property \"" + n + "\" is unknown or cannot be found.", unchecked((int)0x8004010F)), (n, v) => throw new COMException("The property is read-only here."));
     }
 
     public class Accounts : IEnumerable

@@ -235,6 +235,8 @@ namespace Redemption
         public string CC { get => MailData.Addresses(D.Message.Cc); set => MailData.SetAddresses(D.Message.Cc, value); }
         public string BCC { get => MailData.Addresses(D.Message.Bcc); set => MailData.SetAddresses(D.Message.Bcc, value); }
         public RDORecipients Recipients => new RDORecipients(D);
+        /// <summary>Fields[PropTag]: the property tags MailData answers.</summary>
+        public RDOMailFields Fields => new RDOMailFields(D);
         public RDOAttachments Attachments => new RDOAttachments(_s, D);
         public RDOAccount Account { get; set; }
         public long Size => D.Size;
@@ -246,6 +248,13 @@ namespace Redemption
         public RDOMail Forward() => new RDOMail(_s, D.Reply(true));
         public RDOMail Move(RDOFolder DestFolder) => Wrap(_s, D.MoveTo(DestFolder.Dir));
         public RDOMail CopyTo(object DestFolder) => Wrap(_s, D.CopyTo(((RDOFolder)DestFolder).Dir));
+    }
+
+    public class RDOMailFields
+    {
+        readonly MailData _d;
+        internal RDOMailFields(MailData d) { _d = d; }
+        public dynamic this[object PropTag] => _d.GetProperty(Convert.ToString(PropTag));
     }
 
     /// <summary>An S/MIME message (encrypted or signed). Signed content comes back; encryption needs a key the stand-in has not.</summary>

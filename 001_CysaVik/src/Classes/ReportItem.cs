@@ -60,7 +60,7 @@ namespace CysaVik.Classes
             _processStatus = processStatus;
 
             // Anything other than a regular run is labelled as catch-up processing.
-            ProcessingType = (_processedItem.ProcessType == ProcessedItem.ProcessTypes.Regular) ? SharedGlobalStrings.Regulär : SharedGlobalStrings.Nachgeholt;
+            ProcessingType = (_processedItem.ProcessType == ProcessedItem.ItemProcessType.Regular) ? SharedGlobalStrings.Regulär : SharedGlobalStrings.Nachgeholt;
             ProcessedDate = processedItem.ProcessedDate;
             ProfileName = processedItem.ProfileName;
 
@@ -93,7 +93,7 @@ namespace CysaVik.Classes
             if (!string.IsNullOrEmpty(data)) {
                 data += "\n";
             }
-            data += taskData.GetReportDataProcessStatusPrefix() + " - " + taskDetails + taskData.GetReportDataErrorMessage();
+            data += taskData.GetProcessStatusText() + " - " + taskDetails + taskData.GetErrorMessageFormatted();
         }
 
         public string GetStoredAttachments()

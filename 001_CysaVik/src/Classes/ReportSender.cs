@@ -14,7 +14,7 @@ namespace CysaVik.Classes
         public void SendReport(string fullPath, string htmlText, Microsoft.Office.Interop.Outlook.Application outlookApplication, Redemption.RDOSession rdoSession)
         {
             try {
-                if (CysaVik.Options.Instance.Report.Account == CysaVik.Classes.Options.OptionsReport.Accounts.Default) {
+                if (CysaVik.Options.Instance.Report.Account == CysaVik.Classes.Options.OptionsReport.Accounts.Standard) {
                     if (CysaVik.Options.Instance.Outlook.UseRedemption) {
                         SendMailViaRDO(fullPath, htmlText, rdoSession);
                     }
@@ -23,7 +23,7 @@ namespace CysaVik.Classes
                     }
                 }
                 else {
-                    if (CysaVik.Options.Instance.Notifications.AccountType == CysaVik.Classes.Options.OptionsNotifications.AccountTypes.DefaultOutlook) {
+                    if (CysaVik.Options.Instance.Notifications.AccountType == CysaVik.Classes.Options.OptionsNotifications.AccountTypes.Standard) {
                         if (CysaVik.Options.Instance.Outlook.UseRedemption) {
                             SendMailViaRDO(fullPath, htmlText, rdoSession);
                         }

@@ -114,7 +114,7 @@ namespace IXDEVOProcessor
 					{
 						RunWatcher();
 						OutlookHelper.Collect();
-						RunProcessor(CysaVik.ProcessedItem.ItemProcessType.PostProcessor);
+						RunProcessor(CysaVik.ProcessedItem.ItemProcessType.Subsequent);
 					}
 
 					System.Windows.Forms.Application.ExitThread();
@@ -335,7 +335,7 @@ namespace IXDEVOProcessor
 						{
 							try
 							{
-								RunProcessor(CysaVik.ProcessedItem.ItemProcessType.PostProcessor);
+								RunProcessor(CysaVik.ProcessedItem.ItemProcessType.Subsequent);
 								OutlookHelper.Collect();
 
 								//ExportChangedOrNewItems only on success, if temporary file writing fails it will be written the next time
@@ -469,7 +469,7 @@ namespace IXDEVOProcessor
 			// Regular processing needs items from the last watcher run. Post-processing always
 			// runs when Outlook is available.
 			if (outlookApp != null && ((processType == CysaVik.ProcessedItem.ItemProcessType.Regular && _newItems.Any()) ||
-				processType == CysaVik.ProcessedItem.ItemProcessType.PostProcessor))
+				processType == CysaVik.ProcessedItem.ItemProcessType.Subsequent))
 			{
 				if (processType == CysaVik.ProcessedItem.ItemProcessType.Regular)
 				{
@@ -521,11 +521,11 @@ namespace IXDEVOProcessor
 
 			if (outlookApp != null)
 			{
-				// A quick check scans only the main inbox; every other state scans its subfolders.
+				// A quick check reads only recent mail; every other state reads the folders in full.
 				Watcher.InspectionScopes inspectionScope =
 					GetNextExecutionStatus() == IPCData.ExecutionStates.QuickNewCreatedCheck
-						? Watcher.InspectionScopes.MainInbox
-						: Watcher.InspectionScopes.SubFoldersOfMainInbox;
+						? Watcher.InspectionScopes.Quick
+						: Watcher.InspectionScopes.Full;
 
 				// Replaces the list that the next Regular processor run consumes.
 				_newItems = _watcher.CheckForNewEmails(outlookApp, inspectionScope, outlookWasOpen);
@@ -684,8 +684,8 @@ namespace IXDEVOProcessor
 					// replaced here.
 					if (p.ProfileId != -1)
 					{
-						if (p.DataListSaveAttachments.All(t => t.ProcessStatus != TaskProcessStatus.PerformedPartly))
-							return p.DataListReplaceAttachments.Any(t => !t.Replaced && t.ProcessStatus == TaskProcessStatus.Unperformed);
+						if (p.DataListSaveAttachments.All(t => t.ProcessStatus != TaskProcessStatus.None))
+							return p.DataListReplaceAttachments.Any(t => !t.Replaced && t.ProcessStatus == TaskProcessStatus.None);
 					}
 					return false;
 				}).ToList();
@@ -701,7 +701,7 @@ namespace IXDEVOProcessor
 					if (profile != null)
 					{
 						taskDataReplaceAttachments.AddRange(processedItem.DataListReplaceAttachments.Where(
-							t => !t.Replaced && t.ProcessStatus == TaskProcessStatus.Unperformed));
+							t => !t.Replaced && t.ProcessStatus == TaskProcessStatus.None));
 					}
 				}
 				if (taskDataReplaceAttachments.Any())

@@ -665,6 +665,11 @@ namespace CysaVik.Classes.CSV
                                 (text == "1");
                             break;
 
+                        case ColumnInfo.ProfileProperties.AutoReplyOnIncorrectAttachmentCountRemoveRepliedStatus:
+                            profile.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch.RemoveRepliedStatus =
+                                (text == "1");
+                            break;
+
                         #endregion AutoReplyManager
 
                         #region TaskSaveAttachments
@@ -1090,11 +1095,11 @@ namespace CysaVik.Classes.CSV
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSizeHeight:
                             if (int.TryParse (
                                 text, out var messageSettingsPaperSizeHeight))
-                                profile.TaskPrint.MessagePrintSettings.PaperSize.Height = messageSettingsPaperSizeHeight;
+                                (profile.TaskPrint.MessagePrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).Height = messageSettingsPaperSizeHeight;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSizePaperName:
-                            profile.TaskPrint.MessagePrintSettings.PaperSize.PaperName = text;
+                            (profile.TaskPrint.MessagePrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).PaperName = text;
                             break;
 
                         // RawKind is taken as a plain integer and not checked against any list of
@@ -1102,41 +1107,41 @@ namespace CysaVik.Classes.CSV
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSizeRawKind:
                             if (int.TryParse (
                                 text, out var messageSettingsPaperSizeRawKind))
-                                profile.TaskPrint.MessagePrintSettings.PaperSize.RawKind = messageSettingsPaperSizeRawKind;
+                                (profile.TaskPrint.MessagePrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).RawKind = messageSettingsPaperSizeRawKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSizeWidth:
                             if (int.TryParse (
                                 text, out var messageSettingsPaperSizeWidth))
-                                profile.TaskPrint.MessagePrintSettings.PaperSize.Width = messageSettingsPaperSizeWidth;
+                                (profile.TaskPrint.MessagePrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).Width = messageSettingsPaperSizeWidth;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSourceRawKind:
                             if (int.TryParse (
                                 text, out var messageSettingsPaperSourceRawKind))
-                                profile.TaskPrint.MessagePrintSettings.PaperSource.RawKind = messageSettingsPaperSourceRawKind;
+                                (profile.TaskPrint.MessagePrintSettings.PaperSource ??= new System.Drawing.Printing.PaperSource()).RawKind = messageSettingsPaperSourceRawKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPaperSourceSourceName:
-                            profile.TaskPrint.MessagePrintSettings.PaperSource.SourceName = text;
+                            (profile.TaskPrint.MessagePrintSettings.PaperSource ??= new System.Drawing.Printing.PaperSource()).SourceName = text;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPrinterResolutionKind:
                             if (Enum.TryParse (
                                 text, out System.Drawing.Printing.PrinterResolutionKind messageSettingsPrinterResolutionKind))
-                                profile.TaskPrint.MessagePrintSettings.PrinterResolution.Kind = messageSettingsPrinterResolutionKind;
+                                (profile.TaskPrint.MessagePrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).Kind = messageSettingsPrinterResolutionKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPrinterResolutionX:
                             if (int.TryParse (
                                 text, out var messageSettingsPrinterResolutionX))
-                                profile.TaskPrint.MessagePrintSettings.PrinterResolution.X = messageSettingsPrinterResolutionX;
+                                (profile.TaskPrint.MessagePrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).X = messageSettingsPrinterResolutionX;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsPrinterResolutionY:
                             if (int.TryParse (
                                 text, out var messageSettingsPrinterResolutionY))
-                                profile.TaskPrint.MessagePrintSettings.PrinterResolution.Y = messageSettingsPrinterResolutionY;
+                                (profile.TaskPrint.MessagePrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).Y = messageSettingsPrinterResolutionY;
                             break;
 
                         // An unparsable page range keeps the default range. The from and to pages
@@ -1314,51 +1319,51 @@ namespace CysaVik.Classes.CSV
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSizeHeight:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPaperSizeHeight))
-                                profile.TaskPrint.AttachmentPrintSettings.PaperSize.Height = attachmentSettingsPaperSizeHeight;
+                                (profile.TaskPrint.AttachmentPrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).Height = attachmentSettingsPaperSizeHeight;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSizePaperName:
-                            profile.TaskPrint.AttachmentPrintSettings.PaperSize.PaperName = text;
+                            (profile.TaskPrint.AttachmentPrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).PaperName = text;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSizeRawKind:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPaperSizeRawKind))
-                                profile.TaskPrint.AttachmentPrintSettings.PaperSize.RawKind = attachmentSettingsPaperSizeRawKind;
+                                (profile.TaskPrint.AttachmentPrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).RawKind = attachmentSettingsPaperSizeRawKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSizeWidth:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPaperSizeWidth))
-                                profile.TaskPrint.AttachmentPrintSettings.PaperSize.Width = attachmentSettingsPaperSizeWidth;
+                                (profile.TaskPrint.AttachmentPrintSettings.PaperSize ??= new System.Drawing.Printing.PaperSize()).Width = attachmentSettingsPaperSizeWidth;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSourceRawKind:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPaperSourceRawKind))
-                                profile.TaskPrint.AttachmentPrintSettings.PaperSource.RawKind = attachmentSettingsPaperSourceRawKind;
+                                (profile.TaskPrint.AttachmentPrintSettings.PaperSource ??= new System.Drawing.Printing.PaperSource()).RawKind = attachmentSettingsPaperSourceRawKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPaperSourceSourceName:
-                            profile.TaskPrint.AttachmentPrintSettings.PaperSource.SourceName = text;
+                            (profile.TaskPrint.AttachmentPrintSettings.PaperSource ??= new System.Drawing.Printing.PaperSource()).SourceName = text;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPrinterResolutionKind:
                             if (Enum.TryParse (
                                 text, out System.Drawing.Printing.PrinterResolutionKind attachmentSettingsPrinterResolutionKind))
-                                profile.TaskPrint.AttachmentPrintSettings.PrinterResolution.Kind = attachmentSettingsPrinterResolutionKind;
+                                (profile.TaskPrint.AttachmentPrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).Kind = attachmentSettingsPrinterResolutionKind;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPrinterResolutionX:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPrinterResolutionX))
-                                profile.TaskPrint.AttachmentPrintSettings.PrinterResolution.X = attachmentSettingsPrinterResolutionX;
+                                (profile.TaskPrint.AttachmentPrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).X = attachmentSettingsPrinterResolutionX;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPrinterResolutionY:
                             if (int.TryParse (
                                 text, out var attachmentSettingsPrinterResolutionY))
-                                profile.TaskPrint.AttachmentPrintSettings.PrinterResolution.Y = attachmentSettingsPrinterResolutionY;
+                                (profile.TaskPrint.AttachmentPrintSettings.PrinterResolution ??= new System.Drawing.Printing.PrinterResolution()).Y = attachmentSettingsPrinterResolutionY;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsPageRangeRange:
@@ -1463,7 +1468,7 @@ namespace CysaVik.Classes.CSV
             {
                 // An active attachment save needs a base directory. A blank or whitespace-only
                 // path stops the entire import.
-                MessageBox.Show (GlobalStringsCSVProfile.VerzeichnisDarfNichtLeerSein, GlobalStringsCSVProfile.Fehler,
+                MessageBox.Show (GlobalStringsCSVProfile.VerzeichnisDarfNichtLeerSein, SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1472,7 +1477,7 @@ namespace CysaVik.Classes.CSV
                 Any (p => p.TaskSaveAttachments.Active && p.TaskSaveAttachments.StorageManager.FixedPath.Contains ("<")))
             {
                 MessageBox.Show (GlobalStringsCSVProfile.BasisverzeichnisDarfKeinePlatzhalter,
-                    GlobalStringsCSVProfile.Fehler,
+                    SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1482,7 +1487,7 @@ namespace CysaVik.Classes.CSV
             {
                 // This checks the save-e-mails filename, not its directory. A blank filename with
                 // the task active stops the import.
-                MessageBox.Show (GlobalStringsCSVProfile.DateinameDarfNichtLeerSein, GlobalStringsCSVProfile.Fehler,
+                MessageBox.Show (GlobalStringsCSVProfile.DateinameDarfNichtLeerSein, SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1492,7 +1497,7 @@ namespace CysaVik.Classes.CSV
             {
                 // Moving needs a destination folder. MoveEmail set to "1" with a blank
                 // MoveDestination stops the import.
-                MessageBox.Show (GlobalStringsCSVProfile.NeuerEmailOrdnerDarfNichtLeerSein, GlobalStringsCSVProfile.Fehler,
+                MessageBox.Show (GlobalStringsCSVProfile.NeuerEmailOrdnerDarfNichtLeerSein, SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1503,17 +1508,17 @@ namespace CysaVik.Classes.CSV
             var filterVerified = _importedProfiles.
                 All (p =>
                 VerifyFilter (p.Filter.SenderName, p.Filter.SenderNameDNC,
-                GlobalStringsCSVProfile.Absendername, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Absendername, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.SenderAddress, p.Filter.SenderAddressDNC,
-                GlobalStringsCSVProfile.Absenderadresse, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Absenderadresse, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.Subject, p.Filter.SubjectDNC,
-                GlobalStringsCSVProfile.Betreff, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Betreff, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.Filename, p.Filter.FilenameDNC,
-                GlobalStringsCSVProfile.Dateiname, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Dateiname, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.RecipientName, p.Filter.RecipientNameDNC,
-                GlobalStringsCSVProfile.Empfängername, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Empfängername, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.RecipientAddress, p.Filter.RecipientAddressDNC,
-                GlobalStringsCSVProfile.Empfängeradresse, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
+                SharedGlobalStrings.Empfängeradresse, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.MessageHeader, p.Filter.MessageHeaderDNC,
                 GlobalStringsCSVProfile.Nachrichtenkopf, p.Filter.EvaluateLeadingAndTrailingSpaces) &&
                 VerifyFilter (p.Filter.EmailPath, p.Filter.EmailPathDNC,
@@ -1536,7 +1541,7 @@ namespace CysaVik.Classes.CSV
                 // Any save or print task needs at least one monitored folder. Active auto-replies
                 // or notifications alone do not require one.
                 MessageBox.Show (GlobalStringsCSVProfile.DieListeDerÜberwachten,
-                    GlobalStringsCSVProfile.Fehler, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    SharedGlobalStrings.Fehler, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
             // profiles imported with notification option, but without recipients
@@ -1551,7 +1556,7 @@ namespace CysaVik.Classes.CSV
                 // Each notification type that is switched on needs its own non-blank recipient
                 // list. Recipients set for one type do not cover another.
                 MessageBox.Show (GlobalStringsCSVProfile.DieListeDerBenachrichtigungsempfängerDarf,
-                    GlobalStringsCSVProfile.Fehler, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    SharedGlobalStrings.Fehler, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
 
@@ -1565,7 +1570,7 @@ namespace CysaVik.Classes.CSV
                 // When extracted attachments are replaced while ZIP archives are unpacked, the
                 // archive itself must also be stored. All four conditions must hold together for
                 // this check to reject the profile.
-                MessageBox.Show (GlobalStringsCSVProfile.ZipAuslagerungNurWenn, GlobalStringsCSVProfile.Fehler,
+                MessageBox.Show (GlobalStringsCSVProfile.ZipAuslagerungNurWenn, SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return;
             }
@@ -1647,7 +1652,7 @@ namespace CysaVik.Classes.CSV
                 !Filter.GetContainsValidPlaceHolders (filterTextDNC, evaluateLeadingAndTrailingSpaces))
             {
                 MessageBox.Show ("Filter \"" + filterDescription + "\":" + Environment.NewLine + Environment.NewLine +
-                    GlobalStringsCSVProfile.RegexUndEinfacherText, GlobalStringsCSVProfile.Fehler,
+                    GlobalStringsCSVProfile.RegexUndEinfacherText, SharedGlobalStrings.Fehler,
                     MessageBoxButtons.OK, MessageBoxIcon.Error);
                 return false;
             }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Windows.Forms;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -23,6 +26,33 @@ namespace Tests
 
         public static void Init()
         {
+        }
+
+        /// <summary>
+        /// Runs an action that may show message boxes: each box is closed as soon as it waits for
+        /// the user, and its text is returned.
+        /// </summary>
+        public static List<string> CloseMessageBoxes(Action action)
+        {
+            var texts = new List<string>();
+            EventHandler closeOpenForms = (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    texts.Add(string.Join(" ", form.Controls.Cast<Control>().Select(c => c.Text).Prepend(form.Text)));
+                    form.Close();
+                }
+            };
+            Application.Idle += closeOpenForms;
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Application.Idle -= closeOpenForms;
+            }
+            return texts;
         }
     }
 }

@@ -367,6 +367,35 @@ namespace OutlookStub
             Message.Body = bb.ToMessageBody();
         }
 
+        public void RemoveAttachment(MimeEntity entity)
+        {
+            var bb = new BodyBuilder { TextBody = Message.TextBody, HtmlBody = Message.HtmlBody };
+            foreach (var a in AttachmentEntities().Where(a => a != entity))
+                if (IsInlineResource(a)) bb.LinkedResources.Add(a); else bb.Attachments.Add(a);
+            Message.Body = bb.ToMessageBody();
+        }
+
+        /// <summary>Flags the mail for follow-up (Outlook's MarkAsTask); OlMarkInterval/rdoMarkInterval number kept in the state.</summary>
+        public void MarkAsTask(int interval)
+        {
+            State.Values["task"] = interval.ToString(CultureInfo.InvariantCulture);
+            State.Save(FilePath);
+        }
+
+        /// <summary>Redemption's MarkRead: a mail that was unread and asks for one (Disposition-Notification-To) gets a read receipt unless suppressed.</summary>
+        public void MarkRead(bool suppressReceipt)
+        {
+            var wasUnRead = UnRead;
+            UnRead = false;
+            var to = Message.Headers["Disposition-Notification-To"];
+            if (suppressReceipt || !wasUnRead || string.IsNullOrWhiteSpace(to)) return;
+            var r = Draft(null);
+            SetAddresses(r.Message.To, to);
+            r.Message.Subject = "Read: " + (Message.Subject ?? "");
+            r.Body = "Your message\r\n\r\n  Subject: " + (Message.Subject ?? "") + "\r\n\r\nwas read on " + DateTime.Now.ToString("F") + ".";
+            r.Send(null);
+        }
+
         // ---- store operations ----------------------------------------------------------------
 
         public void Save()

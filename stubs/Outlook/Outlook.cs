@@ -17,6 +17,7 @@ namespace Microsoft.Office.Interop.Outlook
     public enum OlInspectorClose { olSave = 0, olDiscard = 1, olPromptForSave = 2 }
     public enum OlItemType { olMailItem = 0 }
     public enum OlSaveAsType { olTXT = 0, olRTF = 1, olTemplate = 2, olMSG = 3, olDoc = 4, olHTML = 5, olVCard = 6, olVCal = 7, olICal = 8, olMSGUnicode = 9, olMHTML = 10 }
+    public enum OlMarkInterval { olMarkToday = 0, olMarkTomorrow = 1, olMarkThisWeek = 2, olMarkNextWeek = 3, olMarkNoDate = 4, olMarkComplete = 5 }
     public enum OlDefaultFolders { olFolderDeletedItems = 3, olFolderOutbox = 4, olFolderSentMail = 5, olFolderInbox = 6, olFolderDrafts = 16, olFolderJunk = 23 }
 
     /// <summary>The Outlook application; <c>new Application()</c> opens the on-disk mailbox.</summary>
@@ -261,6 +262,7 @@ namespace Microsoft.Office.Interop.Outlook
         public MailItem Forward() => new MailItem(D.Reply(true));
         public dynamic Move(MAPIFolder DestFldr) => new MailItem(D.MoveTo(DestFldr.Dir));
         public dynamic Copy() => new MailItem(D.CopyTo(D.FolderDir ?? MailStore.DefaultFolder(16)));
+        public void MarkAsTask(OlMarkInterval MarkInterval) => D.MarkAsTask((int)MarkInterval);
     }
 
     public class Attachments : IEnumerable
@@ -288,6 +290,7 @@ namespace Microsoft.Office.Interop.Outlook
         public int Size => _a.Data.Length;
         public PropertyAccessor PropertyAccessor => new PropertyAccessor(_a.GetProperty, (n, v) => throw new COMException("The property is read-only here."));
         public void SaveAsFile(string Path) => _a.SaveAsFile(Path);
+        public void Delete() => _a.Owner.RemoveAttachment(_a.Entity);
     }
 
     public class PropertyAccessor

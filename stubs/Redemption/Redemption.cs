@@ -15,6 +15,7 @@ namespace Redemption
     public enum rdoAttachmentType { olByValue = 1, olByReference = 4, olEmbeddedItem = 5, olOLE = 6 }
     public enum rdoSaveAsType { olTXT = 0, olRTF = 1, olTemplate = 2, olMSG = 3, olDoc = 4, olHTML = 5, olVCard = 6, olVCal = 7, olICal = 8, olMSGUnicode = 9, olMHTML = 10, olRFC822 = 1024, olTNEF = 1025, olHTMLEmbeddedImages = 1026 }
     public enum rdoDefaultFolders { olFolderDeletedItems = 3, olFolderOutbox = 4, olFolderSentMail = 5, olFolderInbox = 6, olFolderDrafts = 16, olFolderJunk = 23 }
+    public enum rdoMarkInterval { olMarkToday = 0, olMarkTomorrow = 1, olMarkThisWeek = 2, olMarkNextWeek = 3, olMarkNoDate = 4, olMarkComplete = 5 }
     public enum rdoAccountCategory { acStore = 1, acMail = 2, acAddressBook = 3 }
 
     public static class RedemptionLoader
@@ -248,6 +249,8 @@ namespace Redemption
         public RDOMail Forward() => new RDOMail(_s, D.Reply(true));
         public RDOMail Move(RDOFolder DestFolder) => Wrap(_s, D.MoveTo(DestFolder.Dir));
         public RDOMail CopyTo(object DestFolder) => Wrap(_s, D.CopyTo(((RDOFolder)DestFolder).Dir));
+        public void MarkRead(bool SuppressReceipt) => D.MarkRead(SuppressReceipt);
+        public void MarkAsTask(rdoMarkInterval MarkInterval) => D.MarkAsTask((int)MarkInterval);
     }
 
     public class RDOMailFields
@@ -294,6 +297,7 @@ namespace Redemption
         public string AsText => System.Text.Encoding.UTF8.GetString(_a.Data);
         public RDOMail EmbeddedMsg => _a.IsEmbedded ? RDOMail.Wrap(_s, _a.Embedded) : null;
         public void SaveAsFile(string Path) => _a.SaveAsFile(Path);
+        public void Delete() => _a.Owner.RemoveAttachment(_a.Entity);
     }
 
     public class RDORecipients : IEnumerable

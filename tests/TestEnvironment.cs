@@ -22,6 +22,7 @@ namespace Tests
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+            Environment.SetEnvironmentVariable("OUTLOOK_STUB_STORE", Path.Combine(Root, "store"));
         }
 
         public static void Init()

@@ -1,0 +1,124 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CysaVik;
+using CysaVik.Classes;
+using IXDEVOProcessor;
+using IXDEVOProcessor.Classes;
+using Microsoft.Office.Interop.Outlook;
+using Redemption;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The command-line jobs, through the classes frmMain runs for them, on the mailbox stand-in.
+    /// </summary>
+    public class ProcessorTests
+    {
+        private static readonly string Store = Path.Combine(TestEnvironment.Root, "store");
+        private static readonly string Out = Path.Combine(TestEnvironment.Root, "out");
+
+        public ProcessorTests()
+        {
+            TestEnvironment.Init();
+            foreach (var dir in new[] { Store, Out })
+                if (Directory.Exists(dir))
+                    Directory.Delete(dir, true);
+            Directory.CreateDirectory(Path.Combine(Store, "Inbox"));
+            foreach (var file in new[] { Profiles.cFileName, FullyReadFolders.cFileName, EmailInfos.cFileName, CatchUpInfo.cFileName })
+                File.Delete(AppData.GetAppDataPath(file));
+            EmailInfos.Instance.Items.Clear();
+        }
+
+        private static void AddMail(string name, string subject, DateTime date, string folder = "Inbox")
+        {
+            File.WriteAllText(Path.Combine(Store, folder, name + ".eml"),
+                "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: " + subject + "\r\n" +
+                "Date: " + date.ToString("R") + "\r\nMessage-ID: <" + name + "@example.com>\r\nMIME-Version: 1.0\r\n" +
+                "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" +
+                "Please find it attached.\r\n--b1\r\nContent-Type: application/octet-stream; name=\"doc.txt\"\r\n" +
+                "Content-Disposition: attachment; filename=\"doc.txt\"\r\n\r\n" + subject + ": 100 EUR\r\n--b1--\r\n");
+        }
+
+        private static Profile SaveAttachmentsProfile(string subject)
+        {
+            var profile = new Profile { Name = subject };
+            profile.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Inbox");
+            profile.Filter.Subject = subject;
+            profile.TaskSaveAttachments.Active = true;
+            profile.TaskSaveAttachments.StorageManager.FixedPath = Out;
+            profile.TaskSaveAttachments.StorageManager.Subfolders = "<SenderName>";
+            profile.TaskSaveAttachments.StorageManager.Filename = "<Subject>_<FileName>";
+            return profile;
+        }
+
+        private static void SaveProfiles(params Profile[] list)
+        {
+            var profiles = new Profiles();
+            foreach (var profile in list)
+                profiles.Add(profile);
+            profiles.Save();
+        }
+
+        /// <summary>
+        /// frmMain's RunOnce: the watcher, then the processor on what it found.
+        /// </summary>
+        private static List<ReceivedItem> RunOnce()
+        {
+            var outlookApp = new Application();
+            RDOSession session = RedemptionLoader.new_RDOSession();
+            session.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;
+            var newItems = new Watcher(session, null, true).CheckForNewEmails(outlookApp, Watcher.InspectionScopes.Full, true);
+            session.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;
+            if (newItems.Any())
+                new Processor(outlookApp, session, session, null, newItems, true).ProcessItems();
+            return newItems;
+        }
+
+        private static string[] FilesIn(string folder) => Directory.Exists(folder)
+            ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(folder.Length + 1)).OrderBy(f => f).ToArray()
+            : new string[0];
+
+        [Fact]
+        public void RunOnceProcessesANewMailAndASecondRunProcessesNothingNew()
+        {
+            var profile = SaveAttachmentsProfile("Invoice");
+            profile.TaskSaveEmails.Active = true;
+            profile.TaskSaveEmails.FileType = TaskSaveEmails.FileTypes.olMSG;
+            profile.TaskSaveEmails.StorageManager.FixedPath = Path.Combine(Out, "mails");
+            profile.TaskSaveEmails.StorageManager.Filename = "<Subject>";
+            profile.EmailManager.MoveEmail = true;
+            profile.EmailManager.MoveDestination = "\\\\Mailbox\\Inbox\\Done";
+            profile.EmailManager.MoveNoReprocessing = true;
+            profile.AutoReplyManager.ReplyIfProcessingWasSuccessful.Active = true;
+            profile.AutoReplyManager.ReplyIfProcessingWasSuccessful.Text = "Thank you, we got it.";
+            SaveProfiles(profile, SaveAttachmentsProfile("Order"));
+            AddMail("old", "Invoice 1", new DateTime(2026, 12, 1));
+
+            // A folder seen for the first time is read in full: its mails become known, not processed.
+            Assert.Empty(RunOnce());
+            Assert.Empty(FilesIn(Out));
+
+            AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 7));
+            AddMail("hello", "Hello", new DateTime(2026, 12, 7));
+            Assert.Equal(2, RunOnce().Count);
+
+            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("mails", "Invoice 2.msg") }, FilesIn(Out));
+            Assert.Equal("Invoice 2: 100 EUR", File.ReadAllText(Path.Combine(Out, "Alice", "Invoice 2_doc.txt")));
+            // The matching mail was moved after success and answered; the other one stays unread where it was.
+            Assert.True(File.Exists(Path.Combine(Store, "Inbox", "Done", "invoice2.eml")));
+            Assert.Equal(new[] { "hello.eml", "old.eml" }, Directory.GetFiles(Path.Combine(Store, "Inbox"), "*.eml").Select(Path.GetFileName).OrderBy(f => f).ToArray());
+            var reply = Directory.GetFiles(Path.Combine(Store, "Sent Items"), "*.eml").Select(File.ReadAllText).Single();
+            Assert.Contains("Thank you, we got it.", reply);
+            Assert.Contains("To: Alice <alice@example.com>", reply);
+
+            var stored = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
+            Assert.Equal(TaskData.TaskProcessStatus.Success, stored.ProcessedItems.Single(p => p.ProfileName == "Invoice").GetProcessStatus());
+
+            Assert.Empty(RunOnce());
+            Assert.Equal(2, FilesIn(Out).Length);
+        }
+    }
+}

@@ -120,5 +120,54 @@ namespace Tests
             Assert.Empty(RunOnce());
             Assert.Equal(2, FilesIn(Out).Length);
         }
+
+        [Fact]
+        public void CatchUpProcessesOnlyTheMailsOfItsPeriod()
+        {
+            SaveProfiles(SaveAttachmentsProfile("Invoice"));
+            AddMail("early", "Invoice 1", new DateTime(2026, 11, 20));
+            AddMail("inside", "Invoice 2", new DateTime(2026, 12, 2));
+            AddMail("late", "Invoice 3", new DateTime(2026, 12, 20));
+
+            CMDEvaluator.Instance.Evaluate(new[] { "CatchUp", "From=2026-12-01", "To=2026-12-10" });
+            Assert.Equal(CMDEvaluator.ValidationResults.Valid, CMDEvaluator.Instance.ValidationResult);
+            Assert.True(CMDEvaluator.Instance.CreateCatchUpInfo());
+
+            // frmMain's CatchUp: the watcher, then the post processor.
+            var outlookApp = new Application();
+            RDOSession session = RedemptionLoader.new_RDOSession();
+            session.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;
+            new Watcher(session, null, true).CheckForNewEmails(outlookApp, Watcher.InspectionScopes.Full, true);
+            session.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;
+            new PostProcessor(outlookApp, session, session, null, true).ProcessItems();
+
+            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt") }, FilesIn(Out));
+        }
+
+        [Fact]
+        public void TheCommandLineIsValidOnlyForAKnownTaskWithKnownArguments()
+        {
+            var evaluator = CMDEvaluator.Instance;
+            evaluator.Evaluate(new string[0]);
+            Assert.Equal(CMDEvaluator.ValidationResults.NoArguments, evaluator.ValidationResult);
+            evaluator.Evaluate(new[] { "runonce" });
+            Assert.Equal(CMDEvaluator.Tasks.RunOnce, evaluator.Task);
+            Assert.False(evaluator.CreateCatchUpInfo());
+            foreach (var args in new[] { new[] { "Process" }, new[] { "RunOnce", "x" }, new[] { "CatchUp", "Profiles=1,a" },
+                                         new[] { "CatchUp", "From=12/01/2026" }, new[] { "CatchUp", "From=2026-12-10", "To=2026-12-01" } })
+            {
+                evaluator.Evaluate(args);
+                Assert.Equal(CMDEvaluator.ValidationResults.Invalid, evaluator.ValidationResult);
+            }
+
+            // Without profile ids every profile is caught up.
+            SaveProfiles(SaveAttachmentsProfile("A"), SaveAttachmentsProfile("B"));
+            evaluator.Evaluate(new[] { "CatchUp", "SendNotifications" });
+            Assert.True(evaluator.CreateCatchUpInfo());
+            var info = CatchUpInfo.Load();
+            Assert.Equal(2, info.ProfileIDs.Count);
+            Assert.True(info.SendNotifications);
+            Assert.False(info.LimitPeriod);
+        }
     }
 }

@@ -130,7 +130,7 @@ namespace IXDEVOProcessor.Classes
                             // Cancellation from the other process is ignored in test mode, but
                             // shutdown always stops the loop. The check runs before each message,
                             // so a message that has already started is finished.
-                            if (_processData.IPCData.CancelPostProcessing && !_processData.TestMode || _processData.IsShuttingDown)
+                            if (!_processData.TestMode && _processData.IPCData.CancelPostProcessing || _processData.IsShuttingDown)
                             {
                                 return;
                             }

@@ -94,7 +94,17 @@ namespace Tests
             profile.EmailManager.MoveNoReprocessing = true;
             profile.AutoReplyManager.ReplyIfProcessingWasSuccessful.Active = true;
             profile.AutoReplyManager.ReplyIfProcessingWasSuccessful.Text = "Thank you, we got it.";
-            SaveProfiles(profile, SaveAttachmentsProfile("Order"));
+            var pdfAndPrint = new Profile { Name = "Invoice PDF" };
+            pdfAndPrint.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Inbox");
+            pdfAndPrint.Filter.Subject = "Invoice";
+            pdfAndPrint.TaskSaveEmails.Active = true;
+            pdfAndPrint.TaskSaveEmails.FileType = TaskSaveEmails.FileTypes.olPdf;
+            pdfAndPrint.TaskSaveEmails.StorageManager.FixedPath = Path.Combine(Out, "mails");
+            pdfAndPrint.TaskSaveEmails.StorageManager.Filename = "<Subject>";
+            pdfAndPrint.TaskPrint.Active = true;
+            pdfAndPrint.TaskPrint.PrintMessage = true;
+            pdfAndPrint.TaskPrint.MessagePrintSettings.PrinterName = "PDF";
+            SaveProfiles(profile, pdfAndPrint, SaveAttachmentsProfile("Order"));
             AddMail("old", "Invoice 1", new DateTime(2026, 12, 1));
 
             // A folder seen for the first time is read in full: its mails become known, not processed.
@@ -105,7 +115,8 @@ namespace Tests
             AddMail("hello", "Hello", new DateTime(2026, 12, 7));
             Assert.Equal(2, RunOnce().Count);
 
-            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("mails", "Invoice 2.msg") }, FilesIn(Out));
+            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("mails", "Invoice 2.msg"), Path.Combine("mails", "Invoice 2.pdf") }, FilesIn(Out));
+            Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Out, "mails", "Invoice 2.pdf")));
             Assert.Equal("Invoice 2: 100 EUR", File.ReadAllText(Path.Combine(Out, "Alice", "Invoice 2_doc.txt")));
             // The matching mail was moved after success and answered; the other one stays unread where it was.
             Assert.True(File.Exists(Path.Combine(Store, "Inbox", "Done", "invoice2.eml")));
@@ -116,9 +127,12 @@ namespace Tests
 
             var stored = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
             Assert.Equal(TaskData.TaskProcessStatus.Success, stored.ProcessedItems.Single(p => p.ProfileName == "Invoice").GetProcessStatus());
+            var printed = stored.ProcessedItems.Single(p => p.ProfileName == "Invoice PDF").DataListPrint.Single();
+            Assert.Equal(TaskData.TaskProcessStatus.Success, printed.ProcessStatus);
+            Assert.Equal("PDF", printed.PrinterName);
 
             Assert.Empty(RunOnce());
-            Assert.Equal(2, FilesIn(Out).Length);
+            Assert.Equal(3, FilesIn(Out).Length);
         }
 
         [Fact]

@@ -183,5 +183,38 @@ namespace Tests
             Assert.True(info.SendNotifications);
             Assert.False(info.LimitPeriod);
         }
+
+        [Fact]
+        public void ExistingFilesAreNumberedOrKeptAndAnErrorIsNotified()
+        {
+            var numbered = SaveAttachmentsProfile("Invoice");
+            numbered.TaskSaveAttachments.StorageManager.Subfolders = "numbered";
+            numbered.TaskSaveAttachments.StorageManager.Filename = "<FileName>";
+            var kept = SaveAttachmentsProfile("Invoice");
+            kept.TaskSaveAttachments.StorageManager.Subfolders = "kept";
+            kept.TaskSaveAttachments.StorageManager.Filename = "<FileName>";
+            kept.TaskSaveAttachments.StorageManager.ExistsOption = StorageManager.FileExistsOption.Cancel;
+            // A file where its folder should be makes saving fail.
+            var failing = SaveAttachmentsProfile("Invoice");
+            failing.TaskSaveAttachments.StorageManager.FixedPath = Path.Combine(Out, "blocked");
+            failing.Notification.NotifyOnError = true;
+            failing.Notification.RecipientsOnError = "admin@example.com";
+            SaveProfiles(numbered, kept, failing);
+            Directory.CreateDirectory(Out);
+            File.WriteAllText(Path.Combine(Out, "blocked"), "");
+            RunOnce();
+
+            AddMail("invoice1", "Invoice 1", new DateTime(2026, 12, 7));
+            AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 8));
+            RunOnce();
+
+            Assert.Equal(new[] { "doc(1).txt", "doc.txt" }, FilesIn(Path.Combine(Out, "numbered")).Select(Path.GetFileName).ToArray());
+            Assert.Equal("Invoice 1: 100 EUR", File.ReadAllText(Path.Combine(Out, "kept", "doc.txt")));
+            var second = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
+            Assert.Equal(TaskData.TaskProcessStatus.NotOverwritten, second.ProcessedItems.Single(p => p.ProfileId == 2).DataListSaveAttachments.Single().ProcessStatus);
+            Assert.Equal(TaskData.TaskProcessStatus.Error, second.ProcessedItems.Single(p => p.ProfileId == 3).GetProcessStatus());
+            var notifications = Directory.GetFiles(Path.Combine(Store, "Sent Items"), "*.eml").Select(File.ReadAllText).ToList();
+            Assert.Equal(2, notifications.Count(n => n.Contains("admin@example.com")));
+        }
     }
 }

@@ -216,5 +216,39 @@ namespace Tests
             var notifications = Directory.GetFiles(Path.Combine(Store, "Sent Items"), "*.eml").Select(File.ReadAllText).ToList();
             Assert.Equal(2, notifications.Count(n => n.Contains("admin@example.com")));
         }
+
+        [Fact]
+        public void OnlyTheZipEntriesThatPassTheFilterAreExtracted()
+        {
+            var profile = SaveAttachmentsProfile("Invoice");
+            profile.TaskSaveAttachments.StorageManager.Subfolders = "";
+            profile.TaskSaveAttachments.StorageManager.Filename = "<FileName>";
+            profile.TaskSaveAttachments.ZipManager.UnpackZipArchives = true;
+            profile.TaskSaveAttachments.ZipManager.FilterForFilename = "invoice";
+            SaveProfiles(profile);
+            RunOnce();
+
+            byte[] zip;
+            using (var stream = new MemoryStream())
+            {
+                using (var archive = new Ionic.Zip.ZipFile())
+                {
+                    archive.AddEntry("invoice.txt", "Invoice 5: 100 EUR");
+                    archive.AddEntry("notes.txt", "not wanted");
+                    archive.Save(stream);
+                }
+                zip = stream.ToArray();
+            }
+            File.WriteAllText(Path.Combine(Store, "Inbox", "zipped.eml"),
+                "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: Invoice 5\r\nDate: Mon, 7 Dec 2026 09:30:00 +0000\r\n" +
+                "Message-ID: <zipped@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +
+                "--b1\r\nContent-Type: text/plain\r\n\r\nAttached.\r\n--b1\r\nContent-Type: application/zip; name=\"docs.zip\"\r\n" +
+                "Content-Disposition: attachment; filename=\"docs.zip\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" +
+                Convert.ToBase64String(zip, Base64FormattingOptions.InsertLineBreaks) + "\r\n--b1--\r\n");
+            RunOnce();
+
+            Assert.Equal(new[] { "invoice.txt" }, FilesIn(Out).Select(Path.GetFileName).ToArray());
+            Assert.Equal("Invoice 5: 100 EUR", File.ReadAllText(Directory.GetFiles(Out, "invoice.txt", SearchOption.AllDirectories).Single()));
+        }
     }
 }

@@ -30,6 +30,7 @@ namespace Tests
             foreach (var file in new[] { Profiles.cFileName, FullyReadFolders.cFileName, EmailInfos.cFileName, CatchUpInfo.cFileName })
                 File.Delete(AppData.GetAppDataPath(file));
             EmailInfos.Instance.Items.Clear();
+            Options.Instance.Outlook.UseRedemption = false;
         }
 
         private static void AddMail(string name, string subject, DateTime date, string folder = "Inbox")
@@ -81,9 +82,12 @@ namespace Tests
             ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(folder.Length + 1)).OrderBy(f => f).ToArray()
             : new string[0];
 
-        [Fact]
-        public void RunOnceProcessesANewMailAndASecondRunProcessesNothingNew()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void RunOnceProcessesANewMailAndASecondRunProcessesNothingNew(bool useRedemption)
         {
+            Options.Instance.Outlook.UseRedemption = useRedemption;
             var profile = SaveAttachmentsProfile("Invoice");
             profile.TaskSaveEmails.Active = true;
             profile.TaskSaveEmails.FileType = TaskSaveEmails.FileTypes.olMSG;
@@ -133,6 +137,7 @@ namespace Tests
 
             Assert.Empty(RunOnce());
             Assert.Equal(3, FilesIn(Out).Length);
+            Options.Instance.Outlook.UseRedemption = false;
         }
 
         [Fact]

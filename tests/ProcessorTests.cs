@@ -114,6 +114,9 @@ namespace Tests
             // A folder seen for the first time is read in full: its mails become known, not processed.
             Assert.Empty(RunOnce());
             Assert.Empty(FilesIn(Out));
+            // The next run is a new process: the known mails come from EmailInfos.json.
+            new Serializer(AppData.GetAppDataPath(EmailInfos.cFileName)).Load(out EmailInfos stored);
+            EmailInfos.Instance.Items = stored?.Items ?? new Dictionary<int, EmailInfo>();
 
             AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 7));
             AddMail("hello", "Hello", new DateTime(2026, 12, 7));
@@ -129,9 +132,9 @@ namespace Tests
             Assert.Contains("Thank you, we got it.", reply);
             Assert.Contains("To: Alice <alice@example.com>", reply);
 
-            var stored = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
-            Assert.Equal(TaskData.TaskProcessStatus.Success, stored.ProcessedItems.Single(p => p.ProfileName == "Invoice").GetProcessStatus());
-            var printed = stored.ProcessedItems.Single(p => p.ProfileName == "Invoice PDF").DataListPrint.Single();
+            var processed = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
+            Assert.Equal(TaskData.TaskProcessStatus.Success, processed.ProcessedItems.Single(p => p.ProfileName == "Invoice").GetProcessStatus());
+            var printed = processed.ProcessedItems.Single(p => p.ProfileName == "Invoice PDF").DataListPrint.Single();
             Assert.Equal(TaskData.TaskProcessStatus.Success, printed.ProcessStatus);
             Assert.Equal("PDF", printed.PrinterName);
 

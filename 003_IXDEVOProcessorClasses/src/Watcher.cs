@@ -140,8 +140,8 @@ namespace IXDEVOProcessor.Classes {
 							: GetReceivedItemsO(nameSpace, folderPath, inspectionScope);
 
 						// For a first-seen folder, messages are stored as legacy entries and none
-						// are returned. The folder is saved as fully read right away, so a later
-						// failure does not repeat this step.
+						// are returned. The entries are written, then the folder is saved as fully
+						// read right away, so a later failure does not repeat this step.
 						if (!_fullyReadFolders.Items.Contains(folderPath)) {
 							foreach (ReceivedItem item in profilefoundItems) {
 								if (!ContainsMail(item)) {
@@ -155,6 +155,7 @@ namespace IXDEVOProcessor.Classes {
 									EmailInfos.Instance.AddOrUpdate(emailInfo);
 								}
 							}
+							EmailInfos.Instance.ExportChangedOrNewItems();
 							_fullyReadFolders.Items.Add(folderPath);
 							_fullyReadFolders.Save();
 						} else {

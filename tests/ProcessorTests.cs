@@ -33,14 +33,45 @@ namespace Tests
             Options.Instance.Outlook.UseRedemption = false;
         }
 
-        private static void AddMail(string name, string subject, DateTime date, string folder = "Inbox")
+        private static void AddMail(string name, string subject, DateTime date, string folder = "Inbox", string extraPart = "")
         {
             File.WriteAllText(Path.Combine(Store, folder, name + ".eml"),
                 "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: " + subject + "\r\n" +
                 "Date: " + date.ToString("R") + "\r\nMessage-ID: <" + name + "@example.com>\r\nMIME-Version: 1.0\r\n" +
                 "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" +
                 "Please find it attached.\r\n--b1\r\nContent-Type: application/octet-stream; name=\"doc.txt\"\r\n" +
-                "Content-Disposition: attachment; filename=\"doc.txt\"\r\n\r\n" + subject + ": 100 EUR\r\n--b1--\r\n");
+                "Content-Disposition: attachment; filename=\"doc.txt\"\r\n\r\n" + subject + ": 100 EUR\r\n" + extraPart + "--b1--\r\n");
+        }
+
+        /// <summary>A MIME part that attaches the file, base64 encoded.</summary>
+        private static string AttachmentPart(string fileName, byte[] content) =>
+            "--b1\r\nContent-Type: application/octet-stream; name=\"" + fileName + "\"\r\nContent-Disposition: attachment; filename=\"" + fileName +
+            "\"\r\nContent-Transfer-Encoding: base64\r\n\r\n" + Convert.ToBase64String(content, Base64FormattingOptions.InsertLineBreaks) + "\r\n";
+
+        /// <summary>A ZIP archive of the entries, given as name, content, name, content, ...</summary>
+        private static byte[] Zip(params string[] entries)
+        {
+            using (var stream = new MemoryStream())
+            {
+                using (var archive = new Ionic.Zip.ZipFile())
+                {
+                    for (var i = 0; i < entries.Length; i += 2)
+                        archive.AddEntry(entries[i], entries[i + 1]);
+                    archive.Save(stream);
+                }
+                return stream.ToArray();
+            }
+        }
+
+        private static readonly string PrintedDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+
+        /// <summary>The number of print jobs the printer "PDF" has written (CUPS-PDF: ~/PDF), once it stops growing.</summary>
+        private static int PrintedCount(int atLeast)
+        {
+            Func<int> count = () => Directory.Exists(PrintedDir) ? Directory.GetFiles(PrintedDir, "*.pdf").Length : 0;
+            for (var i = 0; i < 60 && count() < atLeast; i++)
+                System.Threading.Thread.Sleep(500);
+            return count();
         }
 
         private static Profile SaveAttachmentsProfile(string subject)
@@ -108,6 +139,8 @@ namespace Tests
             pdfAndPrint.TaskPrint.Active = true;
             pdfAndPrint.TaskPrint.PrintMessage = true;
             pdfAndPrint.TaskPrint.MessagePrintSettings.PrinterName = "PDF";
+            pdfAndPrint.TaskPrint.PrintAttachments = true;
+            pdfAndPrint.TaskPrint.AttachmentPrintSettings.PrinterName = "PDF";
             SaveProfiles(profile, pdfAndPrint, SaveAttachmentsProfile("Order"));
             AddMail("old", "Invoice 1", new DateTime(2026, 12, 1));
 
@@ -118,11 +151,13 @@ namespace Tests
             new Serializer(AppData.GetAppDataPath(EmailInfos.cFileName)).Load(out EmailInfos stored);
             EmailInfos.Instance.Items = stored?.Items ?? new Dictionary<int, EmailInfo>();
 
-            AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 7));
+            var sheet = Zip("xl/worksheets/sheet1.xml", "<worksheet><sheetData><row><c t=\"inlineStr\"><is><t>Total</t></is></c><c><v>100</v></c></row></sheetData></worksheet>");
+            AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 7), "Inbox", AttachmentPart("sheet.xlsx", sheet));
             AddMail("hello", "Hello", new DateTime(2026, 12, 7));
+            var printedBefore = PrintedCount(0);
             Assert.Equal(2, RunOnce().Count);
 
-            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("mails", "Invoice 2.msg"), Path.Combine("mails", "Invoice 2.pdf") }, FilesIn(Out));
+            Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("Alice", "Invoice 2_sheet.xlsx"), Path.Combine("mails", "Invoice 2.msg"), Path.Combine("mails", "Invoice 2.pdf") }, FilesIn(Out));
             Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(Out, "mails", "Invoice 2.pdf")));
             Assert.Equal("Invoice 2: 100 EUR", File.ReadAllText(Path.Combine(Out, "Alice", "Invoice 2_doc.txt")));
             // The matching mail was moved after success and answered; the other one stays unread where it was.
@@ -134,12 +169,16 @@ namespace Tests
 
             var processed = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");
             Assert.Equal(TaskData.TaskProcessStatus.Success, processed.ProcessedItems.Single(p => p.ProfileName == "Invoice").GetProcessStatus());
-            var printed = processed.ProcessedItems.Single(p => p.ProfileName == "Invoice PDF").DataListPrint.Single();
-            Assert.Equal(TaskData.TaskProcessStatus.Success, printed.ProcessStatus);
-            Assert.Equal("PDF", printed.PrinterName);
+            var printed = processed.ProcessedItems.Single(p => p.ProfileName == "Invoice PDF").DataListPrint;
+            Assert.Equal(3, printed.Count);
+            Assert.All(printed, p => Assert.Equal(TaskData.TaskProcessStatus.Success, p.ProcessStatus));
+            Assert.All(printed, p => Assert.Equal("PDF", p.PrinterName));
+            Assert.Empty(printed.Single(p => p.AttachmentFileName == "sheet.xlsx").ErrorMessage);
+            // The message, doc.txt and sheet.xlsx each reached the printer.
+            Assert.Equal(printedBefore + 3, PrintedCount(printedBefore + 3));
 
             Assert.Empty(RunOnce());
-            Assert.Equal(3, FilesIn(Out).Length);
+            Assert.Equal(4, FilesIn(Out).Length);
             Options.Instance.Outlook.UseRedemption = false;
         }
 
@@ -236,17 +275,7 @@ namespace Tests
             SaveProfiles(profile);
             RunOnce();
 
-            byte[] zip;
-            using (var stream = new MemoryStream())
-            {
-                using (var archive = new Ionic.Zip.ZipFile())
-                {
-                    archive.AddEntry("invoice.txt", "Invoice 5: 100 EUR");
-                    archive.AddEntry("notes.txt", "not wanted");
-                    archive.Save(stream);
-                }
-                zip = stream.ToArray();
-            }
+            byte[] zip = Zip("invoice.txt", "Invoice 5: 100 EUR", "notes.txt", "not wanted");
             File.WriteAllText(Path.Combine(Store, "Inbox", "zipped.eml"),
                 "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: Invoice 5\r\nDate: Mon, 7 Dec 2026 09:30:00 +0000\r\n" +
                 "Message-ID: <zipped@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +

@@ -540,7 +540,7 @@ namespace CysaVik
 
             try
             {
-                Type type = Type.GetTypeFromProgID("PowerPoint.Application");
+                Type type = typeof(Microsoft.Office.Interop.PowerPoint.Application);
                 if (type == null)
                 {
                     return;
@@ -607,7 +607,7 @@ namespace CysaVik
 
             try
             {
-                Type type = Type.GetTypeFromProgID("Excel.Application");
+                Type type = typeof(Microsoft.Office.Interop.Excel.Application);
                 if (type == null)
                 {
                     return;
@@ -671,7 +671,7 @@ namespace CysaVik
                     doc.Close();
                 }
                 excel.Quit();
-                if (excel != null)
+                if (excel != null && Marshal.IsComObject(excel))
                 {
                     Marshal.FinalReleaseComObject(excel);
                 }

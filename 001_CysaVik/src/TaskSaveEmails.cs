@@ -121,9 +121,9 @@ namespace CysaVik
             Type wordInstalled = null;
             try
             {
-                // GetTypeFromProgID returns null when the ProgID is not registered. In that case,
-                // or on an exception, which is logged, PDF is removed from the list.
-                wordInstalled = Type.GetTypeFromProgID("Word.Application");
+                // Without Word's type, or on an exception, which is logged, PDF is removed from
+                // the list.
+                wordInstalled = typeof(Microsoft.Office.Interop.Word.Application);
             }
             catch (Exception ex)
             {

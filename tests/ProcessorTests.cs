@@ -272,6 +272,11 @@ namespace Tests
             profile.TaskSaveAttachments.StorageManager.Filename = "<FileName>";
             profile.TaskSaveAttachments.ZipManager.UnpackZipArchives = true;
             profile.TaskSaveAttachments.ZipManager.FilterForFilename = "invoice";
+            // The mail saved after the extraction is named after the mail, not after the last entry.
+            profile.TaskSaveEmails.Active = true;
+            profile.TaskSaveEmails.FileType = TaskSaveEmails.FileTypes.olMSG;
+            profile.TaskSaveEmails.StorageManager.FixedPath = Path.Combine(Out, "mails");
+            profile.TaskSaveEmails.StorageManager.Filename = "<Subject>";
             SaveProfiles(profile);
             RunOnce();
 
@@ -284,7 +289,8 @@ namespace Tests
                 Convert.ToBase64String(zip, Base64FormattingOptions.InsertLineBreaks) + "\r\n--b1--\r\n");
             RunOnce();
 
-            Assert.Equal(new[] { "invoice.txt" }, FilesIn(Out).Select(Path.GetFileName).ToArray());
+            Assert.Equal(new[] { "invoice.txt" }, FilesIn(Out).Where(f => !f.StartsWith("mails")).Select(Path.GetFileName).ToArray());
+            Assert.Equal(new[] { "Invoice 5.msg" }, FilesIn(Path.Combine(Out, "mails")));
             Assert.Equal("Invoice 5: 100 EUR", File.ReadAllText(Directory.GetFiles(Out, "invoice.txt", SearchOption.AllDirectories).Single()));
         }
     }

@@ -23,8 +23,10 @@ namespace IXDEVOProcessor.Classes
             EmailAttachmentSetsRDO emailAttachmentSetsRDO
         ) {
             // taskObjects is shared across every message and profile, so its fields are set again
-            // each time and cleared at the end.
+            // each time and cleared at the end. A ZIP entry left by the attachment task is cleared
+            // so that the mail is not named after it.
             taskObjects.TaskType = CysaVik.Task.Types.SaveEmail;
+            taskObjects.ZipEntry = null;
 
             if (emailAttachmentSetsO != null) {
                 foreach (var item in emailAttachmentSetsO.Items) {

@@ -125,6 +125,7 @@ namespace Tests
             Assert.False(new Filter { Subject = "invoice<AND>order" }.IsValidMail(emailInfo));
             Assert.False(new Filter { RecipientAddress = "carol@" }.IsValidMail(emailInfo));
             Assert.False(new Filter { EmailPath = "Archive" }.IsValidMail(emailInfo));
+            Assert.False(new Filter { Subject = " Invoice ", EvaluateLeadingAndTrailingSpaces = true }.IsValidMail(emailInfo));
             var byCount = new Filter();
             byCount.AttachmentCount.Operator = AttachmentCountFilter.ComparisonOperators.GreaterThan;
             byCount.AttachmentCount.Value1 = 1;

@@ -19,9 +19,8 @@ namespace CysaVik
             DoesNotContain
         }
         /// <summary>
-        /// When true, the whole filter is trimmed once and each term keeps its spaces, so " x "
-        /// only matches a value with those spaces around x. When false, each term is trimmed on its
-        /// own.
+        /// When true, the filter and each term keep their spaces, so " x " only matches a value
+        /// with those spaces around x. When false, the filter and each term are trimmed.
         /// </summary>
         public bool EvaluateLeadingAndTrailingSpaces { get; set; }
 
@@ -380,7 +379,7 @@ namespace CysaVik
         /// </summary>
         public static bool IsValidProperty(string filterText, string propertyValue, ComparisonOperators comparisonOperator, bool evaluateLeadingAndTrailingSpaces)
         {
-            if (evaluateLeadingAndTrailingSpaces)
+            if (!evaluateLeadingAndTrailingSpaces)
                 filterText = filterText.Trim();
             if (filterText == "")
                 return true;

@@ -141,12 +141,19 @@ namespace Tests
             pdfAndPrint.TaskPrint.MessagePrintSettings.PrinterName = "PDF";
             pdfAndPrint.TaskPrint.PrintAttachments = true;
             pdfAndPrint.TaskPrint.AttachmentPrintSettings.PrinterName = "PDF";
-            SaveProfiles(profile, pdfAndPrint, SaveAttachmentsProfile("Order"));
+            var archive = new Profile { Name = "Yearly" };
+            archive.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Archive");
+            archive.FolderManager.IncludingSubFolders = true;
+            SaveProfiles(profile, pdfAndPrint, SaveAttachmentsProfile("Order"), archive);
             AddMail("old", "Invoice 1", new DateTime(2026, 12, 1));
+            Directory.CreateDirectory(Path.Combine(Store, "Inbox", "Sub"));
+            Directory.CreateDirectory(Path.Combine(Store, "Archive", "2026"));
 
             // A folder seen for the first time is read in full: its mails become known, not processed.
             Assert.Empty(RunOnce());
             Assert.Empty(FilesIn(Out));
+            // Only the profile that asks for subfolders has them watched.
+            Assert.Equal(new[] { "\\\\Mailbox\\Archive", "\\\\Mailbox\\Archive\\2026", "\\\\Mailbox\\Inbox" }, FullyReadFolders.Load().Items.OrderBy(f => f).ToArray());
             // The next run is a new process: the known mails come from EmailInfos.json.
             new Serializer(AppData.GetAppDataPath(EmailInfos.cFileName)).Load(out EmailInfos stored);
             EmailInfos.Instance.Items = stored?.Items ?? new Dictionary<int, EmailInfo>();

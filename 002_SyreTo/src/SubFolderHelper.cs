@@ -13,7 +13,8 @@ namespace CysaVik
     public static class SubFolderHelper
     {
         /// <summary>
-        /// Checked folders have had their children read; NotCheckedYet folders still need it.
+        /// Checked folders have had their children read, or need not; NotCheckedYet folders still
+        /// need it.
         /// </summary>
         public enum SubfolderCheckStates
         {
@@ -42,7 +43,7 @@ namespace CysaVik
                     {
                         var readSubFolders = profile.FolderManager.IncludingSubFolders;
 
-                        SubfolderCheckStates subfolderCheckStateCheck = SubfolderCheckStates.NotCheckedYet;
+                        SubfolderCheckStates subfolderCheckStateCheck = readSubFolders ? SubfolderCheckStates.NotCheckedYet : SubfolderCheckStates.Checked;
                         AddFolder(nameSpace, folderPathDict, path, readSubFolders, subfolderCheckStateCheck);
 
                         if (counter++ % 10 == 0)
@@ -192,7 +193,7 @@ namespace CysaVik
                     {
                         var readSubFolders = profile.FolderManager.IncludingSubFolders;
 
-                        var subfolderCheckStateCheck = SubfolderCheckStates.NotCheckedYet;
+                        var subfolderCheckStateCheck = readSubFolders ? SubfolderCheckStates.NotCheckedYet : SubfolderCheckStates.Checked;
                         AddFolderRDO(session, folderPathDict, folderPathWithEntitiesDict, path, readSubFolders, subfolderCheckStateCheck);
 
                         if (counter++ % 10 == 0)

@@ -131,13 +131,13 @@ namespace SyreTo
                 PropertyReader reader = new PropertyReader();
 
                 // remove blanks at begin and end
-                subFolders = subFolders.Trim();
+                testSubfolderPath = testSubfolderPath.Trim();
 
                 // Plain tags without an index are replaced first, so the loop below only has to
                 // find the indexed form "<Prop{a,b}>".
                 foreach (PropertyReader.EmailProperty prop in Enum.GetValues(typeof(PropertyReader.EmailProperty)))
                 {
-                    testSubfolderPath = testSubfolderPath.Replace("<" + prop.ToString() + ">", reader.GetPropertyValue(wrapper, prop, null));
+                    testSubfolderPath = testSubfolderPath.Replace("<" + prop.ToString() + ">", EnsureCleanedUpSubject(prop, reader.GetPropertyValue(wrapper, prop, null)));
                 }
 
                 // get right slimmed treated strings (finds only index based regex matches; other properties have been treated yet)
@@ -211,7 +211,7 @@ namespace SyreTo
             if (!string.IsNullOrEmpty(fileName))
             {
                 // remove blanks at begin and end
-                fileName = fileName.Trim();
+                testFilename = testFilename.Trim();
 
                 // new tags have indexes
                 foreach (PropertyReader.EmailProperty prop in Enum.GetValues(typeof(PropertyReader.EmailProperty)))
@@ -310,12 +310,12 @@ namespace SyreTo
             PropertyReader reader = new PropertyReader();
 
             // remove blanks at begin and end
-            Subfolders = Subfolders.Trim();
+            subdirectoryPath = subdirectoryPath.Trim();
 
             // new tags have indexes
             foreach (PropertyReader.EmailProperty prop in Enum.GetValues(typeof(PropertyReader.EmailProperty)))
             {
-                subdirectoryPath = subdirectoryPath.Replace("<" + prop.ToString() + ">", reader.GetPropertyValue(wrapper, prop, null));
+                subdirectoryPath = subdirectoryPath.Replace("<" + prop.ToString() + ">", EnsureCleanedUpSubject(prop, reader.GetPropertyValue(wrapper, prop, null)));
             }
 
             // get right slimmed treated strings (finds only index based regex matches; other properties have been treated yet)
@@ -353,7 +353,7 @@ namespace SyreTo
             if (!string.IsNullOrEmpty(Filename))
             {
                 // remove blanks at begin and end
-                Filename = Filename.Trim();
+                filename = filename.Trim();
 
                 // new tags have indexes
                 foreach (PropertyReader.EmailProperty prop in Enum.GetValues(typeof(PropertyReader.EmailProperty)))

@@ -287,25 +287,31 @@ namespace SyreTo
                             // into the target, so the target is opened only once the data is
                             // complete.
                             string tempPath = Path.GetTempFileName();
-                            if (taskObjects.EMailRDO != null)
-                            {
-                                taskObjects.AttachmentRDO.SaveAsFile(tempPath);
-                            }
-                            else
-                            {
-                                taskObjects.Attachment.SaveAsFile(tempPath);
-                            }
-                            var data = File.ReadAllBytes(tempPath);
-                            using (var fs = new FileStream(taskData.FullPath, FileMode.Create))
-                            {
-                                fs.Write(data, 0, data.Length);
-                                fs.Flush(true);
-                            }
                             try
                             {
-                                File.Delete(tempPath);
+                                if (taskObjects.EMailRDO != null)
+                                {
+                                    taskObjects.AttachmentRDO.SaveAsFile(tempPath);
+                                }
+                                else
+                                {
+                                    taskObjects.Attachment.SaveAsFile(tempPath);
+                                }
+                                var data = File.ReadAllBytes(tempPath);
+                                using (var fs = new FileStream(taskData.FullPath, FileMode.Create))
+                                {
+                                    fs.Write(data, 0, data.Length);
+                                    fs.Flush(true);
+                                }
                             }
-                            catch { }
+                            finally
+                            {
+                                try
+                                {
+                                    File.Delete(tempPath);
+                                }
+                                catch { }
+                            }
                         }
                     }
                     // Success is judged only by the target file existing, not by any status set
@@ -845,6 +851,11 @@ namespace SyreTo
                                 ErrorLog.Instance.Add(new ErrorLogItem(e));
                             }
                         }
+                        try
+                        {
+                            File.Delete(tempHTMLFilePath);
+                        }
+                        catch { }
                     }
                     catch (Exception e)
                     {
@@ -865,7 +876,7 @@ namespace SyreTo
         {
             try
             {
-                string tempFile = Path.GetTempFileName() + ".msg";
+                string tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msg");
                 // For an encrypted mail, the retained types keep the message as it is. Plain MSG
                 // types are decrypted through a temporary MSG, and the decrypted copy is saved
                 // with the requested type.
@@ -891,7 +902,7 @@ namespace SyreTo
                         Redemption.RDOMail originalMessageWithoutEncryption = sourceEMessage.GetDecryptedMessage();
                         sourceEMessage.Delete();
                         try { File.Delete(tempFile); } catch { }
-                        tempFile = Path.GetTempFileName() + ".msg";
+                        tempFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".msg");
                         originalMessageWithoutEncryption.SaveAs(tempFile, (Redemption.rdoSaveAsType)fileType);
                         originalMessageWithoutEncryption.Delete();
                     }

@@ -700,29 +700,30 @@ namespace SyreTo
 
             document.PrintPage += delegate (object sender, PrintPageEventArgs args)
             {
-                // The image is loaded again each time this handler runs and is never disposed, so
-                // the file stays locked while the object is alive.
-                Image img = Image.FromFile(path);
-
-                // The hard margin is subtracted four times, not twice. For example, a page 827
-                // wide with HardMarginX 20 leaves 747.
-                int printWidth = args.PageSettings.PaperSize.Width - (int)(args.PageSettings.HardMarginX * 4);
-                int printHeight = args.PageSettings.PaperSize.Height - (int)(args.PageSettings.HardMarginY * 4);
-
-                if ((img.Width <= printWidth) && (img.Height <= printHeight))
+                // The image is loaded again each time this handler runs and is disposed at its
+                // end, so the file is released after each page.
+                using (Image img = Image.FromFile(path))
                 {
-                    args.Graphics.DrawImage(img, new Rectangle((int)args.PageSettings.HardMarginX, (int)args.PageSettings.HardMarginY, img.Width, img.Height));
+                    // The hard margin is subtracted four times, not twice. For example, a page 827
+                    // wide with HardMarginX 20 leaves 747.
+                    int printWidth = args.PageSettings.PaperSize.Width - (int)(args.PageSettings.HardMarginX * 4);
+                    int printHeight = args.PageSettings.PaperSize.Height - (int)(args.PageSettings.HardMarginY * 4);
+
+                    if ((img.Width <= printWidth) && (img.Height <= printHeight))
+                    {
+                        args.Graphics.DrawImage(img, new Rectangle((int)args.PageSettings.HardMarginX, (int)args.PageSettings.HardMarginY, img.Width, img.Height));
+                        return;
+                    }
+
+                    // Changing Landscape inside PrintPage affects only later pages. The rectangle
+                    // below still uses the current paper size.
+                    args.PageSettings.Landscape = img.Width > img.Height;
+
+                    var rectPrint = new Rectangle((int)args.PageSettings.HardMarginX, (int)args.PageSettings.HardMarginY, args.PageSettings.PaperSize.Width - (int)(args.PageSettings.HardMarginX * 4), args.PageSettings.PaperSize.Height - (int)(args.PageSettings.HardMarginY * 4));
+                    // Stretching to the rectangle does not keep the aspect ratio.
+                    args.Graphics.DrawImage(img, rectPrint);
                     return;
                 }
-
-                // Changing Landscape inside PrintPage affects only later pages. The rectangle
-                // below still uses the current paper size.
-                args.PageSettings.Landscape = img.Width > img.Height;
-
-                var rectPrint = new Rectangle((int)args.PageSettings.HardMarginX, (int)args.PageSettings.HardMarginY, args.PageSettings.PaperSize.Width - (int)(args.PageSettings.HardMarginX * 4), args.PageSettings.PaperSize.Height - (int)(args.PageSettings.HardMarginY * 4));
-                // Stretching to the rectangle does not keep the aspect ratio.
-                args.Graphics.DrawImage(img, rectPrint);
-                return;
             };
 
             document.Print();

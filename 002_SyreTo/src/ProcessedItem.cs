@@ -390,7 +390,9 @@ namespace SyreTo
             string status = "";
             if (DataListPrint.Any(i => i.Type == TaskDataPrint.Types.Message))
             {
-                status += Subject;
+                // An empty subject still takes its line, so the values below stay beside their
+                // captions.
+                status += string.IsNullOrEmpty(Subject) ? " " : Subject;
             }
 
             foreach (TaskDataPrint task in DataListPrint.Where(t => t.Type == TaskDataPrint.Types.Attachment))

@@ -144,7 +144,16 @@ namespace Tests
             var archive = new Profile { Name = "Yearly" };
             archive.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Archive");
             archive.FolderManager.IncludingSubFolders = true;
-            SaveProfiles(profile, pdfAndPrint, SaveAttachmentsProfile("Order"), archive);
+            var pages = new Profile { Name = "Invoice pages" };
+            pages.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Inbox");
+            pages.Filter.Subject = "Invoice";
+            pages.TaskPrint.Active = pages.TaskPrint.PrintMessage = pages.TaskPrint.PrintAttachments = true;
+            foreach (var settings in new[] { pages.TaskPrint.MessagePrintSettings, pages.TaskPrint.AttachmentPrintSettings })
+            {
+                settings.PrinterName = "PDF";
+                settings.PageRange = new PageRange { Range = PageRange.Ranges.SomePages, FromPage = 2, ToPage = 3, ToPageRelation = PageRange.Relations.RelativeToTheBeginning };
+            }
+            SaveProfiles(profile, pdfAndPrint, pages, SaveAttachmentsProfile("Order"), archive);
             AddMail("old", "Invoice 1", new DateTime(2026, 12, 1));
             Directory.CreateDirectory(Path.Combine(Store, "Inbox", "Sub"));
             Directory.CreateDirectory(Path.Combine(Store, "Archive", "2026"));
@@ -181,6 +190,8 @@ namespace Tests
             Assert.All(printed, p => Assert.Equal(TaskData.TaskProcessStatus.Success, p.ProcessStatus));
             Assert.All(printed, p => Assert.Equal("PDF", p.PrinterName));
             Assert.Empty(printed.Single(p => p.AttachmentFileName == "sheet.xlsx").ErrorMessage);
+            // Nothing fits the page range: no match, so no print is recorded for that profile.
+            Assert.DoesNotContain(processed.ProcessedItems, p => p.ProfileName == "Invoice pages");
             // The message, doc.txt and sheet.xlsx each reached the printer.
             Assert.Equal(printedBefore + 3, PrintedCount(printedBefore + 3));
 

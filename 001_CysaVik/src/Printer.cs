@@ -157,9 +157,9 @@ namespace CysaVik
                     Thread.Sleep(AppData.GetWordPause());
                     wordDocument.Close(WdSaveOptions.wdDoNotSaveChanges, ref missing, ref missing);
 
+                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Success;
                     PrintPdfFile(taskObjects, pdfFileName, taskData);
 
-                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Success;
                     if (taskObjects.EMailRDO != null)
                     {
                         taskData.AttachmentFileName = taskObjects.EMailRDO.Subject;
@@ -292,6 +292,7 @@ namespace CysaVik
 
                 try
                 {
+                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Success;
                     switch (Path.GetExtension(path).ToLower())
                     {
                         case ".pdf":
@@ -349,8 +350,6 @@ namespace CysaVik
                             PrintTextFile(taskObjects, path, taskData);
                             break;
                     }
-
-                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Success;
                 }
                 catch (Exception ex)
                 {

@@ -194,6 +194,7 @@ namespace Tests
             Assert.DoesNotContain(processed.ProcessedItems, p => p.ProfileName == "Invoice pages");
             // The message, doc.txt and sheet.xlsx each reached the printer.
             Assert.Equal(printedBefore + 3, PrintedCount(printedBefore + 3));
+            Assert.Empty(Directory.GetFiles(AppData.GetTempDirectory(), "*.pdf"));
 
             Assert.Empty(RunOnce());
             Assert.Equal(4, FilesIn(Out).Length);

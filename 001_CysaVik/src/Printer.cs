@@ -386,6 +386,7 @@ namespace CysaVik
                     }
                     File.Delete(path);
                 }
+                File.Delete(path + ".pdf");
             }
             catch (Exception ex)
             {

@@ -543,6 +543,7 @@ namespace CysaVik
                 Type type = typeof(Microsoft.Office.Interop.PowerPoint.Application);
                 if (type == null)
                 {
+                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Error;
                     return;
                 }
             }
@@ -610,6 +611,7 @@ namespace CysaVik
                 Type type = typeof(Microsoft.Office.Interop.Excel.Application);
                 if (type == null)
                 {
+                    taskData.ProcessStatus = TaskData.TaskProcessStatus.Error;
                     return;
                 }
             }

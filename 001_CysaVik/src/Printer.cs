@@ -790,8 +790,8 @@ namespace CysaVik
                                 imageHeight = (int)pageHeight;
                                 break;
                             case PagePrintSettings.PrintSizeModeOptions.CustomScale:
-                                imageWidth = (int)(imageWidth * (customScaling / 100F));
-                                imageHeight = (int)(imageHeight * (customScaling / 100F));
+                                imageWidth = (int)(image.Width * (customScaling / 100F));
+                                imageHeight = (int)(image.Height * (customScaling / 100F));
                                 break;
                         }
                     }

@@ -939,10 +939,10 @@ namespace CysaVik
 
                                                                             if (contentLength > 0)
                                                                             {
-                                                                                dynamic contentId = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
                                                                                 string error = null;
                                                                                 try
                                                                                 {
+                                                                                    dynamic contentId = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
                                                                                     error = contentId?.ToString();
                                                                                 }
                                                                                 catch { }

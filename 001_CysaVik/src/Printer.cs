@@ -287,6 +287,7 @@ namespace CysaVik
                         MessageBox.Show(string.Format(SharedGlobalStrings.XIstKeinGültigerDrucker, printerName));
                     }
 
+                    File.Delete(path);
                     return;
                 }
 
@@ -467,13 +468,15 @@ namespace CysaVik
 
         public static string GetDefaultPrinterName()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM Win32_Printer"));
-
-            foreach (ManagementObject printer in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(new ObjectQuery("SELECT * FROM Win32_Printer")))
+            using (ManagementObjectCollection printers = searcher.Get())
             {
-                if (((bool?)printer["Default"]).GetValueOrDefault())
+                foreach (ManagementObject printer in printers)
                 {
-                    return printer["Name"] as string;
+                    if (((bool?)printer["Default"]).GetValueOrDefault())
+                    {
+                        return printer["Name"] as string;
+                    }
                 }
             }
 
@@ -734,6 +737,8 @@ namespace CysaVik
                 else
                 {
                     taskData.ProcessStatus = TaskData.TaskProcessStatus.NoMatch;
+                    pdfDoc.Dispose();
+                    document.Dispose();
                     return;
                 }
             }

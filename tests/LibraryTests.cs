@@ -63,6 +63,14 @@ namespace Tests
             badFilter.AddProfiles(ReadColumns("GeneralName;FilterSubject\nX;a<NOT>b\n"));
             Assert.Single(TestEnvironment.CloseMessageBoxes(badFilter.Save));
             Assert.Equal(2, Profiles.Load().List.Count);
+
+            // A file that a spreadsheet still holds open is read all the same.
+            string held = Path.Combine(TestEnvironment.Root, Guid.NewGuid() + ".csv");
+            File.WriteAllText(held, "GeneralName\nHeld\n");
+            List<string[]> rows = null;
+            using (new FileStream(held, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite))
+                Assert.Empty(TestEnvironment.CloseMessageBoxes(() => rows = Importer.ReadFromCSVFile(new CSVSettings { FileName = held })));
+            Assert.Equal("Held", Assert.Single(rows)[0]);
         }
 
         [Fact]

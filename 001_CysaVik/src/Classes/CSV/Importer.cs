@@ -1596,10 +1596,11 @@ namespace CysaVik.Classes.CSV
             try
             {
                 // FileMode.Open requires the file to already exist. A missing file throws and ends
-                // up in the catch below. The StreamReader owns the file stream, so disposing the
-                // reader also closes the file.
+                // up in the catch below. The file is opened for reading only and shared, so a
+                // read-only file or one still open in another program can be read. The
+                // StreamReader owns the file stream, so disposing the reader also closes the file.
                 using (TextReader reader = new StreamReader (File.Open (
-                    settings.FileName, FileMode.Open), Encoding.Default))
+                    settings.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite), Encoding.Default))
                 {
                     // The current culture is passed to the parser. The delimiter is then
                     // overridden from the settings, so only the culture's other formatting rules

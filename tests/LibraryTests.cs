@@ -81,6 +81,7 @@ namespace Tests
             profile.Filter.AttachmentCount.Operator = AttachmentCountFilter.ComparisonOperators.GreaterThan;
             profile.Filter.AttachmentCount.Value1 = 1;
             profile.TaskSaveEmails.PDFOptions.EmbedEmail = true;
+            profile.AutoReplyManager.ReplyIfProcessingWasSuccessful.Text = "Thanks";
 
             var values = profile.GetValuesForCSVExport();
 
@@ -88,6 +89,7 @@ namespace Tests
             Assert.Equal("0", values[ColumnInfo.ProfileProperties.GeneralActive]);
             Assert.Equal("Invoice", values[ColumnInfo.ProfileProperties.FilterSubject]);
             Assert.Equal("1", values[ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmbedEmail]);
+            Assert.Equal("Thanks", values[ColumnInfo.ProfileProperties.AutoReplyOnSuccessText]);
             Assert.False(values.ContainsKey(ColumnInfo.ProfileProperties.FilterSenderName));
 
             var importer = new Importer(DateTime.Today);
@@ -97,6 +99,7 @@ namespace Tests
             Assert.False(imported.Active);
             Assert.Equal(AttachmentCountFilter.ComparisonOperators.GreaterThan, imported.Filter.AttachmentCount.Operator);
             Assert.True(imported.TaskSaveEmails.PDFOptions.EmbedEmail);
+            Assert.Equal("Thanks", imported.AutoReplyManager.ReplyIfProcessingWasSuccessful.Text);
         }
 
         [Fact]

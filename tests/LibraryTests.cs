@@ -113,6 +113,13 @@ namespace Tests
             Assert.Contains("Invoice 42", preview);
             Assert.Contains("invoice_", preview);
             Assert.EndsWith(".pdf", preview.Replace(" ", ""));
+
+            // A second regex block fills its own groups; a block without its end marker, as while typing, runs to the end.
+            preview = storageManager.GetTestPath(Task.Types.SaveAttachment, "/tmp/out", @"<RegexSubject>(\d)(\d)<RegexEnd>$R1G1\<RegexSubject>(\d)<RegexEnd>$R2G1", "<FileName>", ".pdf", "invoice.pdf", "Invoice 42");
+            Assert.Contains(@"4\4", preview);
+            Assert.DoesNotContain("$R2G1", preview);
+            preview = storageManager.GetTestPath(Task.Types.SaveAttachment, "/tmp/out", @"Archive\Invoices\<RegexSubject>(\d+)", "<FileName>", ".pdf", "invoice.pdf", "Invoice 42");
+            Assert.Contains("Invoices", preview);
         }
 
         [Fact]

@@ -508,11 +508,12 @@ namespace CysaVik
                     sm = storageManagers.Dequeue();
 
                     // Only the regex property that appears first in the subfolders is resolved on
-                    // each pass. The end marker is found with the first IndexOf, so nested regex
-                    // blocks are not supported.
+                    // each pass. The end marker is the first one after it, so nested regex blocks
+                    // are not supported; without one the block runs to the end.
                     var regexProperty = GetEmailRegexProperties().Select(p => new { property = p, position = sm.Subfolders.IndexOf(PropertyReader.GetFullEmailRegexProperty(p)) }).Where(v => v.position > -1).OrderBy(v => v.position).First();
                     int startIndex = regexProperty.position;
-                    int endIndex = sm.Subfolders.IndexOf(PropertyReader.GetRegexEndProperty()) + PropertyReader.GetRegexEndProperty().Length;
+                    int endIndex = sm.Subfolders.IndexOf(PropertyReader.GetRegexEndProperty(), startIndex);
+                    endIndex = endIndex < 0 ? sm.Subfolders.Length : endIndex + PropertyReader.GetRegexEndProperty().Length;
                     string regexFullTemplateAsString = sm.Subfolders.Substring(startIndex, endIndex - startIndex);
 
                     Regex regexOn = new Regex(regexFullTemplateAsString.Replace(PropertyReader.GetFullEmailRegexProperty(regexProperty.property), "").Replace(PropertyReader.GetRegexEndProperty(), ""));
@@ -543,15 +544,15 @@ namespace CysaVik
                                     for (int matchGroupsIndex = firstMatchGroupindex; matchGroupsIndex < match.Groups.Count; matchGroupsIndex++)
                                     {
                                         string value = match.Groups[matchGroupsIndex].Value.Trim();
-                                        string key = $"$R{GenerationIndex}G{matchGroupsIndex + indexAdjustmentForUsedCountingMode}";
+                                        string key = $"$R{sm.GenerationIndex}G{matchGroupsIndex + indexAdjustmentForUsedCountingMode}";
                                         se.Subfolders = se.Subfolders.Replace(key, value);
                                         key = $"${matchGroupsIndex + indexAdjustmentForUsedCountingMode}";  // alte regex-Property überlagert wieder (, aber dennoch auch mit der neuen regex-Property)
                                         se.Subfolders = se.Subfolders.Replace(key, value);
                                     }
                                     se.Subfolders = se.Subfolders.Replace(regexFullTemplateAsString, "");
                                     // Raising the generation lets nested templates refer to the
-                                    // groups of the next regex as $R2G…
-                                    se.GenerationIndex++;
+                                    // groups of the next regex as $R2G… (the copy starts at 1).
+                                    se.GenerationIndex = sm.GenerationIndex + 1;
                                     storageManagers.Enqueue(se);
 
                                     processedStrings.Add(match.Value);

@@ -153,9 +153,10 @@ namespace CysaVik
                                                                                                      .First();
 
                 var startPosition = position;
-                // The end marker is searched from the start of the string, so this is its first
-                // occurrence.
-                var endPosition = stringWithPlaceholders.IndexOf(PropertyReader.GetRegexEndProperty()) + PropertyReader.GetRegexEndProperty().Length;
+                // The end marker is searched from the start marker on; without one the block runs
+                // to the end of the string.
+                var endPosition = stringWithPlaceholders.IndexOf(PropertyReader.GetRegexEndProperty(), startPosition);
+                endPosition = endPosition < 0 ? stringWithPlaceholders.Length : endPosition + PropertyReader.GetRegexEndProperty().Length;
 
                 string fullRegexPlaceholder = stringWithPlaceholders.Substring(startPosition, endPosition - startPosition);
 

@@ -193,6 +193,11 @@ namespace Tests
             processedItem.AddTaskData(new TaskDataSaveAttachments { FullPath = "/tmp/out/invoice.pdf", OriginalAttachmentName = "invoice.pdf", ProcessStatus = TaskData.TaskProcessStatus.Success });
             emailInfo.ProcessedItems.Add(processedItem);
             EmailInfos.Instance.AddOrUpdate(emailInfo);
+            // An item whose only task is a further processing was processed all the same.
+            var furtherProcessed = new EmailInfo { EmailId = "report-2", Subject = "Run", CurrentEmailFolderPath = "\\\\Mailbox\\Inbox" };
+            furtherProcessed.ProcessedItems.Add(new ProcessedItem { ProcessedDate = new DateTime(2026, 12, 7, 11, 0, 0) });
+            furtherProcessed.ProcessedItems[0].AddTaskData(new TaskDataFurtherProcess { FullPath = "/tmp/out/run.pdf", ProcessStatus = TaskData.TaskProcessStatus.Success });
+            EmailInfos.Instance.AddOrUpdate(furtherProcessed);
             EmailInfos.Instance.Flush();
 
             var items = new ReportItems(new DateTime(2026, 12, 7), new DateTime(2026, 12, 8), TaskData.TaskProcessStatus.Success).Items;
@@ -200,6 +205,7 @@ namespace Tests
             Assert.Equal("Invoices", item.ProfileName);
             Assert.Contains("/tmp/out/invoice.pdf", item.StoredAttachments);
             Assert.Equal(SharedGlobalStrings.Regulär, item.ProcessingType);
+            Assert.Contains(items, i => i.EmailInfo.EmailId == "report-2");
 
             Assert.DoesNotContain(new ReportItems(new DateTime(2026, 12, 8), new DateTime(2026, 12, 9), TaskData.TaskProcessStatus.Success).Items, i => i.EmailInfo.EmailId == "report-1");
             Assert.DoesNotContain(new ReportItems(new DateTime(2026, 12, 7), new DateTime(2026, 12, 8), TaskData.TaskProcessStatus.Error).Items, i => i.EmailInfo.EmailId == "report-1");

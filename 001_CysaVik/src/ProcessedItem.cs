@@ -611,6 +611,7 @@ namespace CysaVik
                 !DataListSaveAttachments.Any() &&
                 !DataListPrint.Any() &&
                 !DataListConfirm.Any() &&
+                !DataListFurtherProcess.Any() &&
                 !DataListPseudoProcessing.Any();
 
             return result;

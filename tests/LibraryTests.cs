@@ -210,5 +210,19 @@ namespace Tests
             Assert.DoesNotContain(new ReportItems(new DateTime(2026, 12, 8), new DateTime(2026, 12, 9), TaskData.TaskProcessStatus.Success).Items, i => i.EmailInfo.EmailId == "report-1");
             Assert.DoesNotContain(new ReportItems(new DateTime(2026, 12, 7), new DateTime(2026, 12, 8), TaskData.TaskProcessStatus.Error).Items, i => i.EmailInfo.EmailId == "report-1");
         }
+
+        [Fact]
+        public void RemovingTheProtectionOfAPDFWritesItWithoutPassword()
+        {
+            string path = Path.Combine(TestEnvironment.Root, Guid.NewGuid() + ".pdf");
+            using (var pdf = new PdfSharp.Pdf.PdfDocument())
+            {
+                pdf.AddPage();
+                pdf.SecuritySettings.UserPassword = "secret";
+                pdf.Save(path);
+            }
+            new PDFProtectionManager { DocumentPassword = PDFProtectionManager.GetPasswordEncrypted("secret") }.RemoveProtection(path);
+            Assert.Equal(1, Patagames.Pdf.Net.PdfDocument.Load(File.ReadAllBytes(path)).Pages.Count);
+        }
     }
 }

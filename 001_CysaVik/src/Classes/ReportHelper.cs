@@ -62,9 +62,9 @@ namespace CysaVik.Classes
                 // First day of the previous month. On 15 March this gives 1 February, and a month
                 // day of 10 then gives 10 February.
                 var day = DateTime.Today.AddDays(-(DateTime.Today.Day - 1)).AddMonths(-1);
-                // A month day larger than the previous month's length runs into the following
-                // month, unlike the Math.Min clamp used for the current month.
-                list.Add(GetReportSettingsForDate(day.AddDays(_reportOptions.IntervalDayOfMonth - 1)));
+                // A month day larger than the previous month's length is clamped to its last day,
+                // like the Math.Min clamp used for the current month.
+                list.Add(GetReportSettingsForDate(day.AddDays(Math.Min(DateTime.DaysInMonth(day.Year, day.Month), _reportOptions.IntervalDayOfMonth) - 1)));
             }
 
             // Checked independently of the catch-up branches, so one call can return both a
@@ -138,15 +138,16 @@ namespace CysaVik.Classes
         {
             bool GetHasBeenSentThisWeek(DateTime dtToday, DateTime dtLastSent)
             {
-                // ISO-style week numbers with Monday as the first day. The year is not compared,
-                // so equal week numbers in different years count as a match.
+                // ISO-style week numbers with Monday as the first day. Equal week numbers count
+                // only when the days lie less than a week apart, so a week of an earlier year does
+                // not match.
                 return (CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtToday, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)
-               == CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtLastSent, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday));
+               == CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtLastSent, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)) && Math.Abs((dtToday - dtLastSent).TotalDays) < 7;
             }
             bool GetHasBeenSentInPrevWeek(DateTime dtCurrent, DateTime dtLastSent)
             {
                 return (CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtCurrent, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)
-                == CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtLastSent, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday));
+                == CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(dtLastSent, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday)) && Math.Abs((dtCurrent - dtLastSent).TotalDays) < 7;
             }
 
             // Catch-up needs a real previous send time, so it is skipped on the first sending.

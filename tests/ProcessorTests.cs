@@ -38,8 +38,8 @@ namespace Tests
             File.WriteAllText(Path.Combine(Store, folder, name + ".eml"),
                 "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: " + subject + "\r\n" +
                 "Date: " + date.ToString("R") + "\r\nMessage-ID: <" + name + "@example.com>\r\nMIME-Version: 1.0\r\n" +
-                "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" +
-                "Please find it attached.\r\n--b1\r\nContent-Type: application/octet-stream; name=\"doc.txt\"\r\n" +
+                "Content-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\nContent-Type: text/plain; charset=iso-8859-1\r\n" +
+                "Content-Transfer-Encoding: quoted-printable\r\n\r\nPlease find it attached. Gr=FC=DFe\r\n--b1\r\nContent-Type: application/octet-stream; name=\"doc.txt\"\r\n" +
                 "Content-Disposition: attachment; filename=\"doc.txt\"\r\n\r\n" + subject + ": 100 EUR\r\n" + extraPart + "--b1--\r\n");
         }
 
@@ -181,6 +181,7 @@ namespace Tests
             Assert.Equal(new[] { "hello.eml", "old.eml" }, Directory.GetFiles(Path.Combine(Store, "Inbox"), "*.eml").Select(Path.GetFileName).OrderBy(f => f).ToArray());
             var reply = Directory.GetFiles(Path.Combine(Store, "Sent Items"), "*.eml").Select(File.ReadAllText).Single();
             Assert.Contains("Thank you, we got it.", reply);
+            Assert.Contains("Grüße", reply);
             Assert.Contains("To: Alice <alice@example.com>", reply);
 
             var processed = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice2");

@@ -262,9 +262,9 @@ namespace CysaVik
                     newMail.HTMLBody = GetHTMLText(text, newMail.HTMLBody);
                 }
 
-                // Re-encodes the quoted body from the original's code page into UTF-8, then marks
-                // the reply as UTF-8 so the combined text is sent consistently.
-                newMail.Body = text + Encoding.UTF8.GetString(Encoding.GetEncoding(mail.InternetCodepage).GetBytes(newMail.Body));
+                // The quoted body is already decoded text; the reply is marked as UTF-8 so the
+                // combined text is sent consistently.
+                newMail.Body = text + newMail.Body;
                 newMail.InternetCodepage = (int)Encoding.UTF8.CodePage;
             }
 

@@ -229,7 +229,7 @@ namespace CysaVik
 
               // In order to prevent an empty profile file from overwriting a valid local copy, it is checked whether the profile file contains profiles
               Profiles testForDeserializingWorkingCopy;
-              Serializer serializerCustom = new Serializer(path);
+              Serializer serializerCustom = new Serializer(workingCopy);
               // The fallback copy is overwritten only when the file deserializes and holds at
               // least one profile, so an empty central file cannot wipe a valid local copy. If
               // this check fails, path still points at the central file.

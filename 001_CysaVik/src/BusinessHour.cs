@@ -13,9 +13,10 @@ namespace CysaVik
         {
             // Only the time of day is kept, moved onto the same base date as From and To, so the
             // window compares clock times; seconds are kept, milliseconds dropped.
-            DateTime testTime = OptionsProcessing.cDateForLimitProcessingWindow.AddHours(DateTime.Now.Hour)
-                .AddMinutes(DateTime.Now.Minute)
-                .AddSeconds(DateTime.Now.Second);
+            DateTime now = DateTime.Now;
+            DateTime testTime = OptionsProcessing.cDateForLimitProcessingWindow.AddHours(now.Hour)
+                .AddMinutes(now.Minute)
+                .AddSeconds(now.Second);
 
             // From is inclusive and To exclusive: with the defaults 09:00 to 17:00, 16:59:59 is
             // valid and 17:00:00 is not.

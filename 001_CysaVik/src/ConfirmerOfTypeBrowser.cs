@@ -137,7 +137,7 @@ namespace CysaVik
                 }
             }
 
-            if (!_completed)
+            if (!_completed && string.IsNullOrEmpty(_taskData.ErrorMessage))
                 _taskData.ErrorMessage = @"Timeout";
         }
 

@@ -70,7 +70,7 @@ namespace CysaVik
             _taskData.ProcessStatus = TaskData.TaskProcessStatus.Error;
 
             // Becomes true only after a response body was read. A missing link or an exception
-            // leaves it false, so the final message is then "Timeout".
+            // leaves it false; the final message is then "Timeout" unless one was set.
             var completed = false;
             try
             {
@@ -117,7 +117,7 @@ namespace CysaVik
                 ErrorLog.Instance.Add(new ErrorLogItem(ex, ""));
             }
 
-            if (!completed)
+            if (!completed && string.IsNullOrEmpty(_taskData.ErrorMessage))
                 _taskData.ErrorMessage = @"Timeout";
         }
     }

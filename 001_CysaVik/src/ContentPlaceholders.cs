@@ -162,7 +162,7 @@ namespace CysaVik
                 {
                     // Uses the first occurrence of TextFrom; later occurrences remain part of the
                     // value.
-                    extractedValue = extractedValue.Substring(extractedValue.IndexOf(rule.TextFrom) + rule.TextFrom.Length);
+                    extractedValue = extractedValue.Substring(extractedValue.IndexOf(rule.TextFrom, StringComparison.Ordinal) + rule.TextFrom.Length);
                 }
             }
 
@@ -174,7 +174,7 @@ namespace CysaVik
                 }
                 else
                 {
-                    extractedValue = extractedValue.Substring(0, extractedValue.IndexOf(rule.TextTo));
+                    extractedValue = extractedValue.Substring(0, extractedValue.IndexOf(rule.TextTo, StringComparison.Ordinal));
                 }
             }
 

@@ -289,6 +289,8 @@ namespace IXDEVOProcessor.Classes
 		{
 			var profile = taskObjects.Profile;
 			CysaVik.Classes.TaskDataReplaceAttachments taskDataReplaceAttachments = null;
+			// Read before the program run below adds its task data to the processed item.
+			var isFirstForProfile = !EmailInfo.ProcessedItems.Any(p => p.ProfileId == profile.Id && p.ProcessedDate == ProcessedDate);
 			
 			// The profile lock is released first, before any status check, so it is freed whatever
 			// status the task ended with.
@@ -362,12 +364,10 @@ namespace IXDEVOProcessor.Classes
 
 				this.EmailManagers.Add(profile.EmailManager);
 
-				// The sound plays only for new-mail processing, and only when this profile has no
-				// processed item for the current run yet. The check must stay before the
-				// GetExistingOrNewProcessedItem call further down, because that call creates the
-				// item and would suppress the sound.
-				if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.Regular &&
-				    !EmailInfo.ProcessedItems.Any(p => p.ProfileId == profile.Id && p.ProcessedDate == ProcessedDate))
+				// The sound plays only for new-mail processing, and only when this profile had no
+				// processed item for the current run before this task. It is read at the start,
+				// because GetExistingOrNewProcessedItem creates the item and would suppress the sound.
+				if (ProcessType == CysaVik.ProcessedItem.ItemProcessType.Regular && isFirstForProfile)
 				{
 					profile.Notification.ExecutePlaySound();
 				}

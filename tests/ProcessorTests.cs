@@ -203,6 +203,42 @@ namespace Tests
         }
 
         [Fact]
+        public void EachPrintProfileChecksTheMailAndPrintsEachAttachmentAsItself()
+        {
+            // Profiles run by name: the first one also prints the embedded mail, which fails its filter.
+            Func<string, bool, Profile> printing = (name, message) =>
+            {
+                var profile = new Profile { Name = name };
+                profile.FolderManager.CheckedFoldersList.Add("\\\\Mailbox\\Inbox");
+                profile.Filter.Subject = "Invoice";
+                profile.TaskPrint.Active = true;
+                profile.TaskPrint.PrintMessage = message;
+                profile.TaskPrint.MessagePrintSettings.PrinterName = "PDF";
+                profile.TaskPrint.PrintAttachments = !message;
+                profile.TaskPrint.AttachmentPrintSettings.PrinterName = "PDF";
+                profile.TaskPrint.ZipManager.PrintZipArchives = true;
+                return profile;
+            };
+            SaveProfiles(printing("Invoice 1", true), printing("Invoice 2", false), printing("Invoice 3", true));
+            RunOnce();
+
+            // An archive with an entry that can't be printed, then a plain attachment, then a forwarded mail.
+            File.WriteAllText(Path.Combine(Store, "Inbox", "invoice7.eml"),
+                "From: Alice <alice@example.com>\r\nTo: Bob <bob@example.com>\r\nSubject: Invoice 7\r\nDate: Mon, 7 Dec 2026 09:30:00 +0000\r\n" +
+                "Message-ID: <invoice7@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +
+                "--b1\r\nContent-Type: text/plain\r\n\r\nAttached.\r\n" + AttachmentPart("docs.zip", Zip("README", "Read me first.")) +
+                AttachmentPart("doc.txt", System.Text.Encoding.UTF8.GetBytes("Invoice 7: 100 EUR")) + "--b1\r\nContent-Type: message/rfc822\r\n\r\n" +
+                "From: Carol <carol@example.com>\r\nTo: Alice <alice@example.com>\r\nSubject: Hello\r\nMessage-ID: <hello7@example.com>\r\n" +
+                "MIME-Version: 1.0\r\nContent-Type: text/plain\r\n\r\nHi.\r\n--b1--\r\n");
+            RunOnce();
+
+            var printed = EmailInfos.Instance.GetEmailInfosEnumerated(false).Single(e => e.EmailId == "invoice7").ProcessedItems.ToDictionary(p => p.ProfileName, p => p.DataListPrint);
+            Assert.Equal(TaskData.TaskProcessStatus.Success, printed["Invoice 1"].Single().ProcessStatus);
+            Assert.Equal(TaskData.TaskProcessStatus.Success, printed["Invoice 2"].Single(p => p.AttachmentFileName == "doc.txt").ProcessStatus);
+            Assert.Equal(TaskData.TaskProcessStatus.Success, printed["Invoice 3"].Single().ProcessStatus);
+        }
+
+        [Fact]
         public void CatchUpProcessesOnlyTheMailsOfItsPeriod()
         {
             SaveProfiles(SaveAttachmentsProfile("Invoice"));

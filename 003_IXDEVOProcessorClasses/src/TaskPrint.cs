@@ -93,8 +93,9 @@ namespace IXDEVOProcessor.Classes
 
                     taskObjects.Profile = profile;
 
-                    // Check mail filters
-                    if (!taskObjects.Profile.Filter.IsValidMail(taskObjects.EmailInfo))
+                    // Check mail filters (on the mail itself: taskObjects.EmailInfo may still hold
+                    // the last set of an earlier profile or task, such as an embedded message)
+                    if (!taskObjects.Profile.Filter.IsValidMail(this._processData.EmailInfo))
                     {
                         // A mail that fails the filter is still recorded once as Skipped. The type
                         // and printer are taken from the message settings when message printing is
@@ -269,10 +270,13 @@ namespace IXDEVOProcessor.Classes
                                     continue;
                                 }
 
-                                // Unlike the message pass, EMailRDO and attachment references from
-                                // earlier sets are not cleared here. Only the fields for this set
-                                // are overwritten.
+                                // Unlike the message pass, EMailRDO from earlier sets is not cleared
+                                // here. Only the fields for this set are overwritten, and the
+                                // attachment is cleared after the set, so that the next profile's
+                                // message is not checked against it. The filters see this set's
+                                // email, as in the message pass.
                                 taskObjects.EMail = emailAttachmentSetO.Email;
+                                taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(emailAttachmentSetO.Email, emailAttachmentSetO.Attachments, this._processData.EmailInfo.OriginalEmailFolderPath, -1, true));
 
                                 // Resets the zip context so a plain attachment is not reported as
                                 // an entry of an earlier archive.
@@ -284,6 +288,7 @@ namespace IXDEVOProcessor.Classes
                                     taskObjects.Attachment = attachment;
                                     processItem(attachment, null, attachment.FileName);
                                 }
+                                taskObjects.Attachment = null;
                             }
                         }
 
@@ -297,6 +302,7 @@ namespace IXDEVOProcessor.Classes
                                 }
 
                                 taskObjects.EMailRDO = emailAttachmentSetRDO.Email;
+                                taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(emailAttachmentSetRDO.Email, emailAttachmentSetRDO.Attachments, this._processData.EmailInfo.OriginalEmailFolderPath, -1, true));
 
                                 taskObjects.ZipEntry = null;
                                 taskObjects.ZipArchiveName = null;
@@ -306,6 +312,7 @@ namespace IXDEVOProcessor.Classes
                                     taskObjects.AttachmentRDO = attachment;
                                     processItem(null, attachment, attachment.FileName);
                                 }
+                                taskObjects.AttachmentRDO = null;
                             }
                         }
                     }
@@ -341,7 +348,7 @@ namespace IXDEVOProcessor.Classes
                                 // Loop through zip file entries and process if file entry valid
                                 taskObjects.ZipArchiveName = Path.GetFileNameWithoutExtension(attachmentFileName);
                                 // ZipArchiveName is left set after the loop. It is reset only at
-                                // the start of the next attachment set.
+                                // the start of the next attachment set; the entry is reset below.
                                 foreach (ZipEntry entry in profile.TaskPrint.ZipManager.GetValidEntries().Where(z => !z.IsDirectory))
                                 {
                                     taskObjects.ZipEntry = entry;
@@ -361,6 +368,8 @@ namespace IXDEVOProcessor.Classes
                             {
                                 // Close archive
                                 profile.TaskPrint.ZipManager.CloseArchive();
+                                // A plain attachment after the archive is printed as itself.
+                                taskObjects.ZipEntry = null;
                             }
                         }
                     }
@@ -413,9 +422,10 @@ namespace IXDEVOProcessor.Classes
                     Thread thread = new Thread(threadMethod);
                     thread.SetApartmentState(ApartmentState.STA);
                     thread.Start();
-                    // Join's return value is ignored. After 60 seconds the result is recorded even
-                    // if the thread is still printing, and printResult then stays false.
-                    thread.Join(60000); // Wait for thread to complete with maximum duration of 60000 milliseconds (60 seconds, 1 minute)
+                    // A print still running after 60 seconds is aborted and awaited, so the result
+                    // is recorded only once the thread no longer uses taskObjects or taskData;
+                    // printResult then stays false.
+                    if (!thread.Join(60000)) { thread.Abort(); thread.Join(); } // Wait for thread to complete with maximum duration of 60000 milliseconds (60 seconds, 1 minute)
 
                     // Thread entry point method using closure
                     void threadMethod()

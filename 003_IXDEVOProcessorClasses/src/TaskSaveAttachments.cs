@@ -421,9 +421,9 @@ namespace IXDEVOProcessor.Classes
                     thread.SetApartmentState(ApartmentState.STA);
                     thread.Start();
                     // Waits at most 60 seconds (60000 ms) for the save thread. After that the
-                    // method goes on and records taskData in whatever state the thread has left
-                    // it.
-                    thread.Join(60000);  //max 60 Sekunden
+                    // thread is aborted and awaited, and taskData is recorded in the state it has
+                    // left it.
+                    if (!thread.Join(60000)) { thread.Abort(); thread.Join(); }  //max 60 Sekunden
                 }
                 else
                     FileWriter.Save(taskObjects, taskData);
@@ -464,6 +464,7 @@ namespace IXDEVOProcessor.Classes
             if (_processData.Profiles.Any(p => p.TaskSaveAttachments.StorageManager.GetHasActiveExtractionRules()) == false)
                 return true;
 
+            string path = null;
             try
             {
 
@@ -481,7 +482,7 @@ namespace IXDEVOProcessor.Classes
                         )
                     {
                         //Inhalt lesen
-                        string path = AppData.GetTempFileName();
+                        path = AppData.GetTempFileName();
                         attachment.SaveAsFile(path);
                         byte[] content = System.IO.File.ReadAllBytes(path);
 
@@ -512,6 +513,8 @@ namespace IXDEVOProcessor.Classes
                 // content.
                 errorMessage = ex.Message;
                 ErrorLog.Instance.Add(new ErrorLogItem(ex));
+                // The temp copy of a failed read is deleted as well.
+                try { if (path != null) System.IO.File.Delete(path); } catch { }
             }
 
             return false;
@@ -531,6 +534,7 @@ namespace IXDEVOProcessor.Classes
                 return true;
 
 
+            string path = null;
             try
             {
 
@@ -544,7 +548,7 @@ namespace IXDEVOProcessor.Classes
                         _processData.Profiles.Any(p => TextExtractorFilter.GetIsValidAttachment(p.TaskSaveAttachments.StorageManager.FileContentExtractionRules, attachment.FileName)))
                     {
                         //Inhalt lesen
-                        string path = AppData.GetTempFileName();
+                        path = AppData.GetTempFileName();
                         attachment.SaveAsFile(path);
                         byte[] content = System.IO.File.ReadAllBytes(path);
 
@@ -570,6 +574,7 @@ namespace IXDEVOProcessor.Classes
             {
                 errorMessage = ex.Message;
                 ErrorLog.Instance.Add(new ErrorLogItem(ex));
+                try { if (path != null) System.IO.File.Delete(path); } catch { }
             }
 
             return false;

@@ -141,7 +141,8 @@ namespace IXDEVOProcessor.Classes {
 
 						// For a first-seen folder, messages are stored as legacy entries and none
 						// are returned. The entries are written, then the folder is saved as fully
-						// read right away, so a later failure does not repeat this step.
+						// read right away, so a later failure does not repeat this step. A scan cut
+						// short by shutdown or RPC errors leaves the folder to be read in full again.
 						if (!_fullyReadFolders.Items.Contains(folderPath)) {
 							foreach (ReceivedItem item in profilefoundItems) {
 								if (!ContainsMail(item)) {
@@ -156,6 +157,9 @@ namespace IXDEVOProcessor.Classes {
 								}
 							}
 							EmailInfos.Instance.ExportChangedOrNewItems();
+							if (_terminate || ErrorLog.GetHasRecentRPCErrors()) {
+								break;
+							}
 							_fullyReadFolders.Items.Add(folderPath);
 							_fullyReadFolders.Save();
 						} else {

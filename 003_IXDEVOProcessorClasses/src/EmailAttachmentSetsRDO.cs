@@ -51,9 +51,11 @@ namespace IXDEVOProcessor.Classes
                             ReadFromEmail(embeddedEmail, true);
                             File.Delete(embeddedMailPath);
                         }
-                        catch
+                        catch (Exception ex)
                         {
-                            //Ignore
+                            // Logged, and the temp copy is deleted all the same.
+                            ErrorLog.Instance.Add(new ErrorLogItem(ex, embeddedMailPath));
+                            try { File.Delete(embeddedMailPath); } catch { }
                         }
 
                         _embeddedMailPaths.RemoveAt(index);

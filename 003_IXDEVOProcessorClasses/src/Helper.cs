@@ -13,17 +13,18 @@ namespace IXDEVOProcessor.Classes
         {
             // Today's time of day is moved onto a fixed reference date, so the comparison only
             // holds if ProcessFrom and ProcessTo carry that same date.
+            DateTime now = DateTime.Now;
             DateTime compareNow = OptionsProcessing.cDateForLimitProcessingWindow
-                .AddHours(DateTime.Now.Hour)
-                .AddMinutes(DateTime.Now.Minute)
-                .AddSeconds(DateTime.Now.Second);
+                .AddHours(now.Hour)
+                .AddMinutes(now.Minute)
+                .AddSeconds(now.Second);
 
             if (CysaVik.Options.Instance.Processing.LimitProcessingWindow)
             {
                 var pProcessWeekdays = CysaVik.Options.Instance.Processing.ProcessWeekdays;
 
                 // ProcessTo is exclusive: with 08:00 to 17:00, processing stops at 17:00:00.
-                return pProcessWeekdays.Contains(DateTime.Now.DayOfWeek)
+                return pProcessWeekdays.Contains(now.DayOfWeek)
                     && compareNow >= CysaVik.Options.Instance.Processing.ProcessFrom
                     && compareNow < CysaVik.Options.Instance.Processing.ProcessTo;
             }

@@ -42,9 +42,13 @@ namespace IXDEVOProcessor.Classes
                         (string Identifier, DateTime Timestamp) mostRecent = ("", DateTime.MinValue);
                         while (true) {
                             string line = sr.ReadLine();
-                            if (line == null || line == null) {
+                            if (line == null) {
                                 break;
-                            }     
+                            }
+                            // A blank line, such as a trailing one added by hand, holds no entry.
+                            if (line.Trim().Length == 0) {
+                                continue;
+                            }
                             string[] parts = line.Split(';');
                             try {
                                 if (parts.Length != 2) {

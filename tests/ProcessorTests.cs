@@ -241,12 +241,17 @@ namespace Tests
         [Fact]
         public void CatchUpProcessesOnlyTheMailsOfItsPeriod()
         {
-            SaveProfiles(SaveAttachmentsProfile("Invoice"));
+            var profile = SaveAttachmentsProfile("Invoice");
+            profile.Notification.NotifyOnSuccess = true;
+            profile.Notification.RecipientsOnSuccess = "boss@example.com";
+            SaveProfiles(profile);
             AddMail("early", "Invoice 1", new DateTime(2026, 11, 20));
             AddMail("inside", "Invoice 2", new DateTime(2026, 12, 2));
             AddMail("late", "Invoice 3", new DateTime(2026, 12, 20));
+            // A pause between the mails, with no main application to cancel it.
+            Options.Instance.Processing.PauseUntilProcessingNextMessage = 1;
 
-            CMDEvaluator.Instance.Evaluate(new[] { "CatchUp", "From=2026-12-01", "To=2026-12-10" });
+            CMDEvaluator.Instance.Evaluate(new[] { "CatchUp", "From=2026-12-01", "To=2026-12-10", "SendNotifications" });
             Assert.Equal(CMDEvaluator.ValidationResults.Valid, CMDEvaluator.Instance.ValidationResult);
             Assert.True(CMDEvaluator.Instance.CreateCatchUpInfo());
 
@@ -257,8 +262,10 @@ namespace Tests
             new Watcher(session, null, true).CheckForNewEmails(outlookApp, Watcher.InspectionScopes.Full, true);
             session.MAPIOBJECT = outlookApp.Session.MAPIOBJECT;
             new PostProcessor(outlookApp, session, session, null, true).ProcessItems();
+            Options.Instance.Processing.PauseUntilProcessingNextMessage = 0;
 
             Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt") }, FilesIn(Out));
+            Assert.Contains("boss@example.com", Directory.GetFiles(Path.Combine(Store, "Sent Items"), "*.eml").Select(File.ReadAllText).Single());
         }
 
         [Fact]

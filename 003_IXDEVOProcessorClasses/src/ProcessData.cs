@@ -511,8 +511,9 @@ namespace IXDEVOProcessor.Classes
 		{
 			var i = CysaVik.Options.Instance.Processing.PauseUntilProcessingNextMessage;
 			// Waits up to the configured number of seconds, checking once per second. A cancel
-			// request or a shutdown ends the wait early. A value of 0 or less means no wait.
-			while (!IPCData.CancelPostProcessing && !IsShuttingDown && i-- > 0) { Thread.Sleep(1000); }
+			// request (not in test mode, which has no main app) or a shutdown ends the wait early.
+			// A value of 0 or less means no wait.
+			while ((TestMode || !IPCData.CancelPostProcessing) && !IsShuttingDown && i-- > 0) { Thread.Sleep(1000); }
 		}
 
 		public void DelayRegularProcessing()

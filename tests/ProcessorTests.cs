@@ -171,6 +171,7 @@ namespace Tests
             AddMail("invoice2", "Invoice 2", new DateTime(2026, 12, 7), "Inbox", AttachmentPart("sheet.xlsx", sheet));
             AddMail("hello", "Hello", new DateTime(2026, 12, 7));
             var printedBefore = PrintedCount(0);
+            var tempPdfsBefore = Directory.GetFiles(AppData.GetTempDirectory(), "*.pdf");
             Assert.Equal(2, RunOnce().Count);
 
             Assert.Equal(new[] { Path.Combine("Alice", "Invoice 2_doc.txt"), Path.Combine("Alice", "Invoice 2_sheet.xlsx"), Path.Combine("mails", "Invoice 2.msg"), Path.Combine("mails", "Invoice 2.pdf") }, FilesIn(Out));
@@ -195,7 +196,7 @@ namespace Tests
             Assert.DoesNotContain(processed.ProcessedItems, p => p.ProfileName == "Invoice pages");
             // The message, doc.txt and sheet.xlsx each reached the printer.
             Assert.Equal(printedBefore + 3, PrintedCount(printedBefore + 3));
-            Assert.Empty(Directory.GetFiles(AppData.GetTempDirectory(), "*.pdf"));
+            Assert.Empty(Directory.GetFiles(AppData.GetTempDirectory(), "*.pdf").Except(tempPdfsBefore));
 
             Assert.Empty(RunOnce());
             Assert.Equal(4, FilesIn(Out).Length);

@@ -50,11 +50,11 @@ namespace Tests
             Options.Instance.Reload();
         }
 
-        static void AddMail(string folder, string name, string subject, string fileName = "doc.txt", string content = "100 EUR")
+        static void AddMail(string folder, string name, string subject, string fileName = "doc.txt", string content = "100 EUR", string date = "Mon, 7 Dec 2026 09:30:00 +0000")
         {
             Directory.CreateDirectory(Path.Combine(Store, folder));
             File.WriteAllText(Path.Combine(Store, folder, name + ".eml"),
-                "From: Alice <alice@example.com>\r\nSubject: " + subject + "\r\nDate: Mon, 7 Dec 2026 09:30:00 +0000\r\n" +
+                "From: Alice <alice@example.com>\r\nSubject: " + subject + "\r\nDate: " + date + "\r\n" +
                 "Message-ID: <" + name + "@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n--b1\r\n" +
                 "Content-Type: text/plain\r\n\r\nAttached.\r\n--b1\r\nContent-Type: application/octet-stream; name=\"" + fileName + "\"\r\n" +
                 "Content-Disposition: attachment; filename=\"" + fileName + "\"\r\n\r\n" + content + "\r\n--b1--\r\n");
@@ -131,6 +131,8 @@ namespace Tests
         {
             new FullyReadFolders { Items = { Inbox } }.Save();
             AddMail("Inbox", "invoice2", "Invoice 2");
+            // Older than the quick check's 30 days: not found.
+            AddMail("Inbox", "invoice0", "Invoice 0", date: DateTime.Now.AddDays(-40).ToString("R"));
             var start = DateTime.Now;
             var saved = Path.Combine(Out, "Invoice 2_doc.txt");
             WithProcessor(() =>
@@ -145,6 +147,7 @@ namespace Tests
                 Run(States.ProcessingAfterPause, States.ProcessingAfterRun);
             });
             Assert.False(File.Exists(saved));
+            Assert.False(File.Exists(Path.Combine(Out, "Invoice 0_doc.txt")));
             Assert.Single(EmailInfos.Instance.GetEmailInfosEnumerated(false).Single().ProcessedItems);
         }
 

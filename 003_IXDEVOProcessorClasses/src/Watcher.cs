@@ -42,7 +42,7 @@ namespace IXDEVOProcessor.Classes {
 		private string GetDateForQuickCheck() {
 			// When some folder has already been fully read, the window starts 30 days before the
 			// current time. Otherwise it starts at the date fixed when the watcher was built.
-			return (_fullyReadFolders.Items.Any() ? DateTime.Now.AddDays(-1 * cQuickCheckPeriod) : _dateForQuickCheck).ToString(Options.Instance.Outlook.UseRedemption ? "yyyy-MM-dd HH:mm:00" : "yyyy-dd-MM H:mm");
+			return (_fullyReadFolders.Items.Any() ? DateTime.Now.AddDays(-1 * cQuickCheckPeriod) : _dateForQuickCheck).ToString(Options.Instance.Outlook.UseRedemption ? "yyyy-MM-dd HH:mm:00" : "yyyy-MM-dd H:mm");
 		}
 
 		public enum InspectionScopes {

@@ -222,7 +222,7 @@ namespace OutlookStub
     /// </summary>
     internal static class Filter
     {
-        public static Func<ItemInfo, bool> Parse(string filter, bool dayBeforeMonthDates)
+        public static Func<ItemInfo, bool> Parse(string filter)
         {
             var f = (filter ?? "").Trim();
             if (f.StartsWith("@SQL=", StringComparison.OrdinalIgnoreCase)) f = f.Substring(5);
@@ -235,13 +235,13 @@ namespace OutlookStub
                 var low = tok.ToLowerInvariant();
                 if (low == "or" || low == "and")
                 {
-                    orGroups.Last().Add(Term(term.ToString(), dayBeforeMonthDates));
+                    orGroups.Last().Add(Term(term.ToString()));
                     term.Clear();
                     if (low == "or") orGroups.Add(new List<Func<ItemInfo, bool>>());
                 }
                 else term.Append(term.Length > 0 ? " " : "").Append(tok);
             }
-            orGroups.Last().Add(Term(term.ToString(), dayBeforeMonthDates));
+            orGroups.Last().Add(Term(term.ToString()));
             return i => orGroups.Any(g => g.All(t => t(i)));
         }
 
@@ -264,7 +264,7 @@ namespace OutlookStub
             @"^\s*(?<p>\[[^\]]+\]|""[^""]+""|[\w:/.]+)\s*(?<op>>=|<=|<>|=|<|>|like)\s*'(?<v>[^']*)'\s*$",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
-        static Func<ItemInfo, bool> Term(string term, bool dayBeforeMonthDates)
+        static Func<ItemInfo, bool> Term(string term)
         {
             var m = TermRx.Match(term);
             if (!m.Success) throw new COMException("Cannot parse condition. Error at \"" + term + "\".");
@@ -275,7 +275,7 @@ namespace OutlookStub
                 var v = item.Property(prop);
                 if (v is DateTime dt)
                 {
-                    if (date == null) date = ParseLiteralDate(val, dayBeforeMonthDates);
+                    if (date == null) date = ParseLiteralDate(val);
                     var c = new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, 0).CompareTo(date.Value);
                     return Compare(op, c);
                 }
@@ -301,13 +301,11 @@ namespace OutlookStub
             }
         }
 
-        /// <summary>Dates as the code writes them: "yyyy-MM-dd HH:mm:ss", the watcher's "yyyy-dd-MM H:mm" (tables), or the culture's "g".</summary>
-        static DateTime ParseLiteralDate(string s, bool dayBeforeMonth)
+        /// <summary>Dates as the code writes them: "yyyy-MM-dd HH:mm:ss", the watcher's "yyyy-MM-dd H:mm" (tables), or the culture's "g".</summary>
+        static DateTime ParseLiteralDate(string s)
         {
-            var formats = new List<string>();
-            if (dayBeforeMonth) formats.Add("yyyy-dd-MM H:mm");
-            formats.AddRange(new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd" });
-            if (DateTime.TryParseExact(s.Trim(), formats.ToArray(), CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
+            var formats = new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd H:mm", "yyyy-MM-dd" };
+            if (DateTime.TryParseExact(s.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)) return d;
             if (DateTime.TryParse(s, CultureInfo.CurrentCulture, DateTimeStyles.None, out d)) return d;
             if (DateTime.TryParse(s, CultureInfo.InvariantCulture, DateTimeStyles.None, out d)) return d;
             throw new COMException("Cannot parse condition. Error at \"" + s + "\".");

@@ -144,7 +144,7 @@ namespace Microsoft.Office.Interop.Outlook
         }
         public Items Restrict(string Filter)
         {
-            var f = OutlookStub.Filter.Parse(Filter, false);
+            var f = OutlookStub.Filter.Parse(Filter);
             return new Items(_dir, _paths.Where(p => File.Exists(p) && f(ItemInfo.Get(p))).ToList());
         }
         public void Sort(string Property, object Descending = null) => _paths = OutlookStub.Filter.Sort(_paths, Property, Descending is bool b && b);
@@ -159,10 +159,10 @@ namespace Microsoft.Office.Interop.Outlook
         internal Table(List<string> paths) { _paths = paths; }
         public Columns Columns { get; } = new Columns();
         public bool EndOfTable => _pos >= _paths.Count;
-        /// <summary>Filters as the watcher writes them; its dates are "yyyy-dd-MM H:mm".</summary>
+        /// <summary>Filters as the watcher writes them; its dates are "yyyy-MM-dd H:mm".</summary>
         public Table Restrict(string Filter)
         {
-            var f = OutlookStub.Filter.Parse(Filter, true);
+            var f = OutlookStub.Filter.Parse(Filter);
             return new Table(_paths.Where(p => f(ItemInfo.Get(p))).ToList());
         }
         public Row GetNextRow()

@@ -190,7 +190,7 @@ namespace Redemption
         }
         public RDOItems Restrict(string Filter)
         {
-            var f = OutlookStub.Filter.Parse(Filter, false);
+            var f = OutlookStub.Filter.Parse(Filter);
             return new RDOItems(_s, Dir, Paths.Where(p => File.Exists(p) && f(ItemInfo.Get(p))).ToList());
         }
         public void Sort(object Columns, object Descending = null) => Paths = OutlookStub.Filter.Sort(Paths, Convert.ToString(Columns), Descending is bool b && b);
@@ -372,7 +372,7 @@ namespace Redemption
                 var e = am.Groups["e"].Value.Trim().Trim('"');
                 return Tuple.Create(am.Groups["a"].Success ? am.Groups["a"].Value : e, e);
             }).ToList();
-            var where = m.Groups["where"].Success ? Filter.Parse(m.Groups["where"].Value, false) : (i => true);
+            var where = m.Groups["where"].Success ? Filter.Parse(m.Groups["where"].Value) : (i => true);
             var rows = items.Paths.Where(File.Exists).Select(ItemInfo.Get).Where(where)
                 .Select(info => cols.ToDictionary(c => c.Item1, c => info.Property(c.Item2), StringComparer.OrdinalIgnoreCase)).ToList();
             return new MAPITableRecordset(rows);

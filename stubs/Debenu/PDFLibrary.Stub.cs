@@ -1,5 +1,5 @@
 // Stand-in for the members of the Debenu Quick PDF Library 12.12 wrapper (PDFLibrary) that the vendor file
-// 001_CysaVik/src/DebenuPDFLibraryDLL1212/PDFLibrary.cs lacks: the constructor and the calls the code makes.
+// CysaVik/DebenuPDFLibraryDLL1212/PDFLibrary.cs lacks: the constructor and the calls the code makes.
 // Compiled into CysaVik (partial class). They go to the stand-in DLL, which answers 0 ("failed").
 using System;
 

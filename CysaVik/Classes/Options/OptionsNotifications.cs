@@ -52,7 +52,7 @@ namespace CysaVik.Classes.Options
         /// </summary>
         public SmtpClient GetSmtpClientFromOptionsNotifications()
         {
-            SmtpClient client = new SmtpClient
+            return new SmtpClient
             {
                 Host = Host,
                 Port = Port,
@@ -61,8 +61,6 @@ namespace CysaVik.Classes.Options
                 Credentials = new System.Net.NetworkCredential(UserName, GetPasswordDecrypted()),
                 Timeout = 20000,  // 20 Sekunden                                                                                         
             };
-
-            return client;
         }
     }
 }

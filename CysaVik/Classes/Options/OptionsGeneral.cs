@@ -96,12 +96,12 @@ namespace CysaVik.Classes.Options
                     }
                     else
                     {
-                        var applicationPath = "Automatic Email Processor";
+                        var valueName = "Automatic Email Processor";
 
                         // DeleteValue throws when the value is missing, hence the check first.
-                        if (registry.GetValueNames().Contains(applicationPath))
+                        if (registry.GetValueNames().Contains(valueName))
                         {
-                            registry.DeleteValue(applicationPath);
+                            registry.DeleteValue(valueName);
                         }
                     }
 

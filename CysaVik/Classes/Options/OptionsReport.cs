@@ -217,28 +217,28 @@ namespace CysaVik.Classes.Options
         }
 
         /// <summary>
-        /// German gives "5.", and English gives suffixes such as 1st, 2nd and 3rd. The num % 100
+        /// German gives "5.", and English gives suffixes such as 1st, 2nd and 3rd. The dayOfMonth % 100
         /// check turns 11, 12, 13 and 111 into th forms, and zero and negatives come back as plain
         /// numbers.
         /// </summary>
-        public static string GetDayOfMonthAsString(int num)
+        public static string GetDayOfMonthAsString(int dayOfMonth)
         {
             // Exact, case-sensitive match against the value GetSystemLanguage produces.
-            if (CysaVik.Options.Instance.General.Language == "Deutsch") return num.ToString() + ".";
+            if (CysaVik.Options.Instance.General.Language == "Deutsch") return dayOfMonth.ToString() + ".";
 
-            if (num <= 0) return num.ToString();
-            switch (num % 10)
+            if (dayOfMonth <= 0) return dayOfMonth.ToString();
+            switch (dayOfMonth % 10)
             {
                 case 1:
-                    if (num % 100 == 11) return num.ToString() + "th";
-                    return num.ToString() + "st";
+                    if (dayOfMonth % 100 == 11) return dayOfMonth.ToString() + "th";
+                    return dayOfMonth.ToString() + "st";
                 case 2:
-                    if (num % 100 == 12) return num.ToString() + "th";
-                    return num.ToString() + "nd";
+                    if (dayOfMonth % 100 == 12) return dayOfMonth.ToString() + "th";
+                    return dayOfMonth.ToString() + "nd";
                 case 3:
-                    if (num % 100 == 13) return num.ToString() + "th";
-                    return num.ToString() + "rd";
-                default: return num.ToString() + "th";
+                    if (dayOfMonth % 100 == 13) return dayOfMonth.ToString() + "th";
+                    return dayOfMonth.ToString() + "rd";
+                default: return dayOfMonth.ToString() + "th";
             }
         }
     }

@@ -187,9 +187,9 @@ namespace CysaVik.Classes
             {
                 return (dtCurrent.Year == dtLastSent.Year) && (dtCurrent.DayOfYear == dtLastSent.DayOfYear);
             }
-            var day = new List<DateTime>();
+            var missedDays = new List<DateTime>();
             if (_firstSending || !_reportOptions.SendReport || _reportOptions.Interval != CysaVik.Classes.Options.OptionsReport.Intervals.Day ) {
-                return day;
+                return missedDays;
             }
 
             // Looks back at most seven days, so older gaps are dropped. Days come out oldest
@@ -201,11 +201,11 @@ namespace CysaVik.Classes
                 // below.
                 if (dateToConsider > _lastSentTime && dateToConsider < DateTime.Today) {
                     if (!GetHasBeenSentOnSameDay(dateToConsider, _lastSentTime)) {
-                        day.Add(dateToConsider);
+                        missedDays.Add(dateToConsider);
                     }
                 }
             }
-            return day;
+            return missedDays;
         }
 
         private void ReadLastSentTime()

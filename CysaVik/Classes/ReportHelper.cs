@@ -17,8 +17,8 @@ namespace CysaVik.Classes
         readonly static string cValueName = "LastReportSent";
         bool _firstSending = false;
         /// <summary>
-        /// Stays DateTime.Now when the registry key is missing or the stored value fails to parse,
-        /// so the helper then behaves as if a report was just sent.
+        /// Stays DateTime.Now when the registry key is missing, so the helper then behaves as if a
+        /// report was just sent. A stored value that fails to parse leaves DateTime.MinValue.
         /// </summary>
         DateTime _lastSentTime = DateTime.Now;
 

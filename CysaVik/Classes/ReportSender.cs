@@ -55,11 +55,11 @@ namespace CysaVik.Classes
                 string message = htmlText;
                 var mailMessage = new System.Net.Mail.MailMessage(sendFrom, sendTo, subject, message);
                 // The report file is attached as an octet stream under its own file name.
-                var data = new System.Net.Mime.ContentType {
+                var contentType = new System.Net.Mime.ContentType {
                     MediaType = System.Net.Mime.MediaTypeNames.Application.Octet,
                     Name = Path.GetFileName(fullPath)
                 };
-                mailMessage.Attachments.Add(new System.Net.Mail.Attachment(fullPath, data));
+                mailMessage.Attachments.Add(new System.Net.Mail.Attachment(fullPath, contentType));
                 mailMessage.IsBodyHtml = true;
                 // The MailMessage and its file attachment are never disposed here.
                 CysaVik.Options.Instance.Notifications.GetSmtpClientFromOptionsNotifications().Send(mailMessage);

@@ -69,7 +69,7 @@ namespace CysaVik.Classes
         /// </summary>
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues)
         {
-            var d = new EmailManager();
+            var defaults = new EmailManager();
 
             void AddBool(ColumnInfo.ProfileProperties key, bool value, bool defaultValue)
             {
@@ -83,37 +83,37 @@ namespace CysaVik.Classes
                     dictValues.Add(key, value);
             }
 
-            AddBool(ColumnInfo.ProfileProperties.EmailMarkAsRead, MarkEmailAsRead, d.MarkEmailAsRead);
-            if (!ReceiptOption.Equals(d.ReceiptOption))
+            AddBool(ColumnInfo.ProfileProperties.EmailMarkAsRead, MarkEmailAsRead, defaults.MarkEmailAsRead);
+            if (!ReceiptOption.Equals(defaults.ReceiptOption))
                 dictValues.Add(ColumnInfo.ProfileProperties.EmailReceiptOption, ((int)ReceiptOption).ToString());
-            AddBool(ColumnInfo.ProfileProperties.EmailMarkAsTask, MarkEmailAsTask, d.MarkEmailAsTask);
-            AddBool(ColumnInfo.ProfileProperties.EmailAssignCategories, AssignCategories, d.AssignCategories);
-            AddText(ColumnInfo.ProfileProperties.EmailCategoryNames, CategoryNames, d.CategoryNames);
-            AddBool(ColumnInfo.ProfileProperties.EmailAddSubjectPrefix, AddSubjectPrefix, d.AddSubjectPrefix);
-            AddText(ColumnInfo.ProfileProperties.EmailSubjectPrefix, SubjectPrefix, d.SubjectPrefix);
+            AddBool(ColumnInfo.ProfileProperties.EmailMarkAsTask, MarkEmailAsTask, defaults.MarkEmailAsTask);
+            AddBool(ColumnInfo.ProfileProperties.EmailAssignCategories, AssignCategories, defaults.AssignCategories);
+            AddText(ColumnInfo.ProfileProperties.EmailCategoryNames, CategoryNames, defaults.CategoryNames);
+            AddBool(ColumnInfo.ProfileProperties.EmailAddSubjectPrefix, AddSubjectPrefix, defaults.AddSubjectPrefix);
+            AddText(ColumnInfo.ProfileProperties.EmailSubjectPrefix, SubjectPrefix, defaults.SubjectPrefix);
 
-            AddBool(ColumnInfo.ProfileProperties.EmailMoveEmail, MoveEmail, d.MoveEmail);
-            AddBool(ColumnInfo.ProfileProperties.EmailMoveNoReprocessing, MoveNoReprocessing, d.MoveNoReprocessing);
-            AddText(ColumnInfo.ProfileProperties.EmailMoveDestination, MoveDestination, d.MoveDestination);
-            AddText(ColumnInfo.ProfileProperties.EmailMoveSubDirs, MoveSubDirs, d.MoveSubDirs);
-            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewSender, MovePreviewSender, d.MovePreviewSender);
-            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewRecipient, MovePreviewRecipient, d.MovePreviewRecipient);
-            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewSubject, MovePreviewSubject, d.MovePreviewSubject);
+            AddBool(ColumnInfo.ProfileProperties.EmailMoveEmail, MoveEmail, defaults.MoveEmail);
+            AddBool(ColumnInfo.ProfileProperties.EmailMoveNoReprocessing, MoveNoReprocessing, defaults.MoveNoReprocessing);
+            AddText(ColumnInfo.ProfileProperties.EmailMoveDestination, MoveDestination, defaults.MoveDestination);
+            AddText(ColumnInfo.ProfileProperties.EmailMoveSubDirs, MoveSubDirs, defaults.MoveSubDirs);
+            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewSender, MovePreviewSender, defaults.MovePreviewSender);
+            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewRecipient, MovePreviewRecipient, defaults.MovePreviewRecipient);
+            AddText(ColumnInfo.ProfileProperties.EmailMovePreviewSubject, MovePreviewSubject, defaults.MovePreviewSubject);
 
-            AddBool(ColumnInfo.ProfileProperties.EmailCopyEmail, CopyEmail, d.CopyEmail);
-            AddText(ColumnInfo.ProfileProperties.EmailCopyDestination, CopyDestination, d.CopyDestination);
-            AddText(ColumnInfo.ProfileProperties.EmailCopySubDirs, CopySubDirs, d.CopySubDirs);
-            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewSender, CopyPreviewSender, d.CopyPreviewSender);
-            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewRecipient, CopyPreviewRecipient, d.CopyPreviewRecipient);
-            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewSubject, CopyPreviewSubject, d.CopyPreviewSubject);
-            AddText(ColumnInfo.ProfileProperties.EmailCopySubjectPrefix, CopySubjectPrefix, d.CopySubjectPrefix);
-            AddBool(ColumnInfo.ProfileProperties.EmailCopyMarkAsRead, CopyMarkAsRead, d.CopyMarkAsRead);
-            AddBool(ColumnInfo.ProfileProperties.EmailCopyMarkAsTask, CopyMarkAsTask, d.CopyMarkAsTask);
-            AddBool(ColumnInfo.ProfileProperties.EmailCopyAssignCategories, CopyAssignCategories, d.CopyAssignCategories);
-            AddText(ColumnInfo.ProfileProperties.EmailCopyCategoryNames, CopyCategoryNames, d.CopyCategoryNames);
-            AddBool(ColumnInfo.ProfileProperties.EmailCopyRemoveDecryption, CopyRemoveDecryption, d.CopyRemoveDecryption);
+            AddBool(ColumnInfo.ProfileProperties.EmailCopyEmail, CopyEmail, defaults.CopyEmail);
+            AddText(ColumnInfo.ProfileProperties.EmailCopyDestination, CopyDestination, defaults.CopyDestination);
+            AddText(ColumnInfo.ProfileProperties.EmailCopySubDirs, CopySubDirs, defaults.CopySubDirs);
+            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewSender, CopyPreviewSender, defaults.CopyPreviewSender);
+            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewRecipient, CopyPreviewRecipient, defaults.CopyPreviewRecipient);
+            AddText(ColumnInfo.ProfileProperties.EmailCopyPreviewSubject, CopyPreviewSubject, defaults.CopyPreviewSubject);
+            AddText(ColumnInfo.ProfileProperties.EmailCopySubjectPrefix, CopySubjectPrefix, defaults.CopySubjectPrefix);
+            AddBool(ColumnInfo.ProfileProperties.EmailCopyMarkAsRead, CopyMarkAsRead, defaults.CopyMarkAsRead);
+            AddBool(ColumnInfo.ProfileProperties.EmailCopyMarkAsTask, CopyMarkAsTask, defaults.CopyMarkAsTask);
+            AddBool(ColumnInfo.ProfileProperties.EmailCopyAssignCategories, CopyAssignCategories, defaults.CopyAssignCategories);
+            AddText(ColumnInfo.ProfileProperties.EmailCopyCategoryNames, CopyCategoryNames, defaults.CopyCategoryNames);
+            AddBool(ColumnInfo.ProfileProperties.EmailCopyRemoveDecryption, CopyRemoveDecryption, defaults.CopyRemoveDecryption);
 
-            AddBool(ColumnInfo.ProfileProperties.EmailForwardEmailActive, ForwardItems.Active, d.ForwardItems.Active);
+            AddBool(ColumnInfo.ProfileProperties.EmailForwardEmailActive, ForwardItems.Active, defaults.ForwardItems.Active);
             var forwardColumns = new[]
             {
                 new[] { ColumnInfo.ProfileProperties.EmailForwardEmail1Recipients, ColumnInfo.ProfileProperties.EmailForwardEmail1FilterC, ColumnInfo.ProfileProperties.EmailForwardEmail1FilterDNC, ColumnInfo.ProfileProperties.EmailForwardEmail1FilterTrim, ColumnInfo.ProfileProperties.EmailForwardEmail1ExtractZIPArchives, ColumnInfo.ProfileProperties.EmailForwardEmail1ZIPPassword },
@@ -133,10 +133,10 @@ namespace CysaVik.Classes
                 AddText(keys[5], item.ZIPPassword, defaultItem.ZIPPassword);
             }
 
-            AddBool(ColumnInfo.ProfileProperties.EmailRedirectEmail, RedirectEmail, d.RedirectEmail);
-            AddText(ColumnInfo.ProfileProperties.EmailRedirectEmailTo, RedirectEmailTo, d.RedirectEmailTo);
-            AddBool(ColumnInfo.ProfileProperties.EmailReplaceExtractedAttachments, ReplaceExtractedAttachments, d.ReplaceExtractedAttachments);
-            if (ReplacementPostponement != d.ReplacementPostponement)
+            AddBool(ColumnInfo.ProfileProperties.EmailRedirectEmail, RedirectEmail, defaults.RedirectEmail);
+            AddText(ColumnInfo.ProfileProperties.EmailRedirectEmailTo, RedirectEmailTo, defaults.RedirectEmailTo);
+            AddBool(ColumnInfo.ProfileProperties.EmailReplaceExtractedAttachments, ReplaceExtractedAttachments, defaults.ReplaceExtractedAttachments);
+            if (ReplacementPostponement != defaults.ReplacementPostponement)
                 dictValues.Add(ColumnInfo.ProfileProperties.EmailReplacementPostponement, ReplacementPostponement.ToString());
         }
     }

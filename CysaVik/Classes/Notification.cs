@@ -133,26 +133,26 @@ namespace CysaVik.Classes
 
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues)
         {
-            var d = new Notification();
-            if (!NotifyOnSuccess.Equals(d.NotifyOnSuccess))
+            var defaults = new Notification();
+            if (!NotifyOnSuccess.Equals(defaults.NotifyOnSuccess))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationNotifyOnSuccess, Importer.GetBoolAsString(NotifyOnSuccess));
-            if (!NotifyOnError.Equals(d.NotifyOnError))
+            if (!NotifyOnError.Equals(defaults.NotifyOnError))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationNotifyOnError, Importer.GetBoolAsString(NotifyOnError));
-            if (!NotifyOnNoMatch.Equals(d.NotifyOnNoMatch))
+            if (!NotifyOnNoMatch.Equals(defaults.NotifyOnNoMatch))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationNotifyOnNoMatch, Importer.GetBoolAsString(NotifyOnNoMatch));
-            if (!NotifyOnMissingAttachments.Equals(d.NotifyOnMissingAttachments))
+            if (!NotifyOnMissingAttachments.Equals(defaults.NotifyOnMissingAttachments))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationNotifyOnMissingAttachments, Importer.GetBoolAsString(NotifyOnMissingAttachments));
-            if (!string.Equals(RecipientsOnSuccess, d.RecipientsOnSuccess))
+            if (!string.Equals(RecipientsOnSuccess, defaults.RecipientsOnSuccess))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationRecipientsOnSuccess, RecipientsOnSuccess);
-            if (!string.Equals(RecipientsOnError, d.RecipientsOnError))
+            if (!string.Equals(RecipientsOnError, defaults.RecipientsOnError))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationRecipientsOnError, RecipientsOnError);
-            if (!string.Equals(RecipientsOnNoMatch, d.RecipientsOnNoMatch))
+            if (!string.Equals(RecipientsOnNoMatch, defaults.RecipientsOnNoMatch))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationRecipientsOnNoMatch, RecipientsOnNoMatch);
-            if (!string.Equals(RecipientsOnMissingAttachments, d.RecipientsOnMissingAttachments))
+            if (!string.Equals(RecipientsOnMissingAttachments, defaults.RecipientsOnMissingAttachments))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationRecipientsOnMissingAttachments, RecipientsOnMissingAttachments);
-            if (!PlaySound.Equals(d.PlaySound))
+            if (!PlaySound.Equals(defaults.PlaySound))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationPlaySound, Importer.GetBoolAsString(PlaySound));
-            if (!string.Equals(SoundFilename, d.SoundFilename))
+            if (!string.Equals(SoundFilename, defaults.SoundFilename))
                 dictValues.Add(ColumnInfo.ProfileProperties.NotificationSoundFilename, SoundFilename);
         }
     }

@@ -18,14 +18,14 @@ namespace CysaVik.Classes
         /// </summary>
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues)
         {
-            var taskConfirm = new TaskConfirm();
-            if (!Active.Equals(taskConfirm.Active)) {
+            var defaults = new TaskConfirm();
+            if (!Active.Equals(defaults.Active)) {
                 dictValues.Add(ColumnInfo.ProfileProperties.TaskConfirmActive, Importer.GetBoolAsString(Active));
             }
-            if (!URLPrefix.Equals(taskConfirm.URLPrefix)) {
+            if (!URLPrefix.Equals(defaults.URLPrefix)) {
                 dictValues.Add(ColumnInfo.ProfileProperties.TaskConfirmURLPrefix, URLPrefix);
             }
-            if (!MandatoryPartOfResult.Equals(taskConfirm.MandatoryPartOfResult)) {
+            if (!MandatoryPartOfResult.Equals(defaults.MandatoryPartOfResult)) {
                 dictValues.Add(ColumnInfo.ProfileProperties.TaskConfirmMandatoryPartOfResult, MandatoryPartOfResult);
             }
         }

@@ -474,9 +474,8 @@ namespace CysaVik.Classes
                     var forward = _mail.Forward();
                     var html = forward.HTMLBody ?? "";
                     var attachments = new List<(string, bool, System.Action<string>, System.Action)>();
-                    foreach (Attachment a in forward.Attachments)
+                    foreach (Attachment attachment in forward.Attachments)
                     {
-                        var attachment = a;
                         attachments.Add((attachment.FileName, GetIsInline(attachment, html), p => attachment.SaveAsFile(p), () => attachment.Delete()));
                     }
                     if (!FilterForwardAttachments(forwardItem, attachments, p => forward.Attachments.Add(p), tempDir))
@@ -570,9 +569,8 @@ namespace CysaVik.Classes
                 {
                     var forward = _mail.Forward();
                     var attachments = new List<(string, bool, System.Action<string>, System.Action)>();
-                    foreach (RDOAttachment a in forward.Attachments)
+                    foreach (RDOAttachment attachment in forward.Attachments)
                     {
-                        var attachment = a;
                         attachments.Add((attachment.FileName, attachment.Hidden, p => attachment.SaveAsFile(p), () => attachment.Delete()));
                     }
                     if (!FilterForwardAttachments(forwardItem, attachments, p => forward.Attachments.Add(p), tempDir))

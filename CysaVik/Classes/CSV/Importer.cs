@@ -298,8 +298,8 @@ namespace CysaVik.Classes.CSV
                         // receipt option unchanged.
                         case ColumnInfo.ProfileProperties.EmailReceiptOption:
                             if (
-                                Enum.TryParse(text, out EmailManager.ReceiptOptions result))
-                                profile.EmailManager.ReceiptOption = result;
+                                Enum.TryParse(text, out EmailManager.ReceiptOptions receiptOption))
+                                profile.EmailManager.ReceiptOption = receiptOption;
                             break;
 
                         case ColumnInfo.ProfileProperties.EmailMarkAsTask:
@@ -937,8 +937,8 @@ namespace CysaVik.Classes.CSV
                         // Fractional sizes such as "10.5" fail to parse.
                         case ColumnInfo.ProfileProperties.TaskPrintMessageFontSize:
                             {
-                                if (int.TryParse(text, out var numValue))
-                                    profile.TaskPrint.MessageFontSettings.Size = numValue;
+                                if (int.TryParse(text, out var fontSize))
+                                    profile.TaskPrint.MessageFontSettings.Size = fontSize;
                             }
                             break;
 
@@ -954,8 +954,8 @@ namespace CysaVik.Classes.CSV
 
                         case ColumnInfo.ProfileProperties.TaskPrintBasicFontSettingsSize:
                             {
-                                if (int.TryParse(text, out var numValue))
-                                    profile.TaskPrint.PlainTextFontSettings.Size = numValue;
+                                if (int.TryParse(text, out var fontSize))
+                                    profile.TaskPrint.PlainTextFontSettings.Size = fontSize;
                             }
                             break;
 
@@ -995,8 +995,8 @@ namespace CysaVik.Classes.CSV
                             // to parse and keep the default. This is the same for any non-numeric
                             // text.
                             if (short.TryParse (
-                                text, out var messageSettingsCopiesInt))
-                                profile.TaskPrint.MessagePrintSettings.Copies = messageSettingsCopiesInt;
+                                text, out var messageSettingsCopies))
+                                profile.TaskPrint.MessagePrintSettings.Copies = messageSettingsCopies;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintMessageSettingsCollate:
@@ -1226,8 +1226,8 @@ namespace CysaVik.Classes.CSV
                         // leaves the default in place.
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsCopies:
                             if (short.TryParse (
-                                text, out var attachmentSettingsCopiesInt))
-                                profile.TaskPrint.AttachmentPrintSettings.Copies = attachmentSettingsCopiesInt;
+                                text, out var attachmentSettingsCopies))
+                                profile.TaskPrint.AttachmentPrintSettings.Copies = attachmentSettingsCopies;
                             break;
 
                         case ColumnInfo.ProfileProperties.TaskPrintAttachmentSettingsCollate:

@@ -483,9 +483,9 @@ namespace CysaVik.Classes.CSV
                         // give 0.
                         case ColumnInfo.ProfileProperties.EmailReplacementPostponement:
                             {
-                                if (int.TryParse (text, out var numSeconds))
+                                if (int.TryParse (text, out var postponementDays))
                                 {
-                                    profile.EmailManager.ReplacementPostponement = numSeconds;
+                                    profile.EmailManager.ReplacementPostponement = postponementDays;
                                 }
                                 else
                                 {

@@ -221,8 +221,7 @@ namespace CysaVik
                 : Options.Instance.BusinessHours.GetIsWithinBusinessHours();
 
             //text
-            var text = PlaceholderReplacer.GetEmailPropertiesReplaced(isWithinBusinessHours ? autoReplyItem.Text : autoReplyItem.TextOutsideBH, taskObjects.EmailInfo.GetMailWrapper(), false, true);
-            return text;
+            return PlaceholderReplacer.GetEmailPropertiesReplaced(isWithinBusinessHours ? autoReplyItem.Text : autoReplyItem.TextOutsideBH, taskObjects.EmailInfo.GetMailWrapper(), false, true);
         }
         private static void SendReplyWithRDO(string emailId, AutoReplyItem autoReplyItem, TaskObjects taskObjects)
         {
@@ -265,7 +264,7 @@ namespace CysaVik
                 // The quoted body is already decoded text; the reply is marked as UTF-8 so the
                 // combined text is sent consistently.
                 newMail.Body = text + newMail.Body;
-                newMail.InternetCodepage = (int)Encoding.UTF8.CodePage;
+                newMail.InternetCodepage = Encoding.UTF8.CodePage;
             }
 
             // Failing to pick the recipient's account is only logged. The reply is still sent from

@@ -148,16 +148,16 @@ namespace CysaVik
                                         {
                                             try
                                             {
-                                                var tempAttachment = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37010102");
-                                                if (tempAttachment != null) attachmentSize = tempAttachment.Length;
+                                                var attachmentData = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37010102");
+                                                if (attachmentData != null) attachmentSize = attachmentData.Length;
                                             }
                                             catch(Exception e) { ErrorLog.Instance.Add(new ErrorLogItem(e, "")); }
                                         }
                                         if (attachmentSize > 0)
                                         {
                                             string attachmentCid = "";
-                                            object temp = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
-                                            try { attachmentCid = temp?.ToString(); } catch { }
+                                            object cidProperty = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
+                                            try { attachmentCid = cidProperty?.ToString(); } catch { }
                                             // An attachment whose content id is referenced as
                                             // "cid:..." in the HTML body is treated as an inline
                                             // image and left out. This reads email.HTMLBody with

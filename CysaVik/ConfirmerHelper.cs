@@ -47,11 +47,11 @@ namespace CysaVik
 
                 if (linkAddressList.Any())
                 {
-                    var lastMatchingLink = linkAddressList.OrderByDescending(l => l.Length)
+                    var longestMatchingLink = linkAddressList.OrderByDescending(l => l.Length)
                         .FirstOrDefault(l => l.StartsWith(urlPrefix));
-                    if (lastMatchingLink != null && !string.IsNullOrWhiteSpace(lastMatchingLink))
+                    if (longestMatchingLink != null && !string.IsNullOrWhiteSpace(longestMatchingLink))
                     {
-                        link = lastMatchingLink;
+                        link = longestMatchingLink;
                         return true;
                     }
                 }

@@ -4,7 +4,6 @@ using Patagames.Pdf.Net.Objects;
 using System;
 using System.Collections.Generic;
 using Outlook = Microsoft.Office.Interop.Outlook;
-using org = Microsoft.Office.Interop.Outlook;
 using System.IO;
 using FlexCel.Pdf;
 using FlexCel.Core;

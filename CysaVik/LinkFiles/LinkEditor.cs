@@ -39,17 +39,17 @@ namespace CysaVik.LinkFiles
             // Assigned before the Outlook lookup, so it is set even when no Outlook is found and
             // the constructor returns early.
             _ipcData = ipcData;
-            Outlook.Application _outlook = GetOutlookApplication();
-            if (_outlook == null)
+            Outlook.Application outlook = GetOutlookApplication();
+            if (outlook == null)
                 return;
 
             try
             {
-                _nameSpace = _outlook.GetNamespace("MAPI");
+                _nameSpace = outlook.GetNamespace("MAPI");
                 _session = RedemptionLoader.new_RDOSession();
                 // The Redemption session reuses the MAPI object of the Outlook session instead of
                 // logging on separately.
-                _session.MAPIOBJECT = _outlook.Session.MAPIOBJECT;
+                _session.MAPIOBJECT = outlook.Session.MAPIOBJECT;
             }
             catch (Exception ex)
             {

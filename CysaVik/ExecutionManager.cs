@@ -70,16 +70,16 @@ namespace CysaVik
             var attachments = taskType == Task.Types.SaveAttachment;
             if (!attachments && taskType != Task.Types.SaveEmail)
                 return;
-            var d = new ExecutionManager();
-            if (!RunProgram.Equals(d.RunProgram))
+            var defaults = new ExecutionManager();
+            if (!RunProgram.Equals(defaults.RunProgram))
                 dictValues.Add(attachments ? ColumnInfo.ProfileProperties.TaskSaveAttachmentsExecutionRunProgram : ColumnInfo.ProfileProperties.TaskSaveEmailsExecutionRunProgram, Importer.GetBoolAsString(RunProgram));
-            if (!string.Equals(ProgramFilename, d.ProgramFilename))
+            if (!string.Equals(ProgramFilename, defaults.ProgramFilename))
                 dictValues.Add(attachments ? ColumnInfo.ProfileProperties.TaskSaveAttachmentsExecutionProgramFilename : ColumnInfo.ProfileProperties.TaskSaveEmailsExecutionProgramFilename, ProgramFilename);
-            if (!string.Equals(ProgramParameter, d.ProgramParameter))
+            if (!string.Equals(ProgramParameter, defaults.ProgramParameter))
                 dictValues.Add(attachments ? ColumnInfo.ProfileProperties.TaskSaveAttachmentsExecutionProgramParameter : ColumnInfo.ProfileProperties.TaskSaveEmailsExecutionProgramParameter, ProgramParameter);
-            if (!ProgramHidden.Equals(d.ProgramHidden))
+            if (!ProgramHidden.Equals(defaults.ProgramHidden))
                 dictValues.Add(attachments ? ColumnInfo.ProfileProperties.TaskSaveAttachmentsExecutionProgramHidden : ColumnInfo.ProfileProperties.TaskSaveEmailsExecutionProgramHidden, Importer.GetBoolAsString(ProgramHidden));
-            if (!RunOnlyOnce.Equals(d.RunOnlyOnce))
+            if (!RunOnlyOnce.Equals(defaults.RunOnlyOnce))
                 dictValues.Add(attachments ? ColumnInfo.ProfileProperties.TaskSaveAttachmentsExecutionRunOnlyOnce : ColumnInfo.ProfileProperties.TaskSaveEmailsExecutionRunOnlyOnce, Importer.GetBoolAsString(RunOnlyOnce));
         }
     }

@@ -26,17 +26,17 @@ namespace CysaVik
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues)
         {
             // Only values that differ from a fresh instance are exported; enums as their number.
-            var d = new FileSizeFilter();
+            var defaults = new FileSizeFilter();
 
-            if (!Operator.Equals(d.Operator))
+            if (!Operator.Equals(defaults.Operator))
                 dictValues.Add(ColumnInfo.ProfileProperties.FilterFileSizeOperator, ((int)Operator).ToString());
-            if (!Value1.Unit.Equals(d.Value1.Unit))
+            if (!Value1.Unit.Equals(defaults.Value1.Unit))
                 dictValues.Add(ColumnInfo.ProfileProperties.FilterFileSizeValue1Unit, ((int)Value1.Unit).ToString());
-            if (!Value1.Value.Equals(d.Value1.Value))
+            if (!Value1.Value.Equals(defaults.Value1.Value))
                 dictValues.Add(ColumnInfo.ProfileProperties.FilterFileSizeValue1Value, Value1.Value.ToString());
-            if (!Value2.Unit.Equals(d.Value2.Unit))
+            if (!Value2.Unit.Equals(defaults.Value2.Unit))
                 dictValues.Add(ColumnInfo.ProfileProperties.FilterFileSizeValue2Unit, ((int)Value2.Unit).ToString());
-            if (!Value2.Value.Equals(d.Value2.Value))
+            if (!Value2.Value.Equals(defaults.Value2.Value))
                 dictValues.Add(ColumnInfo.ProfileProperties.FilterFileSizeValue2Value, Value2.Value.ToString());
         }
     }

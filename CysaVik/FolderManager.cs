@@ -24,10 +24,10 @@ namespace CysaVik
         /// </summary>
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues)
         {
-            var d = new FolderManager();
+            var defaults = new FolderManager();
             if (CheckedFoldersList.Count > 0)
                 dictValues.Add(ColumnInfo.ProfileProperties.FolderMonitoredFolders, string.Join(";", CheckedFoldersList));
-            if (!IncludingSubFolders.Equals(d.IncludingSubFolders))
+            if (!IncludingSubFolders.Equals(defaults.IncludingSubFolders))
                 dictValues.Add(ColumnInfo.ProfileProperties.FolderIncludingSubFolders, Importer.GetBoolAsString(IncludingSubFolders));
         }
     }

@@ -104,7 +104,7 @@ namespace CysaVik
         /// </summary>
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues, TaskPrint.Targets target)
         {
-            var d = new PagePrintSettings();
+            var defaults = new PagePrintSettings();
             var prefix = target == TaskPrint.Targets.Message ? "TaskPrintMessageSettings" : "TaskPrintAttachmentSettings";
 
             void Add(bool differs, string name, object value)
@@ -114,30 +114,30 @@ namespace CysaVik
                         value is bool b ? Importer.GetBoolAsString(b) : value is Enum ? Convert.ToInt32(value).ToString() : value?.ToString() ?? "");
             }
 
-            Add(AutoRotateOption != d.AutoRotateOption, "AutoRotate", AutoRotateOption);
-            Add(AutoCenterContent != d.AutoCenterContent, "AutoCenterContent", AutoCenterContent);
-            Add(PrintSizeModeOption != d.PrintSizeModeOption, "PrintSizeModeOption", PrintSizeModeOption);
-            Add(ScalingInPercent != d.ScalingInPercent, "ScalingInPercent", ScalingInPercent);
+            Add(AutoRotateOption != defaults.AutoRotateOption, "AutoRotate", AutoRotateOption);
+            Add(AutoCenterContent != defaults.AutoCenterContent, "AutoCenterContent", AutoCenterContent);
+            Add(PrintSizeModeOption != defaults.PrintSizeModeOption, "PrintSizeModeOption", PrintSizeModeOption);
+            Add(ScalingInPercent != defaults.ScalingInPercent, "ScalingInPercent", ScalingInPercent);
             if (target == TaskPrint.Targets.Attachment)
             {
-                Add(PrintOnlyOneAttachmentPerName != d.PrintOnlyOneAttachmentPerName, "PrintOnlyOneAttachmentPerName", PrintOnlyOneAttachmentPerName);
-                Add(ShrinkOversizedImages != d.ShrinkOversizedImages, "ShrinkOversizedImages", ShrinkOversizedImages);
-                Add(PrintImagesInActualSize != d.PrintImagesInActualSize, "PrintImagesInActualSize", PrintImagesInActualSize);
+                Add(PrintOnlyOneAttachmentPerName != defaults.PrintOnlyOneAttachmentPerName, "PrintOnlyOneAttachmentPerName", PrintOnlyOneAttachmentPerName);
+                Add(ShrinkOversizedImages != defaults.ShrinkOversizedImages, "ShrinkOversizedImages", ShrinkOversizedImages);
+                Add(PrintImagesInActualSize != defaults.PrintImagesInActualSize, "PrintImagesInActualSize", PrintImagesInActualSize);
             }
-            Add(Copies != d.Copies, "Copies", Copies);
-            Add(Collate != d.Collate, "Collate", Collate);
-            Add(Duplex != d.Duplex, "Duplex", Duplex);
-            Add(PrintRange != d.PrintRange, "PrintRange", PrintRange);
-            Add(PrintToFile != d.PrintToFile, "PrintToFile", PrintToFile);
-            Add(!string.Equals(PrinterName, d.PrinterName), "PrinterName", PrinterName);
-            Add(Color != d.Color, "Color", Color);
-            Add(Landscape != d.Landscape, "Landscape", Landscape);
+            Add(Copies != defaults.Copies, "Copies", Copies);
+            Add(Collate != defaults.Collate, "Collate", Collate);
+            Add(Duplex != defaults.Duplex, "Duplex", Duplex);
+            Add(PrintRange != defaults.PrintRange, "PrintRange", PrintRange);
+            Add(PrintToFile != defaults.PrintToFile, "PrintToFile", PrintToFile);
+            Add(!string.Equals(PrinterName, defaults.PrinterName), "PrinterName", PrinterName);
+            Add(Color != defaults.Color, "Color", Color);
+            Add(Landscape != defaults.Landscape, "Landscape", Landscape);
             if (Margins != null)
             {
-                Add(Margins.Left != d.Margins.Left, "MarginsLeft", Margins.Left);
-                Add(Margins.Right != d.Margins.Right, "MarginsRight", Margins.Right);
-                Add(Margins.Top != d.Margins.Top, "MarginsTop", Margins.Top);
-                Add(Margins.Bottom != d.Margins.Bottom, "MarginsBottom", Margins.Bottom);
+                Add(Margins.Left != defaults.Margins.Left, "MarginsLeft", Margins.Left);
+                Add(Margins.Right != defaults.Margins.Right, "MarginsRight", Margins.Right);
+                Add(Margins.Top != defaults.Margins.Top, "MarginsTop", Margins.Top);
+                Add(Margins.Bottom != defaults.Margins.Bottom, "MarginsBottom", Margins.Bottom);
             }
             if (PaperSize != null)
             {
@@ -159,12 +159,12 @@ namespace CysaVik
             }
             if (PageRange != null)
             {
-                Add(PageRange.Range != d.PageRange.Range, "PageRangeRange", PageRange.Range);
-                Add(PageRange.FromPageRelation != d.PageRange.FromPageRelation, "PageRangeFromPageRelation", PageRange.FromPageRelation);
-                Add(PageRange.FromPage != d.PageRange.FromPage, "PageRangeFromPage", PageRange.FromPage);
-                Add(PageRange.ToPageRelation != d.PageRange.ToPageRelation, "PageRangeToPageRelation", PageRange.ToPageRelation);
-                Add(PageRange.ToPage != d.PageRange.ToPage, "PageRangeToPage", PageRange.ToPage);
-                Add(PageRange.MinNumberOfPages != d.PageRange.MinNumberOfPages, "PageRangeMinNumberOfPages", PageRange.MinNumberOfPages);
+                Add(PageRange.Range != defaults.PageRange.Range, "PageRangeRange", PageRange.Range);
+                Add(PageRange.FromPageRelation != defaults.PageRange.FromPageRelation, "PageRangeFromPageRelation", PageRange.FromPageRelation);
+                Add(PageRange.FromPage != defaults.PageRange.FromPage, "PageRangeFromPage", PageRange.FromPage);
+                Add(PageRange.ToPageRelation != defaults.PageRange.ToPageRelation, "PageRangeToPageRelation", PageRange.ToPageRelation);
+                Add(PageRange.ToPage != defaults.PageRange.ToPage, "PageRangeToPage", PageRange.ToPage);
+                Add(PageRange.MinNumberOfPages != defaults.PageRange.MinNumberOfPages, "PageRangeMinNumberOfPages", PageRange.MinNumberOfPages);
             }
         }
     }

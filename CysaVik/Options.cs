@@ -92,18 +92,18 @@ namespace CysaVik
         /// </summary>
         public void Reload()
         {
-            var tmp = Load();
-            Options.Instance.General = tmp.General;
-            Options.Instance.Outlook = tmp.Outlook;
-            Options.Instance.Filter = tmp.Filter;
-            Options.Instance.Log = tmp.Log;
-            Options.Instance.Notifications = tmp.Notifications;
-            Options.Instance.Report = tmp.Report;
-            Options.Instance.Processing = tmp.Processing;
-            Options.Instance.Backup = tmp.Backup;
-            Options.Instance.BusinessHours = tmp.BusinessHours;
-            Options.Instance.Presets = tmp.Presets;
-            Options.Instance.Other = tmp.Other;
+            var loaded = Load();
+            Options.Instance.General = loaded.General;
+            Options.Instance.Outlook = loaded.Outlook;
+            Options.Instance.Filter = loaded.Filter;
+            Options.Instance.Log = loaded.Log;
+            Options.Instance.Notifications = loaded.Notifications;
+            Options.Instance.Report = loaded.Report;
+            Options.Instance.Processing = loaded.Processing;
+            Options.Instance.Backup = loaded.Backup;
+            Options.Instance.BusinessHours = loaded.BusinessHours;
+            Options.Instance.Presets = loaded.Presets;
+            Options.Instance.Other = loaded.Other;
         }
 
         public void Save()

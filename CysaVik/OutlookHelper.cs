@@ -177,7 +177,7 @@ namespace CysaVik
                         {
                             folder = null;
                         }
-                        if ((object)folder == null)
+                        if (folder == null)
                         {
                             if (createMissingFolders)
                             {

@@ -159,14 +159,14 @@ namespace CysaVik
                 var tda = taskData as TaskDataSaveAttachments;
                 if (tda != null && tda.OriginalAttachmentName.EndsWith(".attlnk"))
                 {
-                    var a = AppData.GetTempFileName();
+                    var linkFilePath = AppData.GetTempFileName();
                     if (taskObjects.AttachmentRDO != null)
-                        taskObjects.AttachmentRDO.SaveAsFile(a);
+                        taskObjects.AttachmentRDO.SaveAsFile(linkFilePath);
                     else
-                        taskObjects.Attachment.SaveAsFile(a);
-                    var e = IOPath.GetExtension(File.ReadAllText(a, Encoding.UTF8));
+                        taskObjects.Attachment.SaveAsFile(linkFilePath);
+                    var linkedFileExtension = IOPath.GetExtension(File.ReadAllText(linkFilePath, Encoding.UTF8));
                     path = path.Substring(0, path.Length - ".attlnk".Length);
-                    try { File.Delete(a); } catch { }
+                    try { File.Delete(linkFilePath); } catch { }
                 }
 
                 if (File.Exists(path))
@@ -245,14 +245,14 @@ namespace CysaVik
                 var tda = taskData as TaskDataSaveAttachments;
                 if (tda != null && tda.OriginalAttachmentName.EndsWith(".attlnk"))
                 {
-                    var a = AppData.GetTempFileName();
+                    var linkFilePath = AppData.GetTempFileName();
                     if (taskObjects.AttachmentRDO != null)
-                        taskObjects.AttachmentRDO.SaveAsFile(a);
+                        taskObjects.AttachmentRDO.SaveAsFile(linkFilePath);
                     else
-                        taskObjects.Attachment.SaveAsFile(a);
-                    var e = IOPath.GetExtension(File.ReadAllText(a, Encoding.UTF8));
+                        taskObjects.Attachment.SaveAsFile(linkFilePath);
+                    var linkedFileExtension = IOPath.GetExtension(File.ReadAllText(linkFilePath, Encoding.UTF8));
                     taskData.FullPath = taskData.FullPath.Substring(0, taskData.FullPath.Length - ".attlnk".Length);
-                    try { File.Delete(a); } catch { }
+                    try { File.Delete(linkFilePath); } catch { }
                 }
                 taskData.FullPath = GetFinalFileName(taskObjects, taskData.FullPath);
 

@@ -939,15 +939,15 @@ namespace CysaVik
 
                                                                             if (contentLength > 0)
                                                                             {
-                                                                                string error = null;
+                                                                                string contentIdText = null;
                                                                                 try
                                                                                 {
                                                                                     dynamic contentId = attachment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x3712001E");
-                                                                                    error = contentId?.ToString();
+                                                                                    contentIdText = contentId?.ToString();
                                                                                 }
                                                                                 catch { }
 
-                                                                                if (string.IsNullOrWhiteSpace(error) || !taskObjects.EMail.HTMLBody.Contains("cid:" + error))
+                                                                                if (string.IsNullOrWhiteSpace(contentIdText) || !taskObjects.EMail.HTMLBody.Contains("cid:" + contentIdText))
                                                                                 {
                                                                                     var uniqueAttachmentName = GetUniqueName(attachment.FileName);
                                                                                     var temppath = AppData.GetTempPath(uniqueAttachmentName);

@@ -1172,10 +1172,10 @@ namespace CysaVik
                         {
                             temp2Path = AppData.GetTempFileName() + ".msg";
                             taskObjects.EMail.SaveAs(temp2Path, OlSaveAsType.olMSGUnicode);
-                            var itemg = taskObjects.Session.GetMessageFromMsgFile(temp2Path);
+                            var rdoMessage = taskObjects.Session.GetMessageFromMsgFile(temp2Path);
                             tempPath = AppData.GetTempFileName() + ".eml";
-                            itemg.SaveAs(tempPath, Redemption.rdoSaveAsType.olRFC822);
-                            itemg.Delete();
+                            rdoMessage.SaveAs(tempPath, Redemption.rdoSaveAsType.olRFC822);
+                            rdoMessage.Delete();
                             try { File.Delete(temp2Path); } catch { /*no concern also in older versions*/ }
                         }
                         else if (fileType == TaskSaveEmails.FileTypes.olHTML && Options.Instance.Processing.EmbedImagesInHTMLFiles)

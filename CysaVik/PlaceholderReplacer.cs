@@ -233,13 +233,13 @@ namespace CysaVik
                 // split on ';', with empty ones dropped and the rest trimmed.
                 var unwantedPrefixes = Options.Instance.Other.UnwantedSubjectPrefixes.Replace(':', '_').Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(p => p.Trim()).ToList();
 
-                var invalidStoredPrefix = ret;
+                var valueBeforePass = ret;
 
                 // Repeats until nothing changes, so stacked prefixes such as "RE_ FW_ Text" are
                 // all removed, whatever their configured order.
                 do
                 {
-                    invalidStoredPrefix = ret;
+                    valueBeforePass = ret;
                     foreach (var unwantedPrefix in unwantedPrefixes)
                     {
                         if (ret.StartsWith(unwantedPrefix, StringComparison.CurrentCultureIgnoreCase))
@@ -248,7 +248,7 @@ namespace CysaVik
                         }
                     }
 
-                } while (invalidStoredPrefix != ret);
+                } while (valueBeforePass != ret);
             }
 
             return ret;

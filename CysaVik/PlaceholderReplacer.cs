@@ -72,7 +72,7 @@ namespace CysaVik
 
                 if (match.Success)
                 {
-                    var nameOfRegex = match.Groups[0].Value;
+                    var matchedPlaceholder = match.Groups[0].Value;
                     string propertyValue = propertyReader.GetPropertyValue(wrapper, PropertyReader.EmailProperty.ParentFolderNameOfLevel, match.Groups);
 
                     if (ensureCleanedUpSubject)
@@ -80,7 +80,7 @@ namespace CysaVik
                         propertyValue = EnsureCleanedUpSubject(PropertyReader.EmailProperty.ParentFolderNameOfLevel, propertyValue);
                     }
 
-                    ret = ret.Replace(nameOfRegex, propertyValue);
+                    ret = ret.Replace(matchedPlaceholder, propertyValue);
 
                     stringChanged = true;
                 }
@@ -100,7 +100,7 @@ namespace CysaVik
 
                     if (match.Success)
                     {
-                        var nameOfRegex = match.Groups[0].Value;
+                        var matchedPlaceholder = match.Groups[0].Value;
                         string propertyValue = propertyReader.GetPropertyValue(wrapper, ep, match.Groups);
 
                         if (ensureCleanedUpSubject)
@@ -108,7 +108,7 @@ namespace CysaVik
                             propertyValue = EnsureCleanedUpSubject(ep, propertyValue);
                         }
 
-                        ret = ret.Replace(nameOfRegex, propertyValue);
+                        ret = ret.Replace(matchedPlaceholder, propertyValue);
 
                         stringChanged = true;
                     }

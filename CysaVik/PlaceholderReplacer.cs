@@ -187,17 +187,17 @@ namespace CysaVik
 
                             for (var groupCnt = groupProgressionStart; groupCnt < match.Groups.Count; groupCnt++)
                             {
-                                string cntValue = match.Groups[groupCnt].Value.Trim();
+                                string groupValue = match.Groups[groupCnt].Value.Trim();
 
                                 // $R{n}G{g} addresses group g of the n-th distinct match, counted
                                 // across all regex markers in this call.
                                 var placeholder = string.Format("$R{0}G{1}", regexCounter, groupCnt + residual);
-                                stringWithPlaceholders = stringWithPlaceholders.Replace(placeholder, cntValue);
+                                stringWithPlaceholders = stringWithPlaceholders.Replace(placeholder, groupValue);
 
                                 // The short $g form takes the first match that fills it, because
                                 // later matches find it already replaced.
                                 placeholder = string.Format($"${groupCnt + residual}");
-                                stringWithPlaceholders = stringWithPlaceholders.Replace(placeholder, cntValue);
+                                stringWithPlaceholders = stringWithPlaceholders.Replace(placeholder, groupValue);
                             }
 
                             // The marker is removed after the first distinct match, so later

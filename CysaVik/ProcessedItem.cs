@@ -155,12 +155,12 @@ namespace CysaVik
         {
             // With no profile the task line is empty, but the newline is still written, so there
             // are always two value lines for the two caption lines.
-            string profilaTask = (profile == null) ? "" : ReplaceWhiteSpace(profile.GetTaskTypeAsString());
+            string profileTask = (profile == null) ? "" : ReplaceWhiteSpace(profile.GetTaskTypeAsString());
 
             return ReplaceWhiteSpace(
                 (string.IsNullOrEmpty(ProfileName) ? "" : ProfileName) +
                 Environment.NewLine +
-                profilaTask);
+                profileTask);
         }
 
         public static string GetDateCaption()

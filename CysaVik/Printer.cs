@@ -757,19 +757,19 @@ namespace CysaVik
         
         private static void PrintImageFile(TaskObjects taskObjects, string path, TaskDataPrint taskData)
         {
-            PrintDocument pdfDoc = new PrintDocument();
-            pdfDoc.PrintController = new System.Drawing.Printing.StandardPrintController();
+            PrintDocument printDocument = new PrintDocument();
+            printDocument.PrintController = new System.Drawing.Printing.StandardPrintController();
 
-            taskData.PrintSettings.AssignToPageSettings(pdfDoc.PrinterSettings);
+            taskData.PrintSettings.AssignToPageSettings(printDocument.PrinterSettings);
             if (!Options.Instance.Presets.IgnorePageSettings)
             {
-                taskData.PrintSettings.AssignToPageSettings(pdfDoc.DefaultPageSettings);
+                taskData.PrintSettings.AssignToPageSettings(printDocument.DefaultPageSettings);
             }
 
-            pdfDoc.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
-            pdfDoc.OriginAtMargins = false;
+            printDocument.DefaultPageSettings.Margins = new Margins(0, 0, 0, 0);
+            printDocument.OriginAtMargins = false;
 
-            pdfDoc.DocumentName = taskData.AttachmentFileName;
+            printDocument.DocumentName = taskData.AttachmentFileName;
 
             using (Image image = Image.FromStream(new MemoryStream(File.ReadAllBytes(path))))
             {
@@ -779,7 +779,7 @@ namespace CysaVik
                 bool centerImage = taskData.PrintSettings.AutoCenterContent;
                 var printSizeModeOption = taskData.PrintSettings.PrintSizeModeOption;
                 var customScaling = taskData.PrintSettings.ScalingInPercent;
-                pdfDoc.PrintPage += delegate (object sender, PrintPageEventArgs args)
+                printDocument.PrintPage += delegate (object sender, PrintPageEventArgs args)
                 {
                     var pageWidth = args.PageSettings.Landscape ? (float)args.PageSettings.PaperSize.Height : args.PageSettings.PaperSize.Width;
                     var pageHeight = args.PageSettings.Landscape ? (float)args.PageSettings.PaperSize.Width : args.PageSettings.PaperSize.Height;
@@ -828,7 +828,7 @@ namespace CysaVik
                     }
                 };
 
-                pdfDoc.QueryPageSettings += delegate (object sender, QueryPageSettingsEventArgs args)
+                printDocument.QueryPageSettings += delegate (object sender, QueryPageSettingsEventArgs args)
                 {
                     if (autoRotate)
                     {
@@ -861,7 +861,7 @@ namespace CysaVik
 
                 if (frameCount == 1)
                 {
-                    pdfDoc.Print();
+                    printDocument.Print();
                 }
                 else
                 {
@@ -870,15 +870,15 @@ namespace CysaVik
                         image.SelectActiveFrame(FrameDimension.Page, i);
                         if (autoRotate)
                         {
-                            pdfDoc.DefaultPageSettings.Landscape = imageWidth > imageHeight;
+                            printDocument.DefaultPageSettings.Landscape = imageWidth > imageHeight;
                         }
 
-                        pdfDoc.Print();
+                        printDocument.Print();
                     }
                 }
             }
 
-            pdfDoc.Dispose();
+            printDocument.Dispose();
         }
 
         private static void PrintTextFile(TaskObjects taskObjects, string path, TaskDataPrint taskData)

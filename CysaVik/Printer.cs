@@ -812,9 +812,9 @@ namespace CysaVik
                     {
                         if (taskData.PrintSettings.ShrinkOversizedImages)
                         {
-                            var ratio1 = imageWidth / (float)pageWidth;
-                            var ratio2 = imageHeight / (float)pageHeight;
-                            var ratio = Math.Max(ratio1, ratio2);
+                            var widthRatio = imageWidth / pageWidth;
+                            var heightRatio = imageHeight / pageHeight;
+                            var ratio = Math.Max(widthRatio, heightRatio);
                             if (printSizeModeOption == PagePrintSettings.PrintSizeModeOptions.CustomScale)
                             {
                                 ratio = 1F;

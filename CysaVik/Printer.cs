@@ -406,25 +406,25 @@ namespace CysaVik
 
         private static void SaveAsHtmlFile(TaskObjects taskObjects, string htmFileName, TaskDataPrint taskData)
         {
-            string emlFileName = AppData.GetTempPath("IXDEVOFilePrinter_Temp.msg");
+            string msgFileName = AppData.GetTempPath("IXDEVOFilePrinter_Temp.msg");
             if (taskObjects.EMailRDO != null)
             {
-                taskObjects.EMailRDO.SaveAs(emlFileName);
+                taskObjects.EMailRDO.SaveAs(msgFileName);
             }
             else
             {
-                taskObjects.EMail.SaveAs(emlFileName);
+                taskObjects.EMail.SaveAs(msgFileName);
             }
 
             if (Options.Instance.Processing.EmbedImagesInHTMLFiles)
             {
-                var mail = taskObjects.Session.GetMessageFromMsgFile(emlFileName, false);
+                var mail = taskObjects.Session.GetMessageFromMsgFile(msgFileName, false);
                 mail.SaveAs(htmFileName, Redemption.rdoSaveAsType.olHTMLEmbeddedImages);
                 mail.Delete();
             }
             else
             {
-                dynamic mailItem = taskObjects.OutlookApplication.CreateItemFromTemplate(emlFileName);
+                dynamic mailItem = taskObjects.OutlookApplication.CreateItemFromTemplate(msgFileName);
                 try
                 {
                     mailItem.PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x6E010003", 0);
@@ -437,7 +437,7 @@ namespace CysaVik
 
             try
             {
-                File.Delete(emlFileName);
+                File.Delete(msgFileName);
             }
             catch (Exception ex)
             {

@@ -95,9 +95,9 @@ namespace CysaVik
         {
             // das hier aufrufende Fenster übergibt nicht alle Properties an DoGetTestPath, wie zum Beispiel PlainTextImport (z.B. reine PrintSettings-Einstellungen des Reiter Anhang), daher
             // wird das StorageManager-Objekt mit den übergebenen Werten hier aktualisiert
-            StorageManager owner = Serializer.GetObjectCopy(this);
-            owner.Subfolders = subFolders;
-            owner.Filename = fileName;
+            StorageManager copy = Serializer.GetObjectCopy(this);
+            copy.Subfolders = subFolders;
+            copy.Filename = fileName;
 
             MailWrapper wrapper = new MailWrapper(taskType, fileExtension);
             // wenn der Vorschaufilename übergeben wurde, dann verwende diesen zum Erstellen der Vorschau
@@ -125,7 +125,7 @@ namespace CysaVik
 
             // Expands regex subfolders against the preview subject. With no regex this returns the
             // copy itself, so the list is never empty.
-            List<StorageManager> storageManagers = owner.GetStorageManagers(wrapper);
+            List<StorageManager> storageManagers = copy.GetStorageManagers(wrapper);
             if (storageManagers.Any())
             {
                 subFolders = storageManagers.First().Subfolders;
@@ -492,8 +492,8 @@ namespace CysaVik
             }
             else
             {
-                StorageManager se = Serializer.GetObjectCopy(this);
-                Queue<StorageManager> storageManagers = new Queue<StorageManager>(new[] { se });
+                StorageManager copy = Serializer.GetObjectCopy(this);
+                Queue<StorageManager> storageManagers = new Queue<StorageManager>(new[] { copy });
                 while (storageManagers.Any())
                 {
                     StorageManager sm = storageManagers.Peek();
@@ -535,7 +535,7 @@ namespace CysaVik
                                     // also logischerweise d<matchverzeichnis>/0 ( = Gesamttreffer) und d<matchverzeichnis>/1 ( = 1. Matchgroup)
                                     // gibt es aber keine Gruppe, dann wird die erste Gruppe als Platzhalter für den Gesamttreffer verwendet:
                                     // d<matchverzeichnis>/0 ( = Gesamttreffer = 1. Gruppe )
-                                    se = Serializer.GetObjectCopy(sm);
+                                    copy = Serializer.GetObjectCopy(sm);
                                     // With no capturing group, group 0 (the whole match) is
                                     // numbered 1. Example: "(\d+)-(\d+)" fills $R1G1 and $R1G2,
                                     // while "\d+" fills $R1G1 with the whole match.
@@ -545,15 +545,15 @@ namespace CysaVik
                                     {
                                         string value = match.Groups[matchGroupsIndex].Value.Trim();
                                         string key = $"$R{sm.GenerationIndex}G{matchGroupsIndex + indexAdjustmentForUsedCountingMode}";
-                                        se.Subfolders = se.Subfolders.Replace(key, value);
+                                        copy.Subfolders = copy.Subfolders.Replace(key, value);
                                         key = $"${matchGroupsIndex + indexAdjustmentForUsedCountingMode}";  // alte regex-Property überlagert wieder (, aber dennoch auch mit der neuen regex-Property)
-                                        se.Subfolders = se.Subfolders.Replace(key, value);
+                                        copy.Subfolders = copy.Subfolders.Replace(key, value);
                                     }
-                                    se.Subfolders = se.Subfolders.Replace(regexFullTemplateAsString, "");
+                                    copy.Subfolders = copy.Subfolders.Replace(regexFullTemplateAsString, "");
                                     // Raising the generation lets nested templates refer to the
                                     // groups of the next regex as $R2G… (the copy starts at 1).
-                                    se.GenerationIndex = sm.GenerationIndex + 1;
-                                    storageManagers.Enqueue(se);
+                                    copy.GenerationIndex = sm.GenerationIndex + 1;
+                                    storageManagers.Enqueue(copy);
 
                                     processedStrings.Add(match.Value);
                                 }

@@ -134,41 +134,41 @@ namespace CysaVik
 
         public void AddValuesForCSVExport(Dictionary<ColumnInfo.ProfileProperties, string> dictValues, Task.Types taskType)
         {
-            var d = new ZipManager();
+            var defaultValueObject = new ZipManager();
             if (taskType == Task.Types.SaveAttachment)
             {
-                if (!UnpackZipArchives.Equals(d.UnpackZipArchives))
+                if (!UnpackZipArchives.Equals(defaultValueObject.UnpackZipArchives))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPUnpackZipArchives, Importer.GetBoolAsString(UnpackZipArchives));
-                if (!string.Equals(Password, d.Password))
+                if (!string.Equals(Password, defaultValueObject.Password))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPEncryptedPassword, Password);
-                if (!string.Equals(FilterForFilename, d.FilterForFilename))
+                if (!string.Equals(FilterForFilename, defaultValueObject.FilterForFilename))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPFilterForFilename, FilterForFilename);
-                if (!string.Equals(FilterForFilenameDNC, d.FilterForFilenameDNC))
+                if (!string.Equals(FilterForFilenameDNC, defaultValueObject.FilterForFilenameDNC))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPFilterForFilenameDNC, FilterForFilenameDNC);
-                if (!EvaluateLeadingAndTrailingSpaces.Equals(d.EvaluateLeadingAndTrailingSpaces))
+                if (!EvaluateLeadingAndTrailingSpaces.Equals(defaultValueObject.EvaluateLeadingAndTrailingSpaces))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPEvaluateLeadingAndTrailingSpaces, Importer.GetBoolAsString(EvaluateLeadingAndTrailingSpaces));
-                if (!StoreZipArchive.Equals(d.StoreZipArchive))
+                if (!StoreZipArchive.Equals(defaultValueObject.StoreZipArchive))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPStoreZipArchive, Importer.GetBoolAsString(StoreZipArchive));
-                if (!IncludeNameOfZIPArchive.Equals(d.IncludeNameOfZIPArchive))
+                if (!IncludeNameOfZIPArchive.Equals(defaultValueObject.IncludeNameOfZIPArchive))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPIncludeNameOfZIPArchive, Importer.GetBoolAsString(IncludeNameOfZIPArchive));
-                if (!ExtractFilesToSubFolder.Equals(d.ExtractFilesToSubFolder))
+                if (!ExtractFilesToSubFolder.Equals(defaultValueObject.ExtractFilesToSubFolder))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPExtractFilesToSubFolder, Importer.GetBoolAsString(ExtractFilesToSubFolder));
-                if (!ExtractFilesOnly.Equals(d.ExtractFilesOnly))
+                if (!ExtractFilesOnly.Equals(defaultValueObject.ExtractFilesOnly))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPExtractFilesOnly, Importer.GetBoolAsString(ExtractFilesOnly));
-                if (!ZIPArchiveNameToUse.Equals(d.ZIPArchiveNameToUse))
+                if (!ZIPArchiveNameToUse.Equals(defaultValueObject.ZIPArchiveNameToUse))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskSaveAttachmentsZIPArchiveNameToUse, ((int)ZIPArchiveNameToUse).ToString());
             }
             else if (taskType == Task.Types.Print)
             {
-                if (!PrintZipArchives.Equals(d.PrintZipArchives))
+                if (!PrintZipArchives.Equals(defaultValueObject.PrintZipArchives))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskPrintZIPPrintZipArchives, Importer.GetBoolAsString(PrintZipArchives));
-                if (!string.Equals(Password, d.Password))
+                if (!string.Equals(Password, defaultValueObject.Password))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskPrintZIPEncryptedPassword, Password);
-                if (!string.Equals(FilterForFilename, d.FilterForFilename))
+                if (!string.Equals(FilterForFilename, defaultValueObject.FilterForFilename))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskPrintZIPFilterForFilename, FilterForFilename);
-                if (!string.Equals(FilterForFilenameDNC, d.FilterForFilenameDNC))
+                if (!string.Equals(FilterForFilenameDNC, defaultValueObject.FilterForFilenameDNC))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskPrintZIPFilterForFilenameDNC, FilterForFilenameDNC);
-                if (!EvaluateLeadingAndTrailingSpaces.Equals(d.EvaluateLeadingAndTrailingSpaces))
+                if (!EvaluateLeadingAndTrailingSpaces.Equals(defaultValueObject.EvaluateLeadingAndTrailingSpaces))
                     dictValues.Add(ColumnInfo.ProfileProperties.TaskPrintZIPEvaluateLeadingAndTrailingSpaces, Importer.GetBoolAsString(EvaluateLeadingAndTrailingSpaces));
             }
         }

@@ -19,14 +19,14 @@ namespace CysaVik
         public static ProfileStatusses Load()
         {
             var serializer = new Serializer(AppData.GetAppDataPath(cFileName));
-            serializer.Load(out ProfileStatusses psr);
+            serializer.Load(out ProfileStatusses profileStatusses);
             // A missing or unreadable file yields null; start with an empty set so callers never
             // get null.
-            if (psr == null)
+            if (profileStatusses == null)
             {
-                psr = new ProfileStatusses();
+                profileStatusses = new ProfileStatusses();
             }
-            return psr;
+            return profileStatusses;
         }
 
         public void Save()

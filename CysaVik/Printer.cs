@@ -693,8 +693,7 @@ namespace CysaVik
 
             Patagames.Pdf.Net.PdfDocument document = Patagames.Pdf.Net.PdfDocument.Load(File.ReadAllBytes(path));
             Patagames.Pdf.Net.Controls.WinForms.PdfPrintDocument pdfDoc = new Patagames.Pdf.Net.Controls.WinForms.PdfPrintDocument(document);
-            PrintController PrintControl = new System.Drawing.Printing.StandardPrintController();
-            pdfDoc.PrintController = PrintControl;
+            pdfDoc.PrintController = new System.Drawing.Printing.StandardPrintController();
             pdfDoc.DocumentName = Path.GetFileName(path);
 
             taskData.PrintSettings.AssignToPageSettings(pdfDoc.PrinterSettings);

@@ -447,7 +447,6 @@ namespace CysaVik
 
         public static bool SetDefaultPrinter(string defaultPrinterName)
         {
-            bool printerSet = false;
             using (ManagementObjectSearcher wcQuery = new ManagementObjectSearcher("SELECT * FROM Win32_Printer"))
             {
                 using (ManagementObjectCollection col = wcQuery.Get())
@@ -463,7 +462,7 @@ namespace CysaVik
                 }
             }
 
-            return printerSet;
+            return false;
         }
 
         public static string GetDefaultPrinterName()

@@ -606,15 +606,13 @@ namespace CysaVik
         /// </summary>
         public bool GetIsNoMatch()
         {
-            bool result = !DecryptionFailed &&
+            return !DecryptionFailed &&
                 !DataListSaveEmails.Any() &&
                 !DataListSaveAttachments.Any() &&
                 !DataListPrint.Any() &&
                 !DataListConfirm.Any() &&
                 !DataListFurtherProcess.Any() &&
                 !DataListPseudoProcessing.Any();
-
-            return result;
         }
 
         /// <summary>
@@ -635,14 +633,12 @@ namespace CysaVik
         public static List<TaskDataReplaceAttachments> GetAsListOfTaskDataReplaceAttachments(
             Dictionary<string, string> savedAttachments)
         {
-            var result = savedAttachments.Select(s =>
+            return savedAttachments.Select(s =>
                 new TaskDataReplaceAttachments()
                 {
                     OriginalAttachmentName = s.Key,
                     FullPath = s.Value
                 }).ToList();
-
-            return result;
         }
     }
 }

@@ -70,34 +70,34 @@ namespace CysaVik
             try
             {
                 // Evaluate Sender
-                var senderFilterIsEmpty = string.IsNullOrEmpty(Sender);
-                var addressFilterIsEmpty = string.IsNullOrEmpty(Address);
-                var senderFilterDNCIsEmpty = string.IsNullOrEmpty(SenderNameDNC);
-                var addressDNCFilterIsEmpty = string.IsNullOrEmpty(SenderAddressDNC);
-                if (!senderFilterIsEmpty || !addressFilterIsEmpty || !senderFilterDNCIsEmpty || !addressDNCFilterIsEmpty)
+                var senderFilterPasses = string.IsNullOrEmpty(Sender);
+                var addressFilterPasses = string.IsNullOrEmpty(Address);
+                var senderFilterDNCPasses = string.IsNullOrEmpty(SenderNameDNC);
+                var addressDNCFilterPasses = string.IsNullOrEmpty(SenderAddressDNC);
+                if (!senderFilterPasses || !addressFilterPasses || !senderFilterDNCPasses || !addressDNCFilterPasses)
                 {
                     // The sender address is only resolved when at least one sender filter is set.
                     var senderEmailAddress = MailWrapper.GetSenderSMTPAddress(mail);
 
                     // IsValidProperty returns true for an empty filter, so the flags of unset
                     // filters stay true after they are recomputed here.
-                    senderFilterIsEmpty = IsValidProperty(Sender, mail.SenderName);
-                    addressFilterIsEmpty = IsValidProperty(Address, senderEmailAddress);
-                    senderFilterDNCIsEmpty = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
-                    addressDNCFilterIsEmpty = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
+                    senderFilterPasses = IsValidProperty(Sender, mail.SenderName);
+                    addressFilterPasses = IsValidProperty(Address, senderEmailAddress);
+                    senderFilterDNCPasses = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
+                    addressDNCFilterPasses = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
                 }
 
                 // Evaluate Recipient
-                bool? recipientFilterIsEmpty = string.IsNullOrEmpty(RecipientName);
-                bool? recipientAddressFilterIsEmpty = string.IsNullOrEmpty(RecipientAddress);
-                bool? recipientNameFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientNameDNC);
-                bool? recipientAddressFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientAddressDNC);
+                bool? recipientFilterPasses = string.IsNullOrEmpty(RecipientName);
+                bool? recipientAddressFilterPasses = string.IsNullOrEmpty(RecipientAddress);
+                bool? recipientNameFilterDNCPasses = string.IsNullOrEmpty(RecipientNameDNC);
+                bool? recipientAddressFilterDNCPasses = string.IsNullOrEmpty(RecipientAddressDNC);
 
                 // Each flag starts false when its filter is set and turns true if any single
                 // recipient passes. A "does not contain" rule passes as long as one recipient
                 // lacks the text. A mail with no recipients, or a null collection, keeps the flags
                 // false and is rejected.
-                if (recipientFilterIsEmpty == false || recipientAddressFilterIsEmpty == false || recipientNameFilterDNCIsEmpty == false || recipientAddressFilterDNCIsEmpty == false)
+                if (recipientFilterPasses == false || recipientAddressFilterPasses == false || recipientNameFilterDNCPasses == false || recipientAddressFilterDNCPasses == false)
                 {
                     var recipients = mail.Recipients;
 
@@ -112,41 +112,41 @@ namespace CysaVik
                                 continue;
                             var recipientEmailAddress = MailWrapper.GetRecipientSMTPAddress(mailRecipient);
 
-                            recipientFilterIsEmpty |= IsValidProperty(RecipientName, mailRecipient.Name);
-                            recipientAddressFilterIsEmpty |= IsValidProperty(RecipientAddress, recipientEmailAddress);
-                            recipientNameFilterDNCIsEmpty |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
-                            recipientAddressFilterDNCIsEmpty |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
+                            recipientFilterPasses |= IsValidProperty(RecipientName, mailRecipient.Name);
+                            recipientAddressFilterPasses |= IsValidProperty(RecipientAddress, recipientEmailAddress);
+                            recipientNameFilterDNCPasses |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
+                            recipientAddressFilterDNCPasses |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
                         }
                     }
                 }
 
                 // Evaluate Subject
-                var subjectFilterIsEmpty = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
-                var subjectFilterDNCIsEmpty = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
+                var subjectFilterPasses = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
+                var subjectFilterDNCPasses = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
 
                 // Evaluate MessageHeader
-                var messageHeaderFilterIsEmpty = string.IsNullOrEmpty(MessageHeader);
-                var messageHeaderFilterDNCIsEmpty = string.IsNullOrEmpty(MessageHeaderDNC);
-                if (!messageHeaderFilterIsEmpty || !messageHeaderFilterDNCIsEmpty)
+                var messageHeaderFilterPasses = string.IsNullOrEmpty(MessageHeader);
+                var messageHeaderFilterDNCPasses = string.IsNullOrEmpty(MessageHeaderDNC);
+                if (!messageHeaderFilterPasses || !messageHeaderFilterDNCPasses)
                 {
                     var header = MailWrapper.GetOutlookMailHeader(mail);
-                    messageHeaderFilterIsEmpty = IsValidProperty(MessageHeader, header);
-                    messageHeaderFilterDNCIsEmpty = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
+                    messageHeaderFilterPasses = IsValidProperty(MessageHeader, header);
+                    messageHeaderFilterDNCPasses = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
                 }
 
                 // Evaluate Body
-                var bodyFilterIsEmpty = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
-                var bodyFilterDNCIsEmpty = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
+                var bodyFilterPasses = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
+                var bodyFilterDNCPasses = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
 
                 // Every flag must be true. The nullable recipient flags are compared with true so
                 // that a null value counts as failing.
-                result = senderFilterIsEmpty && senderFilterDNCIsEmpty && addressFilterIsEmpty && addressDNCFilterIsEmpty
-                             && recipientFilterIsEmpty == true &&
-                             recipientNameFilterDNCIsEmpty == true &&
-                             recipientAddressFilterIsEmpty == true &&
-                             recipientAddressFilterDNCIsEmpty == true &&
-                             subjectFilterIsEmpty && subjectFilterDNCIsEmpty && messageHeaderFilterIsEmpty && messageHeaderFilterDNCIsEmpty
-                             && bodyFilterIsEmpty && bodyFilterDNCIsEmpty;
+                result = senderFilterPasses && senderFilterDNCPasses && addressFilterPasses && addressDNCFilterPasses
+                             && recipientFilterPasses == true &&
+                             recipientNameFilterDNCPasses == true &&
+                             recipientAddressFilterPasses == true &&
+                             recipientAddressFilterDNCPasses == true &&
+                             subjectFilterPasses && subjectFilterDNCPasses && messageHeaderFilterPasses && messageHeaderFilterDNCPasses
+                             && bodyFilterPasses && bodyFilterDNCPasses;
 
             }
             catch (System.Exception ex)
@@ -164,27 +164,27 @@ namespace CysaVik
             try
             {
                 // Evaluate Sender
-                var senderFilterIsEmpty = string.IsNullOrEmpty(Sender);
-                var addressFilterIsEmpty = string.IsNullOrEmpty(Address);
-                var senderFilterDNCIsEmpty = string.IsNullOrEmpty(SenderNameDNC);
-                var addressDNCFilterIsEmpty = string.IsNullOrEmpty(SenderAddressDNC);
-                if (!senderFilterIsEmpty || !addressFilterIsEmpty || !senderFilterDNCIsEmpty || !addressDNCFilterIsEmpty)
+                var senderFilterPasses = string.IsNullOrEmpty(Sender);
+                var addressFilterPasses = string.IsNullOrEmpty(Address);
+                var senderFilterDNCPasses = string.IsNullOrEmpty(SenderNameDNC);
+                var addressDNCFilterPasses = string.IsNullOrEmpty(SenderAddressDNC);
+                if (!senderFilterPasses || !addressFilterPasses || !senderFilterDNCPasses || !addressDNCFilterPasses)
                 {
                     var senderEmailAddress = MailWrapper.GetSenderSMTPAddress(mail);
 
-                    senderFilterIsEmpty = IsValidProperty(Sender, mail.SenderName);
-                    addressFilterIsEmpty = IsValidProperty(Address, senderEmailAddress);
-                    senderFilterDNCIsEmpty = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
-                    addressDNCFilterIsEmpty = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
+                    senderFilterPasses = IsValidProperty(Sender, mail.SenderName);
+                    addressFilterPasses = IsValidProperty(Address, senderEmailAddress);
+                    senderFilterDNCPasses = IsValidProperty(SenderNameDNC, mail.SenderName, ComparisonOperators.DoesNotContain);
+                    addressDNCFilterPasses = IsValidProperty(SenderAddressDNC, senderEmailAddress, ComparisonOperators.DoesNotContain);
                 }
 
                 // Evaluate Recipient
-                bool? recipientFilterIsEmpty = string.IsNullOrEmpty(RecipientName);
-                bool? recipientAddressFilterIsEmpty = string.IsNullOrEmpty(RecipientAddress);
-                bool? recipientNameFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientNameDNC);
-                bool? recipientAddressFilterDNCIsEmpty = string.IsNullOrEmpty(RecipientAddressDNC);
+                bool? recipientFilterPasses = string.IsNullOrEmpty(RecipientName);
+                bool? recipientAddressFilterPasses = string.IsNullOrEmpty(RecipientAddress);
+                bool? recipientNameFilterDNCPasses = string.IsNullOrEmpty(RecipientNameDNC);
+                bool? recipientAddressFilterDNCPasses = string.IsNullOrEmpty(RecipientAddressDNC);
 
-                if (recipientFilterIsEmpty == false || recipientAddressFilterIsEmpty == false || recipientNameFilterDNCIsEmpty == false || recipientAddressFilterDNCIsEmpty == false)
+                if (recipientFilterPasses == false || recipientAddressFilterPasses == false || recipientNameFilterDNCPasses == false || recipientAddressFilterDNCPasses == false)
                 {
                     var recipients = mail.Recipients;
 
@@ -197,39 +197,39 @@ namespace CysaVik
                                 continue;
                             var recipientEmailAddress = MailWrapper.GetRecipientSMTPAddress(mailRecipient);
 
-                            recipientFilterIsEmpty |= IsValidProperty(RecipientName, mailRecipient.Name);
-                            recipientAddressFilterIsEmpty |= IsValidProperty(RecipientAddress, recipientEmailAddress);
-                            recipientNameFilterDNCIsEmpty |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
-                            recipientAddressFilterDNCIsEmpty |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
+                            recipientFilterPasses |= IsValidProperty(RecipientName, mailRecipient.Name);
+                            recipientAddressFilterPasses |= IsValidProperty(RecipientAddress, recipientEmailAddress);
+                            recipientNameFilterDNCPasses |= IsValidProperty(RecipientNameDNC, mailRecipient.Name, ComparisonOperators.DoesNotContain);
+                            recipientAddressFilterDNCPasses |= IsValidProperty(RecipientAddressDNC, recipientEmailAddress, ComparisonOperators.DoesNotContain);
                         }
                     }
                 }
 
                 // Evaluate Subject
-                var subjectFilterIsEmpty = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
-                var subjectFilterDNCIsEmpty = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
+                var subjectFilterPasses = string.IsNullOrEmpty(Subject) || IsValidProperty(Subject, mail.Subject);
+                var subjectFilterDNCPasses = string.IsNullOrEmpty(SubjectDNC) || IsValidProperty(SubjectDNC, mail.Subject, ComparisonOperators.DoesNotContain);
 
                 // Evaluate MessageHeader
-                var messageHeaderFilterIsEmpty = string.IsNullOrEmpty(MessageHeader);
-                var messageHeaderFilterDNCIsEmpty = string.IsNullOrEmpty(MessageHeaderDNC);
-                if (!messageHeaderFilterIsEmpty || !messageHeaderFilterDNCIsEmpty)
+                var messageHeaderFilterPasses = string.IsNullOrEmpty(MessageHeader);
+                var messageHeaderFilterDNCPasses = string.IsNullOrEmpty(MessageHeaderDNC);
+                if (!messageHeaderFilterPasses || !messageHeaderFilterDNCPasses)
                 {
                     var header = MailWrapper.GetRDOMailHeader(mail);
-                    messageHeaderFilterIsEmpty = IsValidProperty(MessageHeader, header);
-                    messageHeaderFilterDNCIsEmpty = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
+                    messageHeaderFilterPasses = IsValidProperty(MessageHeader, header);
+                    messageHeaderFilterDNCPasses = IsValidProperty(MessageHeaderDNC, header, ComparisonOperators.DoesNotContain);
                 }
 
                 // Evaluate Body
-                var bodyFilterIsEmpty = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
-                var bodyFilterDNCIsEmpty = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
+                var bodyFilterPasses = string.IsNullOrEmpty(Body) || IsValidProperty(Body, mail.Body);
+                var bodyFilterDNCPasses = string.IsNullOrEmpty(BodyDNC) || IsValidProperty(BodyDNC, mail.Body, ComparisonOperators.DoesNotContain);
 
-                result = senderFilterIsEmpty && senderFilterDNCIsEmpty && addressFilterIsEmpty && addressDNCFilterIsEmpty
-                             && recipientFilterIsEmpty == true &&
-                             recipientNameFilterDNCIsEmpty == true &&
-                             recipientAddressFilterIsEmpty == true &&
-                             recipientAddressFilterDNCIsEmpty == true &&
-                             subjectFilterIsEmpty && subjectFilterDNCIsEmpty && messageHeaderFilterIsEmpty && messageHeaderFilterDNCIsEmpty
-                             && bodyFilterIsEmpty && bodyFilterDNCIsEmpty;
+                result = senderFilterPasses && senderFilterDNCPasses && addressFilterPasses && addressDNCFilterPasses
+                             && recipientFilterPasses == true &&
+                             recipientNameFilterDNCPasses == true &&
+                             recipientAddressFilterPasses == true &&
+                             recipientAddressFilterDNCPasses == true &&
+                             subjectFilterPasses && subjectFilterDNCPasses && messageHeaderFilterPasses && messageHeaderFilterDNCPasses
+                             && bodyFilterPasses && bodyFilterDNCPasses;
 
             }
             catch (System.Exception ex)

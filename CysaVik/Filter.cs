@@ -483,10 +483,10 @@ namespace CysaVik
             {
                 if (attachment != null)
                 {
-                    var isHidden = IsVisibleAttachment(mail, attachment);
+                    var isVisible = IsVisibleAttachment(mail, attachment);
                     // Passes only when IsVisibleAttachment returned true, the size rule holds, and
                     // both file-name filters pass.
-                    result = isHidden
+                    result = isVisible
                              && IsValidAttachmentSize(attachment, null)
                              && IsValidProperty(Filename, attachment.FileName)
                              && IsValidProperty(FilenameDNC, attachment.FileName, ComparisonOperators.DoesNotContain);
@@ -622,10 +622,10 @@ namespace CysaVik
                         {
                             // The byte length of this binary property replaces Size. If reading it
                             // fails, or it returns null, the reported Size is used instead.
-                            dynamic contentIdValue = attachmentO.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37010102");
-                            if (contentIdValue != null)
+                            dynamic attachmentData = attachmentO.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x37010102");
+                            if (attachmentData != null)
                             {
-                                computedSize = contentIdValue.Length;
+                                computedSize = attachmentData.Length;
                             }
                         }
                         catch (System.Exception ex)

@@ -85,20 +85,20 @@ namespace CysaVik
         public void AddValuesForCSVExport(Dictionary<Classes.CSV.ColumnInfo.ProfileProperties, string> dictValues)
         {
             // Only values that differ from a fresh instance are exported; flags as "1"/"0".
-            var d = new PDFOptions();
-            if (PaperSize != d.PaperSize)
+            var defaults = new PDFOptions();
+            if (PaperSize != defaults.PaperSize)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFPaperSize, PaperSize.ToString());
-            if (Orientation != d.Orientation)
+            if (Orientation != defaults.Orientation)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFOrientation, Orientation.ToString());
-            if (EmbedEmail != d.EmbedEmail)
+            if (EmbedEmail != defaults.EmbedEmail)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmbedEmail, Classes.CSV.Importer.GetBoolAsString(EmbedEmail));
-            if (EmailEncryption != d.EmailEncryption)
+            if (EmailEncryption != defaults.EmailEncryption)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmailEncryption, ((int)EmailEncryption).ToString());
-            if (EmbedEmbeddedEmails != d.EmbedEmbeddedEmails)
+            if (EmbedEmbeddedEmails != defaults.EmbedEmbeddedEmails)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmbedEmbeddedEmails, Classes.CSV.Importer.GetBoolAsString(EmbedEmbeddedEmails));
-            if (EmbeddedEmailEncryption != d.EmbeddedEmailEncryption)
+            if (EmbeddedEmailEncryption != defaults.EmbeddedEmailEncryption)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmbeddedEmailEncryption, ((int)EmbeddedEmailEncryption).ToString());
-            if (EmbedAttachments != d.EmbedAttachments)
+            if (EmbedAttachments != defaults.EmbedAttachments)
                 dictValues.Add(Classes.CSV.ColumnInfo.ProfileProperties.TaskSaveEmailsPDFEmbedAttachments, Classes.CSV.Importer.GetBoolAsString(EmbedAttachments));
         }
 

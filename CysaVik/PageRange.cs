@@ -184,9 +184,7 @@ namespace CysaVik
                 // The result lists pages highest first, for example "9,8,3" for 10 pages.
                 numbers = numbers.OrderByDescending(n => n).ToList();
 
-                string result = String.Join(",", numbers);
-
-                return result;
+                return String.Join(",", numbers);
             }
             else
             {

@@ -546,7 +546,7 @@ namespace SyreTo
                                 var pdfOptions = taskObjects.Profile.TaskSaveEmails.PDFOptions;
                                 if (pdfOptions.EmbedEmail || pdfOptions.EmbedEmbeddedEmails || pdfOptions.EmbedAttachments)
                                 {
-                                    bool pdfGeneratedCorrectly = false;
+                                    bool foundError = false;
                                     try
                                     {
                                         DebenuPDFLibraryDLL1212.PDFLibrary pdfLibrary = null;
@@ -670,7 +670,7 @@ namespace SyreTo
                                                                                 // cannot be added; the flag marks the whole PDF as
                                                                                 // failed, while the loop still goes on with the
                                                                                 // remaining attachments.
-                                                                                pdfGeneratedCorrectly |= RDOEEMailItem == null;
+                                                                                foundError |= RDOEEMailItem == null;
                                                                             }
                                                                             if (RDOEEMailItem != null)
                                                                             {
@@ -774,7 +774,7 @@ namespace SyreTo
                                                                         }
                                                                         else
                                                                         {
-                                                                            pdfGeneratedCorrectly = true;
+                                                                            foundError = true;
                                                                         }
                                                                     }
                                                                     else if (pdfOptions.EmbedAttachments && OutlookEMAtt.Size > 0 && OutlookEMAtt.Type == Microsoft.Office.Interop.Outlook.OlAttachmentType.olByValue)
@@ -809,13 +809,13 @@ namespace SyreTo
                                             {
                                                 taskData.ErrorMessage = e.Message;
                                                 ErrorLog.Instance.Add(new ErrorLogItem(e));
-                                                pdfGeneratedCorrectly = true;
+                                                foundError = true;
                                             }
                                         }
                                         else
                                         {
                                             MessageBox.Show(SharedGlobalStringsV1.ProblemBeimInitialisierenenDerPpfDLL);
-                                            pdfGeneratedCorrectly = true;
+                                            foundError = true;
                                         }
                                     }
                                     catch (Exception e)
@@ -823,15 +823,14 @@ namespace SyreTo
                                         taskData.ErrorMessage = e.Message;
                                         ErrorLog.Instance.Add(new ErrorLogItem(e));
                                         MessageBox.Show(SharedGlobalStringsV1.FehlerBeimLadenDerPpfDLL);
-                                        pdfGeneratedCorrectly = true;
+                                        foundError = true;
                                     }
-                                    // Despite its name, this flag is true when something went
-                                    // wrong, for example a decrypt returned null, an embedded item
-                                    // could not be opened, the library failed to unlock or load,
-                                    // or an embed step threw. The half-built PDF is then deleted
-                                    // and FullPath is cleared, so File.Exists in SaveFile fails
-                                    // and the save is retried.
-                                    if (pdfGeneratedCorrectly)
+                                    // This flag is true when something went wrong, for example a
+                                    // decrypt returned null, an embedded item could not be opened,
+                                    // the library failed to unlock or load, or an embed step threw.
+                                    // The half-built PDF is then deleted and FullPath is cleared,
+                                    // so File.Exists in SaveFile fails and the save is retried.
+                                    if (foundError)
                                     {
                                         try
                                         {

@@ -368,24 +368,24 @@ namespace SyreTo
         /// </summary>
         private static string GetUniqueName(string fileName, ref CallContext cc)
         {
-            string foldername = fileName.ToUpper();
+            string nameKey = fileName.ToUpper();
             foreach (char c in Path.GetInvalidFileNameChars())
             {
-                foldername = foldername.Replace(c, '-');
+                nameKey = nameKey.Replace(c, '-');
             }
-            if (!cc.names.ContainsKey(foldername))
+            if (!cc.names.ContainsKey(nameKey))
             {
-                cc.names.Add(foldername, new List<int>());
+                cc.names.Add(nameKey, new List<int>());
             }
-            cc.names[foldername].Add(1);
-            var fileName2 = cc.names[foldername].Count == 1 ?
+            cc.names[nameKey].Add(1);
+            var uniqueName = cc.names[nameKey].Count == 1 ?
                 fileName :
-                string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(fileName), cc.names[foldername].Count - 1, Path.GetExtension(fileName));
+                string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(fileName), cc.names[nameKey].Count - 1, Path.GetExtension(fileName));
             foreach (char c in Path.GetInvalidFileNameChars())
             {
-                fileName2 = fileName2.Replace(c, '-');
+                uniqueName = uniqueName.Replace(c, '-');
             }
-            return fileName2;
+            return uniqueName;
         }
 
         private struct CallContext
@@ -573,24 +573,24 @@ namespace SyreTo
                                             // example "x.pdf" then "x (1).pdf".
                                             string GetUniqueName(string fileName)
                                             {
-                                                string foldername = fileName.ToUpper();
+                                                string nameKey = fileName.ToUpper();
                                                 foreach (char c in Path.GetInvalidFileNameChars())
                                                 {
-                                                    foldername = foldername.Replace(c, '-');
+                                                    nameKey = nameKey.Replace(c, '-');
                                                 }
-                                                if (!callContext.names.ContainsKey(foldername))
+                                                if (!callContext.names.ContainsKey(nameKey))
                                                 {
-                                                    callContext.names.Add(foldername, new List<int>());
+                                                    callContext.names.Add(nameKey, new List<int>());
                                                 }
-                                                callContext.names[foldername].Add(1);
-                                                var fileName2 = callContext.names[foldername].Count == 1 ?
+                                                callContext.names[nameKey].Add(1);
+                                                var uniqueName = callContext.names[nameKey].Count == 1 ?
                                                     fileName :
-                                                    string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(fileName), callContext.names[foldername].Count - 1, Path.GetExtension(fileName));
+                                                    string.Format("{0} ({1}){2}", Path.GetFileNameWithoutExtension(fileName), callContext.names[nameKey].Count - 1, Path.GetExtension(fileName));
                                                 foreach (char c in Path.GetInvalidFileNameChars())
                                                 {
-                                                    fileName2 = fileName2.Replace(c, '-');
+                                                    uniqueName = uniqueName.Replace(c, '-');
                                                 }
-                                                return fileName2;
+                                                return uniqueName;
                                             }
 
                                             try
@@ -753,9 +753,9 @@ namespace SyreTo
                                                                         // The embedded item is saved to a fixed temporary
                                                                         // name and reopened as a mail item before it is
                                                                         // embedded. A null item marks the PDF as failed.
-                                                                        string arg = Path.Combine(directory, "IXDEVOProcessor_Temp.msg");
-                                                                        OutlookEMAtt.SaveAsFile(arg);
-                                                                        var mailItem = taskObjects.OutlookApplication.CreateItemFromTemplate(arg) as Microsoft.Office.Interop.Outlook.MailItem;
+                                                                        string tempMsgPath = Path.Combine(directory, "IXDEVOProcessor_Temp.msg");
+                                                                        OutlookEMAtt.SaveAsFile(tempMsgPath);
+                                                                        var mailItem = taskObjects.OutlookApplication.CreateItemFromTemplate(tempMsgPath) as Microsoft.Office.Interop.Outlook.MailItem;
                                                                         if (mailItem != null)
                                                                         {
                                                                             string fileName = GetUniqueName(OutlookEMAtt.FileName);

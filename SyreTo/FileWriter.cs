@@ -523,11 +523,11 @@ namespace SyreTo
                                 var wordApp = taskObjects.WordApplication;
                                 System.Threading.Thread.Sleep(AppData.GetWordPause());
                                 var doc = wordApp.Documents;
-                                // The paper size is applied only when the setting is not 40; with
-                                // 40 the document keeps the page size Word gives it on open.
-                                // Orientation is always applied.
+                                // The paper size is applied only when the setting is not
+                                // IgnoreProfile; with it the document keeps the page size Word
+                                // gives it on open. Orientation is always applied.
                                 var wdDoc = doc.Open(taskData.FullPath, Visible: false);
-                                if (taskObjects.Profile.TaskSaveEmails.PDFOptions.PaperSize != 40)
+                                if (taskObjects.Profile.TaskSaveEmails.PDFOptions.PaperSize != PDFOptions.PaperSizes.IgnoreProfile)
                                 {
                                     wdDoc.PageSetup.PaperSize = (Microsoft.Office.Interop.Word.WdPaperSize)taskObjects.Profile
                                         .TaskSaveEmails.PDFOptions.PaperSize;

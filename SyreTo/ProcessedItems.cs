@@ -107,9 +107,9 @@ namespace SyreTo
 
             // Subsequent process
 
-            ProcessedItems items2 = Load(false, ProcessedItem.ItemProcessType.Subsequent);
-            items2.Items.ForEach(i => i.Visible = false);
-            items2.Save(ProcessedItem.ItemProcessType.Subsequent);
+            ProcessedItems subsequentItems = Load(false, ProcessedItem.ItemProcessType.Subsequent);
+            subsequentItems.Items.ForEach(i => i.Visible = false);
+            subsequentItems.Save(ProcessedItem.ItemProcessType.Subsequent);
         }
     }
 }

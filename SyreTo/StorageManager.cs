@@ -106,7 +106,7 @@ namespace SyreTo
                     testPath = Path.Combine(testPath, fileName);
                     // A single "&" would be read as a mnemonic marker when the text is shown in a
                     // Windows Forms label, so it is doubled.
-                    testPath = testPath.Replace("&", "&&"); // bugfix
+                    testPath = testPath.Replace("&", "&&");
                     // make it more easy to understand which directory or file the backslash belongs to
                     testPath = testPath.Replace(@"\", @" \ ");
                 }

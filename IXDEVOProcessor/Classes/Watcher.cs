@@ -128,14 +128,14 @@ namespace IXDEVOProcessor.Classes {
 				if (folderPaths.Any(p => !_fullyReadFolders.Items.Contains(p))) {
 					inspectionScope = InspectionScopes.Full;
 				}
-				for (var profileNo = 0; profileNo < folderPaths.Count; profileNo++) {
+				for (var folderNo = 0; folderNo < folderPaths.Count; folderNo++) {
 					try {
 						if (_terminate || ErrorLog.GetHasRecentRPCErrors()) {
 							break;
 						}
-						string folderPath = folderPaths[profileNo];
+						string folderPath = folderPaths[folderNo];
 
-						var profilefoundItems = Options.Instance.Outlook.UseRedemption && _session?.MAPIOBJECT != null
+						var folderFoundItems = Options.Instance.Outlook.UseRedemption && _session?.MAPIOBJECT != null
 							? GetReceivedItemsRDO(folderPath, inspectionScope)
 							: GetReceivedItemsO(nameSpace, folderPath, inspectionScope);
 
@@ -144,7 +144,7 @@ namespace IXDEVOProcessor.Classes {
 						// read right away, so a later failure does not repeat this step. A scan cut
 						// short by shutdown or RPC errors leaves the folder to be read in full again.
 						if (!_fullyReadFolders.Items.Contains(folderPath)) {
-							foreach (ReceivedItem item in profilefoundItems) {
+							foreach (ReceivedItem item in folderFoundItems) {
 								if (!ContainsMail(item)) {
 									var emailInfo = new EmailInfo {
 										Id = EmailInfos.Instance.GetNewId(),
@@ -163,12 +163,12 @@ namespace IXDEVOProcessor.Classes {
 							_fullyReadFolders.Items.Add(folderPath);
 							_fullyReadFolders.Save();
 						} else {
-							var newItems = profilefoundItems.Where(r => !ContainsMail(r)).ToList();
+							var newItems = folderFoundItems.Where(r => !ContainsMail(r)).ToList();
 							foundItems.AddRange(newItems);
 						}
 
 						// A forced collection runs on every 20th folder, starting with the first.
-						OutlookHelper.Collect(profileNo % 20 == 0);
+						OutlookHelper.Collect(folderNo % 20 == 0);
 					} catch (Exception ex) {
 						ErrorLog.Instance.Add(new ErrorLogItem(ex));
 						// A failure in one folder ends the run early and returns what was found so
@@ -199,18 +199,18 @@ namespace IXDEVOProcessor.Classes {
 				if (folder != null) {
 					var filter = @"@SQL=""http://schemas.microsoft.com/mapi/proptag/0x001a001e"" = 'IPM' or ""http://schemas.microsoft.com/mapi/proptag/0x001a001e"" Like 'IPM.Note%' or ""http://schemas.microsoft.com/mapi/proptag/0x001a001e"" Like 'IPM.Mail%'";
 
-					Table items2;
+					Table table;
 					if (inspectionScope == InspectionScopes.Quick) {
-						items2 = ((MAPIFolder)folder).GetTable(string.Format(" [ReceivedTime] >= '{0}' ",
+						table = ((MAPIFolder)folder).GetTable(string.Format(" [ReceivedTime] >= '{0}' ",
 							GetDateForQuickCheck()), Type.Missing);
-						items2 = items2?.Restrict(filter);
+						table = table?.Restrict(filter);
 					} else {
-						items2 = ((MAPIFolder)folder).GetTable(filter, Type.Missing);
+						table = ((MAPIFolder)folder).GetTable(filter, Type.Missing);
 					}
 
-					if (items2 != null) {
+					if (table != null) {
 						var storeId = folder.StoreID;
-						var cols = items2.Columns;
+						var cols = table.Columns;
 						// Only the columns added below are fetched. The order matters because the
 						// message id is read by position.
 						cols.RemoveAll();
@@ -221,10 +221,10 @@ namespace IXDEVOProcessor.Classes {
 						cols.Add("SentOn");
 						// On shutdown or recent RPC errors the loop stops and the items gathered
 						// so far are kept.
-						while (!items2.EndOfTable && !_terminate && !ErrorLog.GetHasRecentRPCErrors()) {
+						while (!table.EndOfTable && !_terminate && !ErrorLog.GetHasRecentRPCErrors()) {
 							// GetNextRow advances the table even when reading the row fails, so
 							// the loop always moves forward.
-							var foundItem = GetReceivedItemFromRowO(items2, folderPath, storeId);
+							var foundItem = GetReceivedItemFromRowO(table, folderPath, storeId);
 							if (foundItem != null) {
 								items.Add(foundItem);
 							}
@@ -260,8 +260,8 @@ namespace IXDEVOProcessor.Classes {
 				}
 				// The plain EntryID is kept as FaultyEntryId, so mail recorded under either id is
 				// still matched.
-				var ltEntryId = row["EntryID"] as string;
-				if (ltEntryId == null) ltEntryId = "";
+				var faultyEntryId = row["EntryID"] as string;
+				if (faultyEntryId == null) faultyEntryId = "";
 
 				var receivedDate = DateTime.MinValue;
 				{
@@ -307,7 +307,7 @@ namespace IXDEVOProcessor.Classes {
 				receivedItem = new ReceivedItem {
 					FolderPath = folderPath,
 					EntryId = entryId,
-					FaultyEntryId = ltEntryId,
+					FaultyEntryId = faultyEntryId,
 					StoreId = storeId,
 					MessageId = messageId,
 					ReceivedDate = receivedDate,

@@ -196,7 +196,7 @@ namespace IXDEVOProcessor.Classes
 
                         if (_processData.CatchUpInfo.SendAutoReplies)
                         {
-                            _processData.AddTaskDataIfAttachmentIsMissing(_taskObjects, (EmailAttachmentSetsO)null, allAttachmentSets);
+                            _processData.AddTaskDataIfAttachmentIsMissing(_taskObjects, null, allAttachmentSets);
                         }
 
                         if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))

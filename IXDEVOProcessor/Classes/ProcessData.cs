@@ -249,12 +249,12 @@ namespace IXDEVOProcessor.Classes
 			// notifications enabled are considered. Each profile must also watch the mail's folder
 			// and accept the mail through its filter. A matching profile gets a processed item
 			// even if neither condition below applies.
-			foreach (var profile in Profiles.Where(p => ((CysaVik.AutoReplyItem)p.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch).Active ||
+			foreach (var profile in Profiles.Where(p => p.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch.Active ||
 			                                            p.Notification.NotifyOnMissingAttachments).Where(p => p.FolderManager.CheckedFoldersList.Contains(taskObjects.EmailFolderPath) && p.Filter.IsValidMail(taskObjects.EmailInfo)))
 			{
 				var processedItem = GetExistingOrNewProcessedItem(profile);
 
-				if (((CysaVik.AutoReplyItem)profile.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch).Active &&
+				if (profile.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch.Active &&
 				    profile.AutoReplyManager.ReplyIfAttachmentCountDoesNotMatch.Filter.GetIsIncorrectAttachmentCount(attachmentCount))
 				{
 					var notify = new CysaVik.TaskDataNotify

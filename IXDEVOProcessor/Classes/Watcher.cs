@@ -249,7 +249,7 @@ namespace IXDEVOProcessor.Classes {
 				Row row = tbl.GetNextRow();
 				string entryId = null;
 				try {
-					entryId = (string)row.BinaryToString("http://schemas.microsoft.com/mapi/proptag/0x66700102");
+					entryId = row.BinaryToString("http://schemas.microsoft.com/mapi/proptag/0x66700102");
 				} catch {
 				}
 				if (string.IsNullOrEmpty(entryId)) {

@@ -176,11 +176,11 @@ namespace IXDEVOProcessor.Classes
                                 // no attachments and the include filter is empty. Example: 0
                                 // attachments, Filename empty, FilenameDNC set gives true. 2
                                 // attachments with the same filters gives false.
-                                bool firstFilterEmptyAndAttachmentsExist = (emailAttachmentSetO.Attachments.Count > 0 && allFiltersEmpty);
-                                bool allNullFiltersAndAttachmentsDontExist = (emailAttachmentSetO.Attachments.Count == 0 && firstFilterEmpty);
+                                bool allFiltersEmptyAndAttachmentsExist = (emailAttachmentSetO.Attachments.Count > 0 && allFiltersEmpty);
+                                bool firstFilterEmptyAndAttachmentsDontExist = (emailAttachmentSetO.Attachments.Count == 0 && firstFilterEmpty);
 
                                 // Allow processing null attachments if first filter empty and no attachments exist
-                                if (firstFilterEmptyAndAttachmentsExist || allNullFiltersAndAttachmentsDontExist)
+                                if (allFiltersEmptyAndAttachmentsExist || firstFilterEmptyAndAttachmentsDontExist)
                                 {
                                     allowNullAttachment = true;
                                 }
@@ -241,11 +241,11 @@ namespace IXDEVOProcessor.Classes
                                 taskObjects.OriginalEMailRDO = emailAttachmentSetRDO.OriginalEmail;
                                 taskObjects.EMailRDO = emailAttachmentSetRDO.Email;
 
-                                bool firstFilterEmptyAndAttachmentsExist = (emailAttachmentSetRDO.Attachments.Count > 0 && allFiltersEmpty);
-                                bool allNullFiltersAndAttachmentsDontExist = (emailAttachmentSetRDO.Attachments.Count == 0 && firstFilterEmpty);
+                                bool allFiltersEmptyAndAttachmentsExist = (emailAttachmentSetRDO.Attachments.Count > 0 && allFiltersEmpty);
+                                bool firstFilterEmptyAndAttachmentsDontExist = (emailAttachmentSetRDO.Attachments.Count == 0 && firstFilterEmpty);
 
                                 // Allow processing null attachments if first filter empty and no attachments exist
-                                if (firstFilterEmptyAndAttachmentsExist || allNullFiltersAndAttachmentsDontExist)
+                                if (allFiltersEmptyAndAttachmentsExist || firstFilterEmptyAndAttachmentsDontExist)
                                 {
                                     allowNullAttachment = true;
                                 }

@@ -96,11 +96,11 @@ namespace IXDEVOProcessor.Classes
                             taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(emailAttachmentSetO.Email, emailAttachmentSetO.Attachments, this._processData.EmailInfo.OriginalEmailFolderPath, -1, true));
                             taskObjects.EMail = emailAttachmentSetO.Email;
 
-                            bool firstFilterEmptyAndAttachmentsExist = (emailAttachmentSetO.Attachments.Count > 0 && allFiltersEmpty);
-                            bool allNullFiltersAndAttachmentsDontExist = (emailAttachmentSetO.Attachments.Count == 0 && firstFilterEmpty);
+                            bool allFiltersEmptyAndAttachmentsExist = (emailAttachmentSetO.Attachments.Count > 0 && allFiltersEmpty);
+                            bool firstFilterEmptyAndAttachmentsDontExist = (emailAttachmentSetO.Attachments.Count == 0 && firstFilterEmpty);
 
                             // Allow processing null attachments if first filter empty and no attachments exist
-                            if (firstFilterEmptyAndAttachmentsExist || allNullFiltersAndAttachmentsDontExist)
+                            if (allFiltersEmptyAndAttachmentsExist || firstFilterEmptyAndAttachmentsDontExist)
                             {
                                 allowNullAttachment = true;
                             }
@@ -127,11 +127,11 @@ namespace IXDEVOProcessor.Classes
                             taskObjects.OriginalEMailRDO = emailAttachmentSetRDO.OriginalEmail;
                             taskObjects.EMailRDO = emailAttachmentSetRDO.Email;
 
-                            bool firstFilterEmptyAndAttachmentsExist = (emailAttachmentSetRDO.Attachments.Count > 0 && allFiltersEmpty);
-                            bool allNullFiltersAndAttachmentsDontExist = (emailAttachmentSetRDO.Attachments.Count == 0 && firstFilterEmpty);
+                            bool allFiltersEmptyAndAttachmentsExist = (emailAttachmentSetRDO.Attachments.Count > 0 && allFiltersEmpty);
+                            bool firstFilterEmptyAndAttachmentsDontExist = (emailAttachmentSetRDO.Attachments.Count == 0 && firstFilterEmpty);
 
                             // Allow processing null attachments if first filter empty and no attachments exist
-                            if (firstFilterEmptyAndAttachmentsExist || allNullFiltersAndAttachmentsDontExist)
+                            if (allFiltersEmptyAndAttachmentsExist || firstFilterEmptyAndAttachmentsDontExist)
                             {
                                 allowNullAttachment = true; 
                             }

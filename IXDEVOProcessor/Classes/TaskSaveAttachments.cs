@@ -191,10 +191,10 @@ namespace IXDEVOProcessor.Classes
 
 
 
-                                string EmailFolderPathToStopAt = profile.TaskSaveAttachments.StorageManager.ParentFolderNameToStopAt;
+                                string parentFolderNameToStopAt = profile.TaskSaveAttachments.StorageManager.ParentFolderNameToStopAt;
                                 // ParentFolderNameToStopAt limits how far up the mail folder path
                                 // MailWrapper goes when it builds folder placeholders.
-                                MailWrapper mailWrapper = new MailWrapper(taskObjects, EmailFolderPathToStopAt, true);
+                                MailWrapper mailWrapper = new MailWrapper(taskObjects, parentFolderNameToStopAt, true);
                                 List<StorageManager> storageManagers = profile.TaskSaveAttachments.StorageManager.GetStorageManagers(mailWrapper);
 
 
@@ -235,7 +235,7 @@ namespace IXDEVOProcessor.Classes
                                         // Stays empty unless a real or pseudo save produced a
                                         // stored file name. An empty value falls back to resolving
                                         // the ZIP path, or to the attachment name.
-                                        string zIPArchiveNameToUse = "";//wenn im Profile die Einstellung überschrieben werden soll
+                                        string zipArchiveNameToUse = "";//wenn im Profile die Einstellung überschrieben werden soll
 
 
                                         // With StoreZipArchive set, the archive itself is saved
@@ -254,7 +254,7 @@ namespace IXDEVOProcessor.Classes
 
                                             if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Success ||
                                                 taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.NotOverwritten)
-                                                zIPArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
+                                                zipArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
                                         }
                                         else if (profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject)
                                         {
@@ -273,7 +273,7 @@ namespace IXDEVOProcessor.Classes
 
                                             if (taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.Success ||
                                                 taskDataSaveZipAttachment.ProcessStatus == TaskData.TaskProcessStatus.NotOverwritten)
-                                                zIPArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
+                                                zipArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(taskDataSaveZipAttachment.FullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
 
 
 
@@ -289,7 +289,7 @@ namespace IXDEVOProcessor.Classes
                                             try
                                             {
                                                 //gibt es den Archivnamen schon mit der Platzhalterauflösung (Wichtig beim Datumsplatzhalter) ?
-                                                if (profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject && string.IsNullOrEmpty(zIPArchiveNameToUse))
+                                                if (profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject && string.IsNullOrEmpty(zipArchiveNameToUse))
                                                 {
                                                     // Resolves the archive path without saving, for the
                                                     // MailSubject case where no earlier save supplied a
@@ -305,13 +305,13 @@ namespace IXDEVOProcessor.Classes
                                                         break;
                                                     }
 
-                                                    zIPArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(fullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
+                                                    zipArchiveNameToUse = System.IO.Path.GetFileNameWithoutExtension(fullPath);  //verwende den gespeicherten Dateinamen als ZIP Namen
 
                                                 }
 
                                                 // Example: for "report.zip" without a MailSubject
                                                 // name, ZipArchiveName is "report".
-                                                taskObjects.ZipArchiveName = profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject && !String.IsNullOrEmpty(zIPArchiveNameToUse) ? zIPArchiveNameToUse : System.IO.Path.GetFileNameWithoutExtension(attachmentFileName);
+                                                taskObjects.ZipArchiveName = profile.TaskSaveAttachments.ZipManager.ZIPArchiveNameToUse == ZipManager.ZIPArchiveNames.MailSubject && !String.IsNullOrEmpty(zipArchiveNameToUse) ? zipArchiveNameToUse : System.IO.Path.GetFileNameWithoutExtension(attachmentFileName);
 
                                                 // Directory entries are skipped. Only file entries
                                                 // are saved, each recorded under "archive name\entry

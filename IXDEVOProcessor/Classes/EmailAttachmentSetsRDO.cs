@@ -87,12 +87,12 @@ namespace IXDEVOProcessor.Classes
                     // Once any message in the tree is encrypted, _isEncrypted stays true, so every
                     // later embedded message is saved to a temp file instead of being read
                     // recursively.
-                    RDOMail emailTest = (email as RDOEncryptedMessage).GetDecryptedMessage();
+                    RDOMail decryptedEmail = (email as RDOEncryptedMessage).GetDecryptedMessage();
                     // The decrypted message replaces the original only when it has attachments;
                     // otherwise the encrypted wrapper stays as Email.
-                    if (emailTest.Attachments.Count > 0)
+                    if (decryptedEmail.Attachments.Count > 0)
                     {
-                        email = emailTest;
+                        email = decryptedEmail;
                     }
                 }
                 emailAttachmentSet.Email = email;

@@ -21,10 +21,10 @@ namespace IXDEVOProcessor.Classes
 
             if (CysaVik.Options.Instance.Processing.LimitProcessingWindow)
             {
-                var pProcessWeekdays = CysaVik.Options.Instance.Processing.ProcessWeekdays;
+                var processWeekdays = CysaVik.Options.Instance.Processing.ProcessWeekdays;
 
                 // ProcessTo is exclusive: with 08:00 to 17:00, processing stops at 17:00:00.
-                return pProcessWeekdays.Contains(now.DayOfWeek)
+                return processWeekdays.Contains(now.DayOfWeek)
                     && compareNow >= CysaVik.Options.Instance.Processing.ProcessFrom
                     && compareNow < CysaVik.Options.Instance.Processing.ProcessTo;
             }

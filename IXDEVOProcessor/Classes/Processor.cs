@@ -85,9 +85,9 @@ namespace IXDEVOProcessor.Classes
                             _processData.IPCData.ProcessorCurrentCount++;
                         }
                     }
-                    catch(Exception e1)
+                    catch(Exception ex)
                     {
-                        ErrorLog.Instance.Add(new ErrorLogItem(e1));
+                        ErrorLog.Instance.Add(new ErrorLogItem(ex));
                     }
                 }
 
@@ -102,9 +102,9 @@ namespace IXDEVOProcessor.Classes
                     _processData.SubsequentlyRunExecutionManagers();
                 }
             }
-            catch(Exception e2)
+            catch(Exception ex)
             {
-                ErrorLog.Instance.Add(new ErrorLogItem(e2));
+                ErrorLog.Instance.Add(new ErrorLogItem(ex));
             }
         }
 

@@ -178,7 +178,7 @@ namespace IXDEVOProcessor.Classes
                     return;
                 }
 
-                DateTime dateTimeStarted = DateTime.MinValue;
+                DateTime detectedDate = DateTime.MinValue;
 
                 // Item-specific state is reset before anything else runs, so data from the
                 // previous message cannot leak into this one.
@@ -240,27 +240,27 @@ namespace IXDEVOProcessor.Classes
 
                         if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))
                         {
-                            _taskSaveAttachments.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
+                            _taskSaveAttachments.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
                         }
                         // In the Regular edition only attachment saving and pseudo processing run;
                         // saving content, printing and confirming are skipped. The same rule is
                         // repeated in the unencrypted branch below.
                         if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskSaveEmails.Active))
                         {
-                            _taskSaveEmailContent.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
+                            _taskSaveEmailContent.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
                         }
                         if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskPrint.Active))
                         {
-                            _taskPrint.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
+                            _taskPrint.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
                         }
                         if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskConfirm.Active))
                         {
-                            _taskConfirm.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
+                            _taskConfirm.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
                         }
 
                         // Pseudo processing always runs, regardless of which profile tasks are
                         // active.
-                        _taskPseudoProcessing.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
+                        _taskPseudoProcessing.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO: null, emailAttachmentSetsRDO);
 
                         emailAttachmentSetsRDO.Items.Clear();
 
@@ -284,22 +284,22 @@ namespace IXDEVOProcessor.Classes
 
                     if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))
                     {
-                        _taskSaveAttachments.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
+                        _taskSaveAttachments.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
                     }
                     if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskSaveEmails.Active))
                     {
-                        _taskSaveEmailContent.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
+                        _taskSaveEmailContent.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
                     }
                     if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskPrint.Active))
                     {
-                        _taskPrint.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
+                        _taskPrint.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
                     }
                     if (_processData.Edition != Decryption.Version3.Editions.Regular && _processData.Profiles.Any(p => p.TaskConfirm.Active))
                     {
-                        _taskConfirm.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
+                        _taskConfirm.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
                     }
 
-                    _taskPseudoProcessing.ProcessItem(_taskObjects, dateTimeStarted, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
+                    _taskPseudoProcessing.ProcessItem(_taskObjects, detectedDate, emailAttachmentSetsO, emailAttachmentSetsRDO: null);
 
                     emailAttachmentSetsO.Items.Clear();
 

@@ -165,7 +165,7 @@ namespace IXDEVOProcessor.Classes
                     _processData.EmailWasIgnored = false;
 
                     // This stays DateTime.MinValue and is passed unchanged to every task.
-                    var receivedTime = DateTime.MinValue;
+                    var detectedDate = DateTime.MinValue;
 
                     _processData.EmailInfo = _taskObjects.EmailInfo = EmailInfos.Instance.GetExistingOrNewEmailInfo(new EmailInfo(email, null, folderPath, -1));
                     OutlookHelper.Collect();
@@ -201,7 +201,7 @@ namespace IXDEVOProcessor.Classes
 
                         if (_processData.Profiles.Any(p => p.TaskSaveAttachments.Active))
                         {
-                            _taskSaveAttachments.ProcessItem(_taskObjects, receivedTime, null, allAttachmentSets);
+                            _taskSaveAttachments.ProcessItem(_taskObjects, detectedDate, null, allAttachmentSets);
                         }
                         // The save-content, print and confirm tasks never run in the Free edition.
                         // Saving attachments and the pseudo processing run in every edition.
@@ -209,27 +209,27 @@ namespace IXDEVOProcessor.Classes
                         {
                             if (_processData.Profiles.Any(p => p.TaskSaveEmails.Active))
                             {
-                                _taskSaveEmailContent.ProcessItem(_taskObjects, receivedTime, null, allAttachmentSets);
+                                _taskSaveEmailContent.ProcessItem(_taskObjects, detectedDate, null, allAttachmentSets);
                             }
                         }
                         if (_processData.Edition != Editions.Free)
                         {
                             if (_processData.Profiles.Any(p => p.TaskPrint.Active))
                             {
-                                _taskPrint.ProcessItem(_taskObjects, receivedTime, null, allAttachmentSets);
+                                _taskPrint.ProcessItem(_taskObjects, detectedDate, null, allAttachmentSets);
                             }
                         }
                         if (_processData.Edition != Editions.Free)
                         {
                             if (_processData.Profiles.Any(p => p.TaskConfirm.Active))
                             {
-                                _taskConfirm.ProcessItem(_taskObjects, receivedTime, null, allAttachmentSets);
+                                _taskConfirm.ProcessItem(_taskObjects, detectedDate, null, allAttachmentSets);
                             }
                         }
 
                         // This task runs for every decrypted email, whether or not a profile is
                         // active.
-                        _taskPseudoProcessing.ProcessItem(_taskObjects, receivedTime, null, allAttachmentSets);
+                        _taskPseudoProcessing.ProcessItem(_taskObjects, detectedDate, null, allAttachmentSets);
 
                         allAttachmentSets.Items.Clear();
                         OutlookHelper.Collect();

@@ -682,7 +682,7 @@ namespace IXDEVOProcessor
 				{
 					// Items with ProfileId -1, or with any partly performed save task, are never
 					// replaced here.
-					if (p.ProfileId != -1)
+					if (p.ProfileId != ProcessedItem.cDefaultProfileId)
 					{
 						if (p.DataListSaveAttachments.All(t => t.ProcessStatus != TaskProcessStatus.None))
 							return p.DataListReplaceAttachments.Any(t => !t.Replaced && t.ProcessStatus == TaskProcessStatus.None);

@@ -13,7 +13,7 @@ namespace IXDEVOProcessor.Classes
         public PostProcessor(Microsoft.Office.Interop.Outlook.Application outlookApplication, RDOSession session,
             RDOSession sessionForThread, IPCData ipcData, bool testMode)
         {
-            // The trailing null and PostProcess type mark this data as a post-processing run.
+            // The trailing null and Subsequent type mark this data as a post-processing run.
             _processData = new ProcessData(outlookApplication, session, sessionForThread, ipcData, null, testMode, ProcessedItem.ItemProcessType.Subsequent);
         }
 

@@ -391,13 +391,13 @@ namespace IXDEVOProcessor.Classes
 				}
 			}
 
-			// A processed item is created here even for Failed tasks, so errors show up in
+			// A processed item is created here even when a task ended with Error, so errors show up in
 			// GetEmailProcessingHasErrors and in the error notifications.
 			if (taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Success ||
 			    taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.Error ||
 			    taskData.ProcessStatus == CysaVik.TaskData.TaskProcessStatus.NotOverwritten)
 			{
-				// Tries is counted only for Done, Failed and NotOverwritten. NoMatch leaves it
+				// Tries is counted only for Success, Error and NotOverwritten. NoMatch leaves it
 				// unchanged.
 				taskData.Tries++;
 				var processedItem = GetExistingOrNewProcessedItem(profile);

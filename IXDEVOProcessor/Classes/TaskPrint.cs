@@ -97,7 +97,7 @@ namespace IXDEVOProcessor.Classes
                     // the last set of an earlier profile or task, such as an embedded message)
                     if (!taskObjects.Profile.Filter.IsValidMail(this._processData.EmailInfo))
                     {
-                        // A mail that fails the filter is still recorded once as Skipped. The type
+                        // A mail that fails the filter is still recorded once as NoMatch. The type
                         // and printer are taken from the message settings when message printing is
                         // on, otherwise from the attachment settings.
                         TaskDataPrint taskData = new TaskDataPrint()

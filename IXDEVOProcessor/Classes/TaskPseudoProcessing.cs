@@ -10,7 +10,7 @@ namespace IXDEVOProcessor.Classes
 {
     /// <summary>
     /// For profiles with no active save or print task, this only checks whether the mail and its
-    /// attachments pass the profile filters, and records Successful or Skipped.
+    /// attachments pass the profile filters, and records Success or NoMatch.
     /// </summary>
     public class TaskPseudoProcessing : Task
     {
@@ -155,7 +155,7 @@ namespace IXDEVOProcessor.Classes
 
             // Runs one filter check for the whole set when allowNullAttachment is true. Otherwise
             // it checks each attachment until one passes. At most one passing record is made per
-            // set, but every failing attachment before it is recorded as Skipped.
+            // set, but every failing attachment before it is recorded as NoMatch.
             void processItem(List<Attachment> attachmentsO, List<RDOAttachment> attachmentsRDO, bool allowNullAttachment)
             {
                 // Loop through attachments or single null attachment

@@ -157,7 +157,7 @@ namespace IXDEVOProcessor.Classes
 
 
                                 // A mail rejected by the profile filter is still recorded, with
-                                // status NotRequired, so it shows up as skipped.
+                                // status NoMatch, so it shows up as skipped.
                                 if (!taskObjects.Profile.Filter.IsValidMail(taskObjects.EmailInfo))
                                 {
                                     TaskDataSaveAttachments taskDataIgnored = new TaskDataSaveAttachments()

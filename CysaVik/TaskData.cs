@@ -63,8 +63,7 @@ namespace CysaVik
         {
             this.ProcessStatus = TaskProcessStatus.None;
             this.ExecutionStatus = TaskExecutionStatus.None;
-            // -1 means no profile assigned.
-            this.ProfileId = -1;
+            this.ProfileId = ProcessedItem.cDefaultProfileId;
             this.ProfileName = "";
             this.ErrorMessage = "";
             this.Tries = 0;
